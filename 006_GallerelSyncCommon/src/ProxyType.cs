@@ -1,0 +1,14 @@
+namespace Gallerel.Sync.Common
+{
+    /// <summary>
+    /// How proxy settings are chosen; Auto is the default value 0.
+    /// </summary>
+    public enum ProxyType
+    {
+        Auto,
+
+        Manual,
+
+        None
+    }
+}

@@ -1,0 +1,17 @@
+namespace Gallerel.Sync.Common
+{
+    /// <summary>
+    /// Regular is the default value 0.
+    /// </summary>
+    public enum StopSyncReason
+    {
+        Regular,
+
+        Disconnect,
+
+        /// <summary>
+        ///  It is used in OnClosing handler to stop synchronization.
+        /// </summary>
+        ApplicationShutdown
+    }
+}

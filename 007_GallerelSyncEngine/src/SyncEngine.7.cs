@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Security.AccessControl;
+using Gallerel.L10N;
+using Gallerel.L10N.Interface;
+using Gallerel.L10N.StringRepository;
+using Gallerel.Sync.Common;
+using Gallerel.Sync.Common.Api;
+using Gallerel.Sync.Common.Api.Contracts;
+using Gallerel.Sync.Common.Api.Exceptions;
+using Gallerel.Sync.Common.Interfaces;
+using Gallerel.Sync.Common.Repositories;
+using Gallerel.Sync.Common.Utilities;
+using Gallerel.SystemManagement.Interface;
+using Gallerel.Utilities;
+using Gallerel.Utilities.Threading;
+using Exceptions;
+
+namespace Gallerel.Sync.Engine
+{
+    public partial class SyncEngine : ActionQueueBase, ISyncEngine
+    {
+        #region Private Members
+
+        /// <summary>
+        /// Both separator forms, so path splitting accepts '\' and '/' alike.
+        /// </summary>
+        private static readonly char[] DirectorySeparatorChars = new[]
+        {Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar};
+
+        /// <summary>
+        /// Public and static: shared by every engine instance and by callers outside this class.
+        /// </summary>
+        public static readonly AsyncLock AsyncLock = new AsyncLock();
+        private static readonly AsyncLock UpdateLock = new AsyncLock();
+
+        private static readonly AsyncLock RootFoldersLock = new AsyncLock();
+
+        #endregion
+
+        #region Syncengine Actions
+
+        internal void OnRefreshTree()
+        {
+            dj();
+        }
+
+        internal void OnDeleteOnServerCompleted(string path)
+        {
+            cp(path);
+        }
+
+        internal void OnDeletingOnClinet(string path)
+        {
+            da(path);
+        }
+
+        internal void OnDeleteOnClinetCompleted(string path)
+        {
+            cq(path);
+        }
+
+        internal void OnMovingFile(string fileName, string targetFolderName)
+        {
+            dd(fileName, targetFolderName);
+        }
+
+        internal void OnMovingFolder(string folderName, string targetFolderName)
+        {
+            de(folderName, targetFolderName);
+        }
+
+        internal void OnMoveFileCompleted(string fileName, string targetFolderName)
+        {
+            df(fileName, targetFolderName);
+        }
+
+        internal void OnMoveFolderCompleted(string folderName, string targetFolderName, string oldFolderId)
+        {
+            dg(folderName, targetFolderName, oldFolderId);
+        }
+
+        internal void OnMoveFailed(string folderToMovePath, string folderToMoveToPath, Exception ex = null)
+        {
+            dh(folderToMovePath, folderToMoveToPath, ex);
+        }
+
+
+        /// <summary>
+        /// OnUploadCompleted and OnServerFileUploaded both report through cv.
+        /// </summary>
+        internal void OnUploading(string path)
+        {
+            ch(path);
+        }
+
+        internal void OnUploadCompleted(string path)
+        {
+            cv(path);
+        }
+
+        internal void OnDownloadingUpdate(string path)
+        {
+            cj(path);
+        }
+
+        internal void OnServerFileUpdated(string path)
+        {
+            cu(path);
+        }
+
+        internal void OnServerFileUploaded(string path)
+        {
+            cv(path);
+        }
+
+        internal void OnDownloadFailed(string path)
+        {
+            cs(path);
+        }
+
+        internal void OnDownloadCanceled(string path)
+        {
+            ct(path);
+        }
+
+        internal void OnLocalFileUpdated(string obj)
+        {
+            cw(obj);
+        }
+
+        internal void OnItemsEnqueuedForSync(uint itemsCount)
+        {
+            ed(itemsCount);
+        }
+
+        internal void OnMessageQueueClearRequested()
+        {
+            ee();
+        }
+
+        private void OnFileSyncProgress(int progress)
+        {
+            cy(progress);
+        }
+
+        private void OnStatusRefreshRequested()
+        {
+            dx();
+        }
+
+        private void OnStatusResetRequested()
+        {
+            ef();
+        }
+
+        #endregion
+
+        #region Conflict event handling functions
+
+        /// <summary>
+        /// async void handler: exceptions thrown outside the try block are not observed by the
+        /// watcher, and each event runs independently until it takes the lock.
+        /// </summary>
+        private async void OnFileSystemWatcherCreated(object sender, FileSystemEventArgs e)
+        {
+            // The poll interval is reset before the sync-enabled check, so any local create
+            // restarts polling even when syncing is off for the current user.
+            ResetPollInterval();
+            if (!_usersSignIns.GetCurrentUserSignIn().IsSyncEnabled)
+                return;
+            _logger.WriteLine(Severity.Info,
+                "FileSystemWatcher event handler Created : " + e.FullPath);
+            // Serializes create handling with other holders of the shared static AsyncLock, so the
+            // revision lookup and the enqueue below see a consistent view and one path is not
+            // queued twice by concurrent events.
+            using (await AsyncLock.LockAsync())
+            {
+                if (ContainsNewContent(e.Name))
+                    return;
+
+                if (IsExcluded(e.FullPath))
+                    return;
+
+                var isFile = FileExistChecker.IsExist(e.FullPath);
+                if (isFile || Directory.Exists(e.FullPath))
+                {
+                    var isDirectory = false;
+                    try
+                    {
+                        // Attribute read can throw if the item was removed or locked between the
+                        // existence check and here; the event is then dropped after logging
+                        // instead of being queued.
+                        isDirectory = (File.GetAttributes(e.FullPath) & FileAttributes.Directory) ==
+                                      FileAttributes.Directory;
+                    }
+                    catch (Exception exception)
+                    {
+                        _logger.LogException(exception, "Exception in OnFileSystemWatcherCreated.");
+                        return;
+                    }
+                    if (!isDirectory)
+                    {
+                        var extension = Path.GetExtension(e.FullPath);
+                        // A non-directory reaches here only if the file or directory existed; a
+                        // file that is gone, or has no extension, is never queued.
+                        if (!isFile || extension.Length == 0)
+                        {
+                            _logger.WriteLine(Severity.Debug,
+                                "Ignoring Created: File no longer exists, or is locked, or has no extension");
+                            return;
+                        }
+                    }
+
+                    var revPath = _syncConfig.GetRevInfoStylePath(e.FullPath);
+
+                    // Creates raised by the file being downloaded right now are ignored, so a
+                    // download is not echoed back as a new upload.
+                    if (e.FullPath == CurrentDownload)
+                    {
+                        _logger.WriteLine(Severity.Debug, "NOT Queueing Create Is current Download: "  + e.FullPath + " :" + e.Name);
+                        return;
+                    }
+
+                    var revInfo = _fileInfoRepository.GetRevInfo(revPath);
+                    // Only items with no revision record are new; a path already known to the
+                    // revision repository is left alone.
+                    if (revInfo is null)
+                    {
+                        // Items are queued only where CanCreateBeDetected allows it; otherwise the
+                        // event is logged and dropped.
+                        if (!CanCreateBeDetected(e.FullPath))
+                        {
+                            _logger.WriteLine(Severity.Info,
+                                "FileSystemWatcher event handler Created -  Exit - parent has no continuous sync");
+                            return;
+                        }
+                        _logger.WriteLine(Severity.Debug, "FileSystemWatcher event handler - Queueing Create: " + e.FullPath + " : " + e.Name + " : " + e.ChangeType);
+                        EnqueueActionItemAndFireEvent(QueueAction.Create, e.Name, e.FullPath);
+                    }
+                    else
+                    { 
+                        _logger.WriteLine(Severity.Debug, "NOT Queueing Create Already in REVS:" + e.FullPath + " : " + e.Name + " : " + e.ChangeType);
+                    }
+                }
+            }
+        }
+
+        #endregion
+
+        #region Public Members
+
+        /// <summary>
+        /// Scheduled sync is checked only while connected and authorized; otherwise the call does
+        /// nothing.
+        /// </summary>
+        public async void CheckConnectionStatus()
+        {
+            if (_serverFacade.ConnectedToServerAndAuthorized)
+            {
+                await CheckScheduledSync();
+                return;
+            }
+        }
+        public async void OnConnectivityStatusChanged(ConnectivityStatus pingResult)
+        {
+            // Any ping result ends the retry state before the status is stored.
+            _isRetryingToConnect = false;
+            _connectivityStatus = pingResult;
+            // Every non-success result stops the engine, whatever the current state.
+            if (_connectivityStatus != ConnectivityStatus.Success)
+            {
+                await Stop();
+                return;
+            }
+            // After a successful ping the scheduled sync check runs only if a stop had been
+            // requested, which resumes work that a lost connection stopped.
+            if (!StopRequested)
+                return;
+            await CheckScheduledSync();
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,17 @@
+namespace Gallerel.SystemManagement.VirtualDiskWrapper.Interop.Parameters
+{
+    /// <summary>
+    /// Typedef enumeration that indicates the format of the backing virtual hard disk, within the
+    /// GET_VIRTUAL_DISK_INFO_PROVIDER_SPECIFIC_INFO structure.
+    /// </summary>
+    enum GET_VIRTUAL_DISK_INFO_PROVIDER_SUBTYPE
+    {
+        /// <summary>
+        /// Numbering starts at 1, so Dynamically_expandable is 2 and Differencing is 3, and zero
+        /// has no name.
+        /// </summary>
+        Fixed = 1,
+        Dynamically_expandable,
+        Differencing
+    }
+}
