@@ -265,7 +265,7 @@ namespace Gallerel.DesktopEdit
                                 Components.Logger.WriteLine(Severity.DEBUG,
                                     DesktopEditResource.FileAlreadyOpened);
                                 DesktopEditEventAggregator.DisplayError(
-                                    string.Format(DesktopEditResource.FileAlreadyOpened));
+                                    string.Format(DesktopEditResource.FileAlreadyOpened, Path.GetFileName(existingData.LocalPath)));
                                 return
                                     JsonConvert.SerializeObject(
                                         new LaunchApp()

@@ -89,7 +89,7 @@ namespace Gallerel.DesktopEdit
             var byteBuilder = string.Empty;
             while (rs > -1)
             {
-                try { rs = _inputStream.ReadByte(); } catch { }
+                try { rs = _inputStream.ReadByte(); } catch { break; }
                 switch (rs)
                 {
                     case '\n': return byteBuilder;
@@ -149,7 +149,7 @@ namespace Gallerel.DesktopEdit
 
             // Verify the host and origin. If they do not match, block the request.
             // First we check to see if the host param and origin header both exist.
-            if (_httpParameters["host"] != null && _httpHeaders["origin"] != null)
+            if (_httpParameters?["host"] != null && _httpHeaders.ContainsKey("origin"))
             {
                 var hostParam = _httpParameters["host"];
 
@@ -239,12 +239,12 @@ namespace Gallerel.DesktopEdit
                 {
                     foreach (var pair in queryPairs)
                     {
-                        var parts = pair.Split('=');
+                        var parts = pair.Split(new[] {'='}, 2);
                         if (parts.Length > 1)
                         {
                             var key = parts[0].Trim(new[] {'?', ' '});
                             var val = parts[1].Trim();
-                            data.Add(key.ToLower(), val.ToLower());
+                            data.Add(key.ToLower(), val);
                         }
                     }
                 }
@@ -253,7 +253,7 @@ namespace Gallerel.DesktopEdit
         }
 
         /// <summary>
-        /// Parses the key=value pairs of a URL query into a collection with lowercase keys and values.
+        /// Parses the key=value pairs of a URL query into a collection with lowercase keys.
         /// Pairs with an empty key or value are skipped.
         /// </summary>
         private static NameValueCollection ParseBodyParameter(string urlQuery)
@@ -264,10 +264,10 @@ namespace Gallerel.DesktopEdit
                 var queryPairs = urlQuery.Split('&');
                 foreach (var pair in queryPairs)
                 {
-                    var parts = pair.Split('=');
+                    var parts = pair.Split(new[] {'='}, 2);
                     if (parts.Length == 2 && !string.IsNullOrEmpty(parts[0]) && !string.IsNullOrEmpty(parts[1]))
                     {
-                        data.Add(parts[0].ToLower(), parts[1].ToLower());
+                        data.Add(parts[0].ToLower(), parts[1]);
                     }
                 }
             }

@@ -6,7 +6,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using Gallerel.DesktopEdit.DataModels;
 using Gallerel.DesktopEdit.UtilityModels;
-using Gallerel.DesktopEdit.Utilities.Components;
+using static Gallerel.DesktopEdit.Utilities.Components;
 using Gallerel.Sync.Common;
 using Gallerel.Sync.Common.Interfaces;
 

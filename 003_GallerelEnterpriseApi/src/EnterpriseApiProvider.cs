@@ -7,6 +7,7 @@ using Gallerel.EnterpriseApi.Utilities;
 using Gallerel.EnterpriseApi.Utilities.UtilityModels;
 using Gallerel.Sync.Common;
 using Gallerel.Sync.Common.Interfaces;
+using User = Gallerel.EnterpriseApi.Models.User;
 
 namespace Gallerel.EnterpriseApi
 {
@@ -217,7 +218,7 @@ namespace Gallerel.EnterpriseApi
         /// <param name="folderId">The folder where the file will be uploaded.</param>
         /// <returns>The file that was uploaded.</returns>
         public async Task<Entity<File>> UploadFileToFolderAsync(
-            string filePath, int folderId, IProgress<int> progress, CancellationToken cancellationToken)
+            string filePath, int folderId, IProgress<int> progress, CancellationToken cancellationToken = default)
         {
             var requestUri = ApiUriBuilder.MakeUploadFileToFolderUri(_host, folderId);
             // Uploads use API version "8.1", while every other call here uses "6".

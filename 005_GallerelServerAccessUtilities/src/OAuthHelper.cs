@@ -92,7 +92,7 @@ namespace Gallerel.ServerAccessUtilities
                     parameterString += "&redirect_uri=" + Uri.EscapeDataString(data.RedirectUri);
 
                     // Any grant type other than OAuthCode sends GrantValue as a refresh token.
-                    if (data.GrantType == OAuthTokenRequestData.GrantTypes.OAuthCode)
+                    if (data.GrantType == OAuthTokenRequestData.GrantTypes.authorization_code)
                     {
                         parameterString += "&code=" + Uri.EscapeDataString(data.GrantValue);
                     }

@@ -14,6 +14,17 @@ namespace Gallerel.Sync.Common
 
         AuthenticatedUsers,
 
-        Anyone
+        Anyone,
+
+        VerifyRecipient = OnlyRecipients,
+        OnlyPeopleToWhomIHaveShared = OnlyRecipients,
+        InternalAndRecipient = InternalUsers,
+        OnlyMyOrganizationCanAccess = InternalUsers,
+        Auth = AuthenticatedUsers,
+        AuthenticateUser = AuthenticatedUsers,
+        EveryBodyWhoIsLoggedInCan = AuthenticatedUsers,
+        NoAuth = Anyone,
+        AnyoneWithLink = Anyone,
+        AnybodyWithTheLinkCan = Anyone
     }
 }

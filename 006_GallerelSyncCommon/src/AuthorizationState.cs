@@ -16,7 +16,24 @@ namespace Gallerel.Sync.Common
 
         Rejected,
 
-        SslError
+        SslError,
+
+        UnAuthorized = NotAuthorized,
+        Authorizing = Attempting,
+        Authenticated = Authorized,
+        Complete = Authorized,
+        Connected = Authorized,
+        Succeed = Authorized,
+        Failed = Rejected,
+        SslCertificateProblem = SslError,
+        Initial,
+        NeedReAuthorization,
+        Expired,
+        ServerWiped,
+        Blocked,
+        Error,
+        EmployeeLvl,
+        SdkNotSupported
     }
 
     #endregion

@@ -18,6 +18,10 @@ namespace Gallerel.Sync.Common
         /// <summary>
         /// Specifies to wait until you resolve the conflict manually.
         /// </summary>
-        Stop
+        Stop,
+
+        CopyAsWellAsConflict = Upload,
+        CreateConflictCopy = Download,
+        SyncError = Stop
     }
 }

@@ -15,6 +15,26 @@ namespace Gallerel.Sync.Common
 
         ConnectedToServer,
 
-        ProxyIsNotAuthenticated
+        ProxyIsNotAuthenticated,
+
+        NotChecked = NotDefined,
+        Offline = NotConnected,
+        Down = NotConnected,
+        EventAboutLanRemoved = NotConnected,
+        InternetNotWorking = VpnRequired,
+        DownWithoutVpn = VpnRequired,
+        EventAboutLanAppeared = Connected,
+        ConnectedNotSignedIn = Connected,
+        // One value: the server answers.
+        HasNetwork = ConnectedToServer,
+        Online = ConnectedToServer,
+        InternetWorking = ConnectedToServer,
+        Ok = ConnectedToServer,
+        Success = ConnectedToServer,
+        GoodConnectionAndAccess = ConnectedToServer,
+        EventAboutAuthenticationIssue = ProxyIsNotAuthenticated,
+        ProxyAuthFailed = ProxyIsNotAuthenticated,
+        PosibleProxyAuth = ProxyIsNotAuthenticated,
+        ProxyServerNotAvailable
     }
 }

@@ -9,6 +9,9 @@ namespace Gallerel.Sync.Common
 
         Manual,
 
-        None
+        None,
+
+        Direct = None,
+        Default = Auto
     }
 }

@@ -18,6 +18,34 @@ namespace Gallerel.Sync.Common
 
         Information = 8,
 
-        Verbose = 16
+        Verbose = 16,
+
+        // Other names the parts use for the same levels.
+        CRITICAL = Critical,
+        CRITIC = Critical,
+        ERROR = Error,
+        Exception = Error,
+        LowLevelError = Error,
+        ModerateError = Error,
+        Warn = Warning,
+        WARN = Warning,
+        WARNING = Warning,
+        MINOR = Warning,
+        Info = Information,
+        INFO = Information,
+        Informational = Information,
+        PartialInformation = Information,
+        Need = Information,
+        Event = Information,
+        Debug = Verbose,
+        DEBUG = Verbose,
+        DebugAPI = Verbose,
+        Trace = Verbose,
+        TRACE = Verbose,
+        L8 = Verbose,
+        Low = Verbose,
+        Heartbeat = Verbose,
+        FunctionIO = Verbose,
+        FOLDER_OPS = Verbose
     }
 }

@@ -12,6 +12,24 @@ namespace Gallerel.Sync.Common
         /// <summary>
         ///  It is used in OnClosing handler to stop synchronization.
         /// </summary>
-        ApplicationShutdown
+        ApplicationShutdown,
+
+        None = Regular,
+        NoNetwork = Disconnect,
+        InternetConnectivityError = Disconnect,
+        Done,
+        UserStoppedSync,
+        UserStopped = UserStoppedSync,
+        UserRequested = UserStoppedSync,
+        ChangeOfFolder,
+        Internal,
+        ErrorWithWatcherOn,
+        Error,
+        InsufficientDiskSpace,
+        LoggedOut,
+        LogoutPressed,
+        RootFolderInvalid,
+        SystemGoesToSleep,
+        Upgrade
     }
 }

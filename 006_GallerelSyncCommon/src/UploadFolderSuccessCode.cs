@@ -18,6 +18,12 @@ namespace Gallerel.Sync.Common
         /// <summary>
         /// Folder could not be created on the server and must be deleted locally. This can happen because the folder contains unsyncable file or folder
         /// </summary>
-        NeedsDelete
+        NeedsDelete,
+
+        Created = Success,
+        NoError = Success,
+        FolderConflict,
+        Conflict = FolderConflict,
+        NotSyncable
     }
 }

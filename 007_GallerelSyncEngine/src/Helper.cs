@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Gallerel.Sync.Common;
-using System.Windows;
 using Newtonsoft.Json;
 using System.Diagnostics;
-using System.Windows.Forms;
 
 namespace Gallerel.Sync.Engine
 {

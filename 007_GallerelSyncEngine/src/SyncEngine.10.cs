@@ -7,15 +7,11 @@ using System.Windows;
 using System.Threading.Tasks;
 using Gallerel.Utilities;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Engine.Models;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Terrain.Common;
-using Gallerel.Sync.Common.EventArguments;
 
 using Gallerel.L10N.StringRepository;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.SystemManagement;
-using Gallerel.Sync.Common.Exceptions;
 using Newtonsoft.Json;
 using Gallerel.SystemManagement.VirtualDiskWrapper;
 using System.Windows.Threading;

@@ -9,16 +9,9 @@ using System.Runtime;
 using System.Threading.Tasks;
 using System.Timers;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.ConflictHandling;
-using Gallerel.Sync.Common.FileTransfer;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Sync.SystemManagement;
 using Gallerel.Utilities;
-using Gallerel.Utilities.HashingUtils;
-using L10N = Gallerel.L10N.StringRepository.StringRepository;
-using FileServerFacade = Gallerel.Sync.Common.FileServerFacade;
 
-using RemoteDownloadFile = Gallerel.Sync.Common.RemoteDownloadFile;
 
 namespace Gallerel.Sync.Engine
 {

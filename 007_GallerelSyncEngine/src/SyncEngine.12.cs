@@ -7,25 +7,10 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.ActionQueue;
-using Gallerel.Sync.Common.ActionQueue.Events;
-using Gallerel.Sync.Common.Events;
-using Gallerel.Sync.Common.FileSystem.Synchronizers;
-using Gallerel.Sync.Common.Helpers;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Sync.Common.OfflineFilesHandler.Events;
-using Gallerel.Sync.Common.OfflineFilesHandler.Resources;
-using Gallerel.Sync.Common.Status.Events;
 using Gallerel.Sync.Common.Utilities;
-using Gallerel.Sync.Engine.Downloads;
-using Gallerel.Sync.Engine.Monitors;
-using Gallerel.Sync.Engine.Uploads;
-using Gallerel.SystemManagement.SignIn;
-using Gallerel.SystemManagement.WebApplicationPolicy;
 using Gallerel.Utilities;
-using Gallerel.Utilities.Mime;
 using Gallerel.Utilities.Threading;
-using Gallerel.L10N.Resources;
 
 namespace Gallerel.Sync.Engine
 {

@@ -13,8 +13,6 @@ using Gallerel.Utilities;
 using Gallerel.Utilities.PInvoke;
 using Microsoft.Win32;
 using Expression = System.Linq.Expressions.Expression;
-using System.Windows.Forms;
-using Gallerel.Sync.IoCommon;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Newtonsoft.Json.Linq;
 
@@ -106,6 +104,7 @@ namespace Gallerel.Sync.Engine
             }
         }
 
+#if OLDER_COPY
         private async void OnFileSystemWatcherCreated(FileSystemEventArgs e)
         {
             var nm = Path.GetFileName(e.FullPath);
@@ -258,7 +257,9 @@ namespace Gallerel.Sync.Engine
                 _logger.LogException(ex, "");
             }
         }
+#endif
 
+#if OLDER_COPY
         private async void OnFileSystemWatcherRenamed(RenamedEventArgs e)
         {
             _logger.WriteLine(Severity.Verbose, String.Format("File Rename Found: Old {0} New {1}", e.OldFullPath, e.FullPath));
@@ -509,6 +510,7 @@ namespace Gallerel.Sync.Engine
 
             #endregion
         }
+#endif
 
         private bool CanRenameBeDetected(RevInfo folderRevInfo)
         {
@@ -932,6 +934,7 @@ namespace Gallerel.Sync.Engine
             }
         }
 
+#if OLDER_COPY
         /// <summary>
         /// Delete events are dropped for non-folder paths that are not a supported type, not an
         /// Office temp file and not an anti-fraud file. For a path that is already queued, only a
@@ -1014,6 +1017,7 @@ namespace Gallerel.Sync.Engine
             EnableWatchers();
             return;
         }
+#endif
 
         /// <summary>
         /// With isDisposeNeeded false the handlers are detached but the watcher object is kept.
@@ -1050,7 +1054,7 @@ namespace Gallerel.Sync.Engine
             }
         }
 
-        private void OnFileSystemWatcherError(ErrorEventArgs e)
+        private void OnFileSystemWatcherError(object sender, ErrorEventArgs e)
         {
             _logger.LogException(e.GetException(), "FileSystemWatcher Exception: ");
         }
@@ -1058,6 +1062,7 @@ namespace Gallerel.Sync.Engine
         #endregion
 
         #region IActionQueue Members
+#if OLDER_COPY
         public async Task ResolveConflict(ConflictQueueItem conflictQueueItem, CancellationToken cancellationToken)
         {
             #region Enter in to conflict Queue without worrying of the type - Handling of conflict will happen the same way as FSQ
@@ -1078,6 +1083,7 @@ namespace Gallerel.Sync.Engine
 
             dk();
         }
+#endif
 
         public void ClearConflicts()
         {
@@ -1222,21 +1228,7 @@ namespace Gallerel.Sync.Engine
             try
             {
                 CreateAndStartSyncFolderWatcher();
-
-                if (!WorkToDo)
-                {
-                    return;
-                }
-                Syncing = true;
-
-                await InvokeAsync(
-                    () =>
-                    {
-                        IoUtils.SetTaskForPollEvents();
-                        _logger.WriteLine(Severity.Verbose, "START FIRED SyncEngine.StartSync");
-                        dk();
-                        _logger.WriteLine(Severity.Verbose, "END FIRED SyncEngine.StartSync");
-                    });
+                await Start();
             }
             catch (Exception ex)
             {
@@ -1244,6 +1236,7 @@ namespace Gallerel.Sync.Engine
             }
         }
 
+#if OLDER_COPY
         public async Task Stop(StopSyncReason reason)
         {
             // The later stop messages are logged whether or not a cycle was running. Only the
@@ -1350,6 +1343,7 @@ namespace Gallerel.Sync.Engine
             _logger.WriteLine(Severity.Verbose, "SaveCache: ");
             return nextCacheSave;
         }
+#endif
 
         #region Sync support
         /// <summary>
@@ -1462,18 +1456,7 @@ namespace Gallerel.Sync.Engine
                 _watchersEnabled = true;
                 CreateAndStartSyncFolderWatcher();
 
-                await InvokeAsync(
-                    () =>
-                    {
-                        IoUtils.SetTaskForPollEvents();
-                        if (WorkToDo)
-                        {
-                            Syncing = true;
-                            // Sync is started without being awaited, so this call returns before
-                            // the cycle ends.
-                            Sync(CancellationToken.None);
-                        }
-                    }, false);
+                await SyncNowThread(CancellationTokenSource?.Token ?? CancellationToken.None);
             }
             catch (Exception ex)
             {

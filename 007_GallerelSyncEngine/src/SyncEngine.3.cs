@@ -12,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Gallerel.L10N.StringRepository.Resources.Common;
-using Gallerel.L10N.StringRepository.Resources.UpdateProduct;
 using Gallerel.Sync.Common;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Sync.Common.Utilities;
@@ -25,6 +24,7 @@ namespace Gallerel.Sync.Engine
 {
     public partial class SyncEngine : ActionQueueBase, ISyncEngine
     {
+#if OLDER_COPY
         private async Task SyncNowThread(CancellationToken cancellationToken)
         {
             try
@@ -231,6 +231,7 @@ namespace Gallerel.Sync.Engine
                 _logger.LogException(e, "Error synching on server");
             }
         }
+#endif
 
         private Dictionary<string, string> AdjustSharedBySuffixes()
         {
@@ -457,6 +458,7 @@ _syncConfig.SharedByRight);
 
         #region ComparingClientServerSync
 
+#if OLDER_COPY
         private async Task<bool> CheckScheduledSync()
         {
             try
@@ -567,6 +569,7 @@ _syncConfig.SharedByRight);
             {
             }
         }
+#endif
 
         private void DownloadUpdate(CurrentVersion latestVersionFromServer)
         {
@@ -790,6 +793,7 @@ _syncConfig.SharedByRight);
 
         #region Find unsynched items functions
 
+#if OLDER_COPY
         private async Task CheckForServerDeletesFromLocalFiles(string folderPath, bool downloadNow,
             Dictionary<string, RevInfo> revInfosFromServer, Dictionary<string, string> unsyncableFolders)
         {
@@ -1435,6 +1439,7 @@ _syncConfig.SharedByRight);
                 _logger.LogException(e, "Error cleaning data on OS");
             }
         }
+#endif
 
 
         #endregion

@@ -5,17 +5,13 @@ using System.Security;
 using System.Text;
 using System.Collections.Generic;
 using Gallerel.Sync.Common;
-using System.Windows.Forms;
 using Gallerel.L10N.StringRepository;
-using Gallerel.Sync.Common.Application;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Utilities;
-using Gallerel.Sync.Common.Extensions;
 using System.Threading;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Gallerel.SystemManagement.Helper;
 
 namespace Gallerel.Sync.Engine
 {

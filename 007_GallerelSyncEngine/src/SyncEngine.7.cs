@@ -3,19 +3,12 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Security.AccessControl;
 using Gallerel.L10N;
-using Gallerel.L10N.Interface;
 using Gallerel.L10N.StringRepository;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.Api;
-using Gallerel.Sync.Common.Api.Contracts;
-using Gallerel.Sync.Common.Api.Exceptions;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Sync.Common.Repositories;
 using Gallerel.Sync.Common.Utilities;
-using Gallerel.SystemManagement.Interface;
 using Gallerel.Utilities;
 using Gallerel.Utilities.Threading;
-using Exceptions;
 
 namespace Gallerel.Sync.Engine
 {

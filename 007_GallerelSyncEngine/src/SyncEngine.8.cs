@@ -1,17 +1,7 @@
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.DataObject;
-using Gallerel.Sync.Common.Factory;
-using Gallerel.Sync.Common.Helper;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Sync.Common.Implementation;
-using Gallerel.Sync.Database;
-using Gallerel.Sync.Platform;
-using Gallerel.Sync.Resources;
-using Gallerel.Udf;
 using Gallerel.Utilities;
-using Gallerel.Utilities.Extensions;
 using Gallerel.Utilities.Threading;
-using Gallerel.Utilities.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -310,6 +300,7 @@ namespace Gallerel.Sync.Engine
             await _actionQueueManager.ResolveConflict(conflictQueueItem, cancellationToken);
         }
 
+#if OLDER_COPY
         private async Task StartSyncing()
         {
             await Sync(CancellationTokenSource.Token);
@@ -328,6 +319,7 @@ namespace Gallerel.Sync.Engine
                 Task.Run(()=> StartSyncing());
             }
         }
+#endif
 
         public async Task Stop(StopSyncReason reason)
         {
@@ -338,7 +330,7 @@ namespace Gallerel.Sync.Engine
             // Conflicts are cleared before the queue manager stops.
             ClearConflicts();
             await _actionQueueManager.Stop();
-            await StopSyncProcess();
+            await base.Stop();
             if (this.Syncing && reason != StopSyncReason.Internal)
             {
                 await _stopSyncTaskSource.Task;
@@ -349,7 +341,7 @@ namespace Gallerel.Sync.Engine
                 // reasons leave them as they are.
                 DisableWatchers(true);
             }
-            SyncStopped(reason);
+            dn?.Invoke(reason);
         }
     }
 }

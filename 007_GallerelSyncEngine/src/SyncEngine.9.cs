@@ -4,21 +4,13 @@ using System.Collections.Generic;
 using System.Threading;
 using Gallerel.Utilities;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.Exceptions;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Sync.Common.OperationCategories;
-using Gallerel.Sync.Filesystem;
-using Gallerel.Sync.Common.Json;
 using Newtonsoft.Json;
 using System.Linq;
-using Gallerel.Responses;
 using System.Threading.Tasks;
 using Action = System.Action;
-using Gallerel.Sync.Engine.Extentions;
 using System.Xml.Serialization;
-using Gallerel.Sync.Common.Settings;
 using Gallerel.Sync.Common.Utilities;
-using Gallerel.Sync.Common.Actions;
 
 namespace Gallerel.Sync.Engine
 {
@@ -82,7 +74,7 @@ namespace Gallerel.Sync.Engine
 								if (_serverFacade.ConnectedToServerAndAuthorized && !StopRequested)
 								{
 									EnableWatchers();
-									await CommonSync(false, currentCloudRevInfo, cancellationToken);
+									await Sync(false, currentCloudRevInfo, cancellationToken);
 								}
 								else
 								{
@@ -168,6 +160,7 @@ namespace Gallerel.Sync.Engine
 				CancellationTokenSource = new CancellationTokenSource();
 				await _actionQueueManager.Start(CancellationTokenSource);
 				await SyncNowThread(CancellationTokenSource.Token);
+				await Start(SyncLoop, CancellationTokenSource.Token);
 			}
 		}
 
@@ -205,7 +198,7 @@ namespace Gallerel.Sync.Engine
 					else
 					{
 						EnableWatchers();
-						await CommonSync(true, currentCloudRevInfo, cancellationToken);
+						await Sync(true, currentCloudRevInfo, cancellationToken);
 					}
 
 					_nextPoll = SetNextPollTime();

@@ -1,5 +1,5 @@
 using System;
-using Gallerel.Sync.V3Api.Results.Results.Folders.Files.Add;
+using static Gallerel.Sync.V3Api.Results.Results.Folders.Files.Add;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Gallerel.Sync.Common;
 using Gallerel.Utilities.Network;
-using Gallerel.Utilities.Extensions;
+using File = System.IO.File;
 using Gallerel.Sync.V3Api.PayloadObjects;
 using Gallerel.Sync.V3Api.Adapters;
 using Gallerel.Utilities;
@@ -63,6 +63,7 @@ namespace Gallerel.Sync.V3Api
             }
         }
 
+#if OLDER_COPY
         /// <summary>
         /// Removes the file.
         /// </summary>
@@ -455,6 +456,14 @@ namespace Gallerel.Sync.V3Api
 
             return result;
         }
+#endif
+        public Task<DeleteFailed> RemoveFile(string folderId, string fileId, string fullFilePath) => DeleteFile(folderId, fileId, fullFilePath);
+
+        public Task<DeleteFailed> RemoveFolder(string folderId, string fullPath) => DeleteFolder(folderId, fullPath);
+
+        public Task<RenameFailed> RenameFile(string fileId, string newRiPath, CancellationToken cancellationToken) => RenameFile(fileId, newRiPath);
+
+        public Task<OperationState<RevInfo>> UploadFile(string folderId, string path, string fName, CancellationToken cancellationToken, string md5 = "") => UploadFile(folderId, path, cancellationToken, md5);
 
         /// <summary>
         /// Updates the internet proxy.
@@ -517,6 +526,7 @@ namespace Gallerel.Sync.V3Api
         }
 
 
+#if OLDER_COPY
         /// <summary>
         /// Uploads the folder.
         /// </summary>
@@ -617,6 +627,10 @@ namespace Gallerel.Sync.V3Api
 
             return downloadResult;
         }
+#endif
+        public Task<UploadFolderState<RevInfo>> UploadFolder(string name, string riPath, bool topFolder, string parentId) => CreateFolder(name, riPath, topFolder ? null : parentId);
+
+        public Task<DownloadResult> DownloadFile(RevInfo revInfo, string tempFilePath, CancellationToken cancellationToken, IProgress<int> progressProvider, bool checkMd5) => Download(revInfo, tempFilePath, cancellationToken, progressProvider, checkMd5);
 
 
         /// <summary>
@@ -701,7 +715,7 @@ namespace Gallerel.Sync.V3Api
                                 var serverResponse = reader.ReadToEnd();
                                 Logger.WriteLine(Severity.Verbose, "GetClientVersion: string returned from url: " + serverResponse);
 
-                                if (CheckAndHandleErrorInResponse(serverResponse))
+                                if (CheckAndHandleErrorInResponse(serverResponse, false))
                                 {
                                     return null;
                                 }
@@ -729,6 +743,7 @@ namespace Gallerel.Sync.V3Api
         }
 
 
+#if OLDER_COPY
         /// <summary>
         /// Gets the file information.
         /// </summary>
@@ -860,6 +875,8 @@ namespace Gallerel.Sync.V3Api
             }
             return;
         }
+#endif
+        public Task<RevInfo> GetFileInfo(string folder, string fileId) => GetFileInfo(fileId);
 
         /// <summary>
         /// Suspend Ping Calls
@@ -877,6 +894,7 @@ namespace Gallerel.Sync.V3Api
             _pingCallsSuspended = false;
         }
 
+#if OLDER_COPY
         /// <summary>
         /// Determines whether [is folder deleted] [the specified folder entity identifier].
         /// </summary>
@@ -960,6 +978,12 @@ namespace Gallerel.Sync.V3Api
                 return new OperationState<bool>(GetApiResponseError(ErrorPayload.ErrorCode.Unknown, (string.Format("IsFolderSyncable Exception: {0}", ex.Message))));
             }
         }
+#endif
+        public Task<OperationState<bool>> IsFolderDeleted(string folderId) => IsDeletedFolder(folderId);
+
+        public Task<OperationState<bool>> IsFileDeleted(string fileId) => IsDeletedFile(fileId);
+
+        public Task<OperationState<bool>> IsFolderSyncable(string folderId) => IsBuzzFolder(folderId);
 
         #region Callback Methods
 
@@ -1088,7 +1112,7 @@ namespace Gallerel.Sync.V3Api
 
                                     Logger.WriteLine(Severity.Verbose, "GetAccountProfile: string returned from url: " + serverResponse);
 
-                                    if (CheckAndHandleErrorInResponse(serverResponse))
+                                    if (CheckAndHandleErrorInResponse(serverResponse, false))
                                     {
                                         return null;
                                     }
@@ -1320,7 +1344,7 @@ namespace Gallerel.Sync.V3Api
                     }
                     else if (err.Code == "ERR_ENTITY_EXISTS")
                     {
-                        error.Message = LocalizedStrings.Resources.ServerErrorsEAPI.ServerErrorsEAPIResource.EntityAlreadyExists;
+                        error.Message = L10N.StringRepository.Resources.ServerErrorsEAPI.ServerErrorsEAPIResource.EntityAlreadyExists;
                     }
 
                 }
@@ -1348,7 +1372,7 @@ namespace Gallerel.Sync.V3Api
                     Logger.WriteLine(Severity.Trace, "SignOut Needed -Invalid Access Token");
                     lock (this)
                     {
-                        if (!string.IsNullOrWhiteSpace(AccessToken) && AuthState == AuthorizationState.Complete)
+                        if (!string.IsNullOrWhiteSpace(AccessToken) && AuthState == Common.AuthorizationState.Complete)
                         {
                             bc();
                         }
@@ -1360,7 +1384,7 @@ namespace Gallerel.Sync.V3Api
                 Logger.WriteLine(Severity.Trace, "SignOut Needed - License Expired");
                 lock (this)
                 {
-                    if (!string.IsNullOrWhiteSpace(AccessToken) && AuthState == AuthorizationState.Complete)
+                    if (!string.IsNullOrWhiteSpace(AccessToken) && AuthState == Common.AuthorizationState.Complete)
                     {
                         bc();
                     }
@@ -1379,6 +1403,7 @@ namespace Gallerel.Sync.V3Api
             }
         }
 
+#if OLDER_COPY
         /// <summary>
         /// Gets the sub folder.
         /// </summary>
@@ -1448,5 +1473,9 @@ namespace Gallerel.Sync.V3Api
 
             return response;
         }
+#endif
+        private Task<HttpWebResponse> GetSubFolder(string parentfolder, CancellationToken cancellationToken) => RetrieveAllFoldersAndFilesAsync(parentfolder, cancellationToken);
+
+        private Task<HttpWebResponse> GetFoldersAndFilesListResponse(bool allSubfoldersAndFiles, CancellationToken cancellationToken) => RetrieveFolderAndFilesAsync(allSubfoldersAndFiles, cancellationToken);
     }
 }

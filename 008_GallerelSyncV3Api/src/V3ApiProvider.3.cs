@@ -16,7 +16,6 @@ using Gallerel.L10N.StringRepository.Resources;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.L10N.StringRepository.Resources.ServerErrorsEAPI;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.Exceptions;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Sync.V3Api.Adapters;
 using Gallerel.Sync.V3Api.InternalInterfaces;
@@ -269,6 +268,7 @@ namespace Gallerel.Sync.V3Api
             return resp;
         }
         
+#if OLDER_COPY
         async Task<OperationResult<TResultType>> Execute<TParameterType, TResultType>(IGallerelAPIv2 sender, Uri uri, TParameterType parameters, CancellationToken cancellationToken, bool checkFileSize = true, IProgress<int> progressProvider = null)
             where TParameterType : class
             where TResultType : class, new()
@@ -302,6 +302,7 @@ namespace Gallerel.Sync.V3Api
 
                 return OperationResult<TResultType>.Successful(response);
         }
+#endif
 
         /// <summary>
         /// Recursive method to decode fields marked [Base64]
@@ -351,6 +352,7 @@ namespace Gallerel.Sync.V3Api
             }
         }
 
+#if OLDER_COPY
         private async Task SendFileWorker(IMessage data, CancellationToken cancellationToken)
         {
             int errorCode;
@@ -362,6 +364,7 @@ namespace Gallerel.Sync.V3Api
                 throw new ServerRejectException(ProcessException(this, new Exception(errorMessage)), errorCode, "");
             }
         }
+#endif
         
         bool VerifyCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
@@ -522,7 +525,7 @@ namespace Gallerel.Sync.V3Api
                     pingUrl,
                     string.Empty,
                     "GET",
-                    timeout: 5000, versionOverride: null);
+                    timeoutMs: 5000, cancelationToken: null);
 
                 System.Net.WebResponse response = null;
                 try

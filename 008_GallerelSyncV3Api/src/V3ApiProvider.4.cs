@@ -9,8 +9,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Gallerel.ServerAccessUtilities;
-using Gallerel.Sync.Common.Exceptions;
-using Gallerel.Sync.Common.Helper;
 using Newtonsoft.Json;
 using System.Net;
 using System.Net.Http;
@@ -153,7 +151,7 @@ namespace Gallerel.Sync.V3Api
         /// Unlike the other operations, this has no separate WebException branch, so
         /// HandleWebException is never called here; network failures are only logged.
         /// </summary>
-        public async Task<bool> RenameFolder(string folderId, string newName)
+        public async Task<bool> RenameFolder(string newName, string folderId)
         {
             Logger.WriteLine(Severity.FOLDER_OPS, $"Renaming folder '{newName}' on the server. folderId - {folderId}");
 
@@ -320,8 +318,8 @@ namespace Gallerel.Sync.V3Api
                     resInfo.LocalWriteTime = new FileInfo(path).LastWriteTime;
                     // A Malicious antivirus result wins; in every other case the DLP scan status
                     // is stored, even when the antivirus status is not clean.
-                    resInfo.TemporarilyUnavailableState = newfile.AntivirusScanStatus == AntivirusScanStatus.Malicious ? newfile.AntivirusScanStatus.ToString() : newfile.DlpScanStatus.ToString();
-                    resInfo.FileSystemId = IoUtils.GetOSFileSystemId(path, resolvePath: false);
+                    resInfo.TemporarilyUnavailableState = newfile.AntivirusScanStatus == AntivirusScanStatus.Disallowed ? newfile.AntivirusScanStatus.ToString() : newfile.DlpScanStatus.ToString();
+                    resInfo.FileSystemId = IoUtils.GetOSFileSystemId(path, isFolder: false);
                     revInfo.State = resInfo;
                     revInfo.Success = true;
                 }

@@ -1,34 +1,26 @@
 using Gallerel.EnterpriseApi;
-using Gallerel.EnterpriseApi.Exceptions;
 using Gallerel.EnterpriseApi.Models;
 using Gallerel.ServerAccessUtilities;
 using Gallerel.Sync.Common;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Sync.V3Api.Area.Results.Results.Files;
-using Gallerel.Sync.V3Api.Helpers;
 using Gallerel.Sync.V3Api.InternalInterfaces;
 using Gallerel.Sync.V3Api.Model;
-using Gallerel.Sync.V3Api.Models;
 using Gallerel.Sync.V3Api.Parameters.files;
 using Gallerel.Sync.V3Api.Parameters.folders;
 using Gallerel.Sync.V3Api.PayloadObjects;
 using Gallerel.Sync.V3Api.Results;
 using Gallerel.Sync.V3Api.Results.Results.Folders.Files;
-using Gallerel.Sync.V3Api.Results.Results.Users;
 using Gallerel.Utilities;
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using Gallerel.ServerAccessUtilities.Model;
 using System.Web;
-using Gallerel.Sync.V3Api.PayloadObjects.Zone;
 using HtmlAgilityPack;
 using System.Linq;
 using Gallerel.L10N.StringRepository;
 using System.Threading;
 using System.Threading.Tasks;
-using Gallerel.Sync.V3Api.Helpers.SendWorkers;
-using Gallerel.Utilities.ExtensionMethods;
+using User = Gallerel.Sync.Common.User;
 
 namespace Gallerel.Sync.V3Api
 {
@@ -315,6 +307,7 @@ namespace Gallerel.Sync.V3Api
             return null;
         }
 
+#if OLDER_COPY
         public async Task SendMessage(IMessage data)
         {
             // The send runs on a thread-pool thread with the provider-wide token, not a per-call
@@ -322,6 +315,7 @@ namespace Gallerel.Sync.V3Api
             // reach whoever awaits this method.
             await Task.Run(async () => await SendFileWorker(data, _cancellationTokenSource.Token));
         }
+#endif
 
     }
 }

@@ -12,16 +12,11 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using Gallerel.ChecksumApi;
 using Gallerel.EnterpriseApi;
-using Gallerel.EnterpriseApi.InternalInterfaces;
 using Gallerel.EnterpriseApi.Models;
 using Gallerel.L10N;
 using Gallerel.ServerAccessUtilities;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.Enums;
-using Gallerel.Sync.Logger;
-using Gallerel.Sync.V3Api.Enums;
 using Gallerel.Sync.V3Api.Extensions;
 using Gallerel.Sync.V3Api.InternalInterfaces;
 using Gallerel.Sync.V3Api.Model;
@@ -31,16 +26,10 @@ using Gallerel.Sync.V3Api.Results;
 using Gallerel.Sync.V3Api.Results.Results;
 using Gallerel.Sync.V3Api.Results.Results.Folders;
 using Gallerel.Sync.V3Api.Results.Results.Folders.Files;
-using Gallerel.Sync.V3Api.Results.Results.OAuth;
-using Gallerel.Sync.V3Api.Results.Results.System;
-using Gallerel.Sync.V3Api.Results.Results.Users;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Gallerel.EnterpriseApi.Results;
 using Gallerel.Sync.V3Api.InternalExtensions;
-using Gallerel.EnterpriseApi.Models.CompanyApi;
-using Gallerel.EnterpriseApi.Results.Company;
 using Gallerel.Utilities;
 using Gallerel.Utilities.Network;
 
@@ -183,7 +172,7 @@ namespace Gallerel.Sync.V3Api
         /// logged and swallowed, so the caller gets null, or a result whose error is set, instead
         /// of an exception.
         /// </summary>
-        public async Task<OperationResult<TResultType>> execute<TParameterType, TResultType>(Gallerel.Sync.V3Api.InternalInterfaces.IGallerelAPIv2 sender, Uri uri, TParameterType parameters, CancellationToken cancellationToken, bool checkFileSize = false, IProgress<int> progressProvider = null)
+        public async Task<OperationResult<TResultType>> Execute<TParameterType, TResultType>(Gallerel.Sync.V3Api.InternalInterfaces.IGallerelAPIv2 sender, Uri uri, TParameterType parameters, CancellationToken cancellationToken, bool checkFileSize = false, IProgress<int> progressProvider = null)
             where TParameterType : class
             where TResultType : class, new()
         {
@@ -245,7 +234,7 @@ namespace Gallerel.Sync.V3Api
                             }
 
                             var currentValue = value;
-                            var optional = customAttributes.Where((object attribute) => attribute is OptionalAttribute).SingleOrDefault();
+                            var optional = customAttributes.Where((object attribute) => attribute is Optional).SingleOrDefault();
 
                             // A null value on a member without OptionalAttribute is skipped
                             // silently; an optional one falls back to its DefaultValue and throws
@@ -341,7 +330,7 @@ namespace Gallerel.Sync.V3Api
 
                             // The whole body is written with BinaryWriter.Write(string), so its
                             // form depends on that writer overload and the ToQueryString result.
-                            writer.Write(postData.ToQueryString());
+                            writer.Write(Encoding.UTF8.GetBytes(postData.ToQueryString()));
                         }
                     }
 

@@ -8,18 +8,15 @@ using Gallerel.Sync.V3Api.Parameters.files;
 using Gallerel.Sync.V3Api.Parameters.folders;
 using Gallerel.Sync.V3Api.Results;
 using Gallerel.Sync.V3Api.InternalInterfaces;
-using Gallerel.Sync.V3Api.Caching;
 using acc_L10N = Gallerel.L10N.StringRepository.Resources;
 
 using Gallerel.Sync.Common;
 using Gallerel.Sync.Common.Interfaces;
-using Gallerel.Utilities.Interface;
 using Gallerel.Utilities;
 using Gallerel.ServerAccessUtilities;
 using Gallerel.EnterpriseApi;
 
 using GallerelFile = Gallerel.Sync.V3Api.PayloadObjects.File;
-using Gallerel.EnterpriseApi.Parameters.Mail;
 using Gallerel.EnterpriseApi.Models;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.L10N.StringRepository.Resources.ServerErrorsEAPI;

@@ -13,32 +13,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Gallerel.EnterpriseApi.Models;
 using Gallerel.L10N.StringRepository.Resources.Common;
-using Gallerel.L10N.StringRepository.Resources.V3_Api;
 using Gallerel.ServerAccessUtilities;
 using Gallerel.Sync.V3Api.Adapters;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.Exceptions;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Sync.V3Api.InternalInterfaces;
 using Gallerel.Sync.V3Api.PayloadObjects;
-using Gallerel.Sync.V3Api.PayloadObjects.AuthToken;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing.Attach;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing.Folders;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing.Http;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing.Https;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing.Https.Post;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing.Http.Get;
-using Gallerel.Sync.V3Api.PayloadObjects.Browsing.Http.Post;
-using Gallerel.Sync.V3Api.PayloadObjects.Download;
-using Gallerel.Sync.V3Api.PayloadObjects.Errors;
-using Gallerel.Sync.V3Api.PayloadObjects.Footprint;
-using Gallerel.Sync.V3Api.PayloadObjects.ImpersonationServicePlan;
-using Gallerel.Sync.V3Api.PayloadObjects.Mail;
 using Gallerel.Sync.V3Api.PayloadObjects.Profile;
-using Gallerel.Sync.V3Api.PayloadObjects.Rights;
-using Gallerel.Sync.V3Api.PayloadObjects.Rights.Attach;
-using Gallerel.Sync.V3Api.PayloadObjects.Rights.Folders;
 using Gallerel.Utilities;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
@@ -189,6 +170,7 @@ namespace Gallerel.Sync.V3Api {
       FileInfoRepository = fileInfoRepository;
 
       _v3Adapter = new V3Adapter(logger);
+      L10N.StringRepository.LocalizedStrings.Init();
 
       UpdateInternetProxy();
       // The callback is added to the process-wide ServicePointManager, so it applies to every
@@ -240,7 +222,7 @@ namespace Gallerel.Sync.V3Api {
       // retrying the provider counts as disconnected even if the status is still HasNetwork.
       get {
 	  return !string.IsNullOrWhiteSpace(AccessToken)
-          && AuthState == AuthorizationState.Authorized
+          && AuthState == Common.AuthorizationState.Authorized
           && ConnectionStatus == ConnectivityStatus.HasNetwork
           && !_connectivityManager.IsRetryingToConnect;
       }
@@ -268,7 +250,7 @@ namespace Gallerel.Sync.V3Api {
           _authState = value;
           // Losing authorization clears both folder ids, so GetTopFolders must fetch them again
           // before they are used.
-          if (_authState == AuthorizationState.NotAuthorized) {
+          if (_authState == Common.AuthorizationState.NotAuthorized) {
             _baseDirId  = string.Empty;
             SyncDirId = string.Empty;
           }
@@ -336,6 +318,7 @@ namespace Gallerel.Sync.V3Api {
       return error;
     }
 
+#if OLDER_COPY
     /// <summary>Obtains base directory id and gets contents of the top-level base folder.</summary>
     /// <param name="allSubfoldersAndFiles">True to return all subfolders and files.</param>
     /// <param name="cancellationToken">The cancellation token.</param>
@@ -412,6 +395,10 @@ namespace Gallerel.Sync.V3Api {
       Logger.WriteLine(Severity.INFO, $"GetBaseDirId returned id = {baseDirId}, path = {baseDirPath}");
       return new Tuple<string, string>(baseDirId, baseDirPath);
     }
+#endif
+    public Task<RevInfoContainer> GetTopFolders(bool allSubfoldersAndFiles, CancellationToken cancellationToken) => MakeTopFolders(allSubfoldersAndFiles, cancellationToken);
+
+    private Task<Tuple<string, string>> GetBaseDirId() => GetSyncDIRId();
 
     /// <summary>
     /// Token errors carrying a description are shown to the user instead of logged; token errors
@@ -436,7 +423,7 @@ namespace Gallerel.Sync.V3Api {
         ClientSecret = _clientSecret,
         GrantValue = authCode,
         Device = SyncConfig.Device,
-        GrantType = OAuthTokenRequestData.GrantTypes.AuthCode,
+        GrantType = OAuthTokenRequestData.GrantTypes.authorization_code,
         Host = SyncConfig.Auth,
         LoggingCallback = LoggingCallback,
         ProductName = Brandable.ProductName,

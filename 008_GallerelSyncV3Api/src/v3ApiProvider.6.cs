@@ -1,26 +1,17 @@
 using Gallerel.EnterpriseApi;
-using Gallerel.EnterpriseApi.Exceptions;
 using Gallerel.EnterpriseApi.Models;
 using Gallerel.ServerAccessUtilities;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.Helpers;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Sync.V3Api.Adapters;
-using Gallerel.Sync.V3Api.Adapters.PortalApi;
-using Gallerel.Sync.V3Api.Exceptions;
 using Gallerel.Sync.V3Api.Parameters;
 using Gallerel.Sync.V3Api.Parameters.files;
 using Gallerel.Sync.V3Api.Parameters.folders;
-using Gallerel.Sync.V3Api.Parameters.messages;
-using Gallerel.Sync.V3Api.Parameters.oauth;
 using Gallerel.Sync.V3Api.PayloadObjects;
-using Gallerel.Sync.V3Api.Responses.oauth;
 using Gallerel.Sync.V3Api.Results;
-using Gallerel.Sync.V3Api.Results.Interfaces;
 using Gallerel.Utilities.Network;
 using Gallerel.Utilities.Threading;
 using HtmlAgilityPack;
-using L10N;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -29,7 +20,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using HttpMethod = Gallerel.Sync.Common.HttpMethod;
 
 namespace Gallerel.Sync.V3Api
 {

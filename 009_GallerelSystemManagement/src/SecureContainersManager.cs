@@ -283,7 +283,7 @@ namespace Gallerel.SystemManagement
             var driveInfo = new DriveInfo(destinationDrive);
 
             const long twentiethOfOnePercent = 100L / 20;
-            var availableFreeSpacePercent = 100L * (driveInfo.AvailableFreeSpace + _syncConfig.MinHddFreeSpace) / driveInfo.TotalSize;
+            var availableFreeSpacePercent = 100L * (driveInfo.AvailableFreeSpace - (long)_syncConfig.MinHddFreeSpace) / driveInfo.TotalSize;
 
             if (availableFreeSpacePercent < twentiethOfOnePercent)
             {

@@ -191,6 +191,9 @@ namespace kitedrive
                         // Blocks until the sync program's entry point returns.
                         retValue = appDomain.ExecuteAssembly(appPath + "SyncIt.exe", propArgs);
                         Trace.WriteLine("retValue after assembly execute: " + retValue);
+                        // Read before subscribing below, which throws when kitedrive.exe is not
+                        // beside SyncIt.exe (an update folder) and would lose the restart request.
+                        vReturnCode = appDomain.GetData("return");
                         // subscribe for domain unload
                         Trace.WriteLine("Subscribing for domain unload...");
                         // Sets _isUnloaded so the unload below is skipped once the domain is
@@ -198,7 +201,6 @@ namespace kitedrive
                         appDomain.DomainUnload += OnDomainUnload;
                         Trace.WriteLine("Subscribing for domain unload finished.");
                         // A value stored under "return" overrides the entry point's exit code.
-                        vReturnCode = appDomain.GetData("return");                    
                         Trace.WriteLine("vReturnCode: " + vReturnCode);
                     }
                 }

@@ -216,7 +216,7 @@ namespace telbeTix
         {
             if (requestData.Length != 2)
             {
-                var logError = $"telbeTixs - ERROR wrong number of parameter to lock: {requestData.Length}";
+                var logError = $"Error telbeTixs - wrong number of parameter to lock: {requestData.Length}";
                 Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")} {logError}");
                 File.WriteAllText(_resultFileName, logError);
                 return;
@@ -342,7 +342,7 @@ namespace telbeTix
             {
                 if (bLog)
                 {
-                    const string info = "telbeTixs - No ReturnValue for Unlock operation";
+                    const string info = "Error telbeTixs - No ReturnValue for Unlock operation";
                     Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")} {info}");
                     File.WriteAllText(_resultFileName, info);
                 }
@@ -541,6 +541,7 @@ namespace telbeTix
                 var logError = $"Error telbeTixs - Detach failed: {ex.Message}{Environment.NewLine}{ex.StackTrace}";
                 Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")} {logError}");
                 File.WriteAllText(_resultFileName, logError);
+                return;
             }
 
             RemoveFromAttachedList(requestData[1]);
@@ -648,9 +649,10 @@ namespace telbeTix
             //param(5) => user's id
             if (requestData.Length != 6)
             {
-                var logError = $"telbeTixs - ERROR wrong number of parameter to OpenAndAttach: {requestData.Length}";
+                var logError = $"Error telbeTixs - wrong number of parameter to OpenAndAttach: {requestData.Length}";
                 Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")} {logError}");
                 File.WriteAllText(_resultFileName, logError);
+                return;
             }
 
             var scPath = requestData[1];
@@ -680,7 +682,7 @@ namespace telbeTix
                     }
                     else
                     {
-                        var logError = $"telbeTixs - ERROR: {ex.HResult} {ex.Message}{Environment.NewLine}{ex.StackTrace}";
+                        var logError = $"Error telbeTixs - {ex.HResult} {ex.Message}{Environment.NewLine}{ex.StackTrace}";
                         Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")} {logError}");
                         File.WriteAllText(_resultFileName, logError);
                     }
@@ -737,7 +739,7 @@ namespace telbeTix
                 }
                 else
                 {
-                    var logError = $"Error {string.Format(CreateAndFormatError, scPath)}error Cannot find Win32_Volume with the DeviceID '{requestData[2]}'";
+                    var logError = $"Error {string.Format(CreateAndFormatError, scPath)}error Cannot find Win32_Volume with the DeviceID '{volumeId}'";
                     Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")} {logError}");
                     File.WriteAllText(_resultFileName, logError);
                     return;
@@ -773,7 +775,7 @@ namespace telbeTix
             {
                 //since we are not locked, disable automatic unlock
                 Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")} telbeTixs - Drive is unlocked");
-                if (IsAutoLockEnabled(win32EncryptableVolume))
+                if (win32EncryptableVolume != null && IsAutoLockEnabled(win32EncryptableVolume))
                 {
                     var inIsAutoUnlockEnabledParams = win32EncryptableVolume.InvokeMethod("DisableAutoUnlock", null, null);
                     if (inIsAutoUnlockEnabledParams == null)

@@ -3,8 +3,6 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Windows;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.API;
-using Gallerel.Sync.Common.Configuration;
 using Syncit.Interfaces;
 
 namespace Syncit

@@ -7,7 +7,6 @@ using Syncit.Model;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using System.IO;
 using System.Windows.Forms;
-using Syncit.Core;
 using Gallerel.Utilities;
 
 // ReSharper disable once CheckNamespace

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using Gallerel.Sync.Common.Configuration;
 using Syncit.MVVMCore;
 
 namespace Syncit

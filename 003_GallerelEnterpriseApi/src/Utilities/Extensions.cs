@@ -92,7 +92,7 @@ namespace Gallerel.EnterpriseApi.Utilities
         /// Returns null when there is no response, no stream or the body cannot be parsed; any
         /// exception in here is swallowed so the caller decides whether to rethrow.
         /// </summary>
-        public static ErrorList HandleWebException(WebException ex, ILogger logger = null)
+        public static ErrorList HandleWebException(this WebException ex, ILogger logger = null)
         {
             ErrorList errorList = null;
 

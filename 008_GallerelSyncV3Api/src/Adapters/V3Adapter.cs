@@ -7,7 +7,6 @@ using Gallerel.ServerAccessUtilities;
 using Gallerel.Sync.Common;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Utilities;
-using Gallerel.Sync.V3Api.Exceptions;
 using Gallerel.Sync.V3Api.Model;
 using Gallerel.Sync.V3Api.PayloadObjects;
 using Gallerel.Sync.V3Api.PayloadObjects.Profile;

@@ -92,3 +92,27 @@ namespace Gallerel.Sync.V3Api.Parameters
         }
     }
 }
+
+namespace Gallerel.Sync.V3Api.Parameters
+{
+    /// <summary>
+    /// Marks an optional parameter left out of the call when its value equals its DefaultValue.
+    /// </summary>
+    public class EmptyValue : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Marks a parameter that is not written into the form body.
+    /// </summary>
+    public class AllowListValue : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Marks a string parameter sent Base64-encoded.
+    /// </summary>
+    public class Base64Encode : Attribute
+    {
+    }
+}

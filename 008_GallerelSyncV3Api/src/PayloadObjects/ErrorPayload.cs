@@ -13,5 +13,14 @@ namespace Gallerel.Sync.V3Api.PayloadObjects
         public string mitigationId { get; set; }
         public string[] remote_wipe_users { get; set; }
         public string remote_wipe_token { get; set; }
+
+        /// <summary>
+        /// The server's error codes that sign the user out.
+        /// </summary>
+        public enum ErrorCode
+        {
+            Authorization = Sync.Common.ServerAccessConstants.InvalidAccessToken,
+            LicenseExpired = Sync.Common.ServerAccessConstants.LicenseExpired
+        }
     }
 }

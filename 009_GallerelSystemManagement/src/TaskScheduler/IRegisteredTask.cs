@@ -3,10 +3,10 @@ using System.Runtime.InteropServices;
 
 #pragma warning disable 1591
 
-namespace TaskScheduler
+namespace Gallerel.SystemManagement.TaskScheduler
 {
     /// <summary>Represents a task that is registered with the Task Scheduler.</summary>
-    [ComImport, TypeIdentifier, DefaultMember("Path"), Guid("9C86F320-DEE3-4DD1-B972-A303F26B061E")]
+    [ComImport, TypeIdentifier, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), DefaultMember("Path"), Guid("9C86F320-DEE3-4DD1-B972-A303F26B061E")]
     public interface IRegisteredTask
     {
         /// <summary>

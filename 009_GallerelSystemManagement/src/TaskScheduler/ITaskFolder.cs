@@ -3,10 +3,10 @@ using System.Runtime.InteropServices;
 
 #pragma warning disable 1591
 
-namespace TaskScheduler
+namespace Gallerel.SystemManagement.TaskScheduler
 {
     /// <summary>Represents a folder that holds registered tasks.</summary>
-    [ComImport, TypeIdentifier, DefaultMember("Path"), Guid("8CFAC062-A080-4C15-9A88-AA7C2AF80DFC")]
+    [ComImport, TypeIdentifier, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), DefaultMember("Path"), Guid("8CFAC062-A080-4C15-9A88-AA7C2AF80DFC")]
     public interface ITaskFolder
     {
         /// <summary>Returns a task that is registered to the folder.</summary>

@@ -3,10 +3,10 @@ using System.Runtime.InteropServices;
 
 #pragma warning disable 1591
 
-namespace TaskScheduler
+namespace Gallerel.SystemManagement.TaskScheduler
 {
     /// <summary>Provides access to the Task Scheduler service.</summary>
-    [ComImport, TypeIdentifier, Guid("2FABA4C7-4DA9-4013-9697-20CC3FD40F85"), DefaultMember("TargetServer")]
+    [ComImport, TypeIdentifier, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("2FABA4C7-4DA9-4013-9697-20CC3FD40F85"), DefaultMember("TargetServer")]
     public interface ITaskService
     {
         /// <summary>Gets a folder within the Task Scheduler 2.0 namespace.</summary>

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Syncit.MVVMCore;
 using Gallerel.L10N.StringRepository.Resources.Common;
-using Syncit.Core;
 
 namespace Syncit.Controls
 {

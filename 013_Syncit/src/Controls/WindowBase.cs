@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using Syncit.Core;
 
 namespace Syncit.Controls
 {

@@ -183,7 +183,7 @@ namespace Syncit.MessagesQueuing
                         }
                     default:
                         {
-                            errorMessage = parameters.FolderId == null ? string.Format(ServerErrorsEAPIResource.DeleteFileFailed, parameters.Path, ComponentsFactory.Brandable.ProductName) : string.Format(ServerErrorsEAPIResource.DeleteFileFailed, parameters.Path, ComponentsFactory.Brandable.ProductName);
+                            errorMessage = parameters.FolderId == null ? string.Format(ServerErrorsEAPIResource.DeleteFileFailed, parameters.Path, ComponentsFactory.Brandable.ProductName) : string.Format(ServerErrorsEAPIResource.DeleteFolderFailed, parameters.Path, ComponentsFactory.Brandable.ProductName);
                             break;
                         }
                 }

@@ -73,13 +73,9 @@ namespace Syncit.View
             BridafenVm.AppNotifyIcon = NotifyIcon;
             this.DataContext = BridafenVm;
             UcTab.SelectedIndex = 0;
-            // Start runs off the UI thread so the constructor returns without waiting; handlers it
-            // raises marshal back through Dispatcher.Invoke.
-            Thread thr = new Thread(() =>
-            {
-                BridafenVm.Start();
-            });
-            thr.Start();
+            // Start runs later on the UI thread (it creates windows), so the constructor returns
+            // without waiting.
+            Dispatcher.BeginInvoke(new Action(BridafenVm.Start));
         }
 
         /// <summary>

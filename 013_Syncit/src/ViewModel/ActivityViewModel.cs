@@ -214,13 +214,11 @@ namespace Syncit.ViewModel
         }
 
         /// <summary>
-        /// The message is appended when the flag is set, or when it has visible text even if the
-        /// flag is false. When the flag is set and the message is null or blank, an empty
-        /// time-stamped line is written.
+        /// The message is appended only when the flag is set and it has visible text.
         /// </summary>
         void OnServerQueueMessage(string code, string message, bool addToActivityWindow)
         {
-            if (addToActivityWindow || !string.IsNullOrWhiteSpace(message))
+            if (addToActivityWindow && !string.IsNullOrWhiteSpace(message))
             {
                 AppendToActivityControl(message);
             }

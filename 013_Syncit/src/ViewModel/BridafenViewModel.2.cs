@@ -16,7 +16,6 @@ using Syncit.Authentication;
 using Syncit.MessagesQueuing;
 using Syncit.Model;
 using Syncit.MVVMCore;
-using Syncit.Setup;
 using Syncit.View;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;

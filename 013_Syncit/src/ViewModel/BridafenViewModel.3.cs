@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using Gallerel.L10N.StringRepository.Resources.Common;
-using Syncit.View.Util;
 using Syncit.MVVMCore;
 using Gallerel.Sync.Common;
 using Syncit.Authentication;
@@ -566,12 +565,14 @@ namespace Syncit.ViewModel
 			ComponentsFactory.SyncEngine.CreateAndStartSyncFolderWatcher();
 		}
 
+#if OLDER_COPY
 		/// <summary>Calls the method to set the auto start in registry.</summary>
 		/// <param name="autoStartOn">USe to turn on or off the autostart. </param>
 		protected async Task SetStartupSettings(bool autoStartOn)
 		{
 			await Task.Run(() => ComponentsFactory.Startup.UpdateStartupSetting(Constants.SyncitStartUpRegKeyValueName, autoStartOn));
 		}
+#endif
 
         /// <summary>Gets the saved token from the configuration settings.</summary>
         /// <returns>The token string on success, otherwise, a null string.</returns>
@@ -617,6 +618,7 @@ namespace Syncit.ViewModel
 			});
 		}
 
+#if OLDER_COPY
 		private static async Task ResetsForPreWipe()
 		{
 			await Task.Run(() =>
@@ -628,7 +630,9 @@ namespace Syncit.ViewModel
 				ComponentsFactory.Configuration.Save().Wait();
 			});
 		}
+#endif
 
+#if OLDER_COPY
         /// <summary>Resets the for logged out state.</summary>
         private async Task ResetsForLoggedOutState()
 		{
@@ -659,6 +663,7 @@ namespace Syncit.ViewModel
 				UpdateMenuItemsEnabling();
 			});
 		}
+#endif
 
 		/// <summary>Logs out the user.</summary>
 		/// <param name="isWaitNeeded">Needs an extra wait.</param>
@@ -689,6 +694,7 @@ namespace Syncit.ViewModel
 			}
 		}
 
+#if OLDER_COPY
         /// <summary>Logs In Activity Window</summary>
         private async Task LogIn()
         {
@@ -701,6 +707,7 @@ namespace Syncit.ViewModel
             }
             );
         }
+#endif
 
         /// <summary>Authorizes this instance.</summary>
         protected void Authorize()
@@ -718,6 +725,7 @@ namespace Syncit.ViewModel
 			}
 		}
 
+#if OLDER_COPY
 		/// <summary>Signs out from the current server by clearing all saved authorization data.</summary>
 		public async Task SignOut()
 		{
@@ -732,6 +740,7 @@ namespace Syncit.ViewModel
 				ComponentsFactory.Configuration.Save().Wait();
 			});
 		}
+#endif
 
 		/// <summary>Event call to handle the current authorization state.</summary>
 		/// <param name="authState">Current authorization state.</param>
@@ -952,6 +961,7 @@ namespace Syncit.ViewModel
             return isDialogAccepted;
 		}
 
+#if OLDER_COPY
 		/// <summary>Closes all windows, the thread, tray icon and the app.</summary>
 		private async Task CloseApp()
 		{
@@ -973,6 +983,7 @@ namespace Syncit.ViewModel
 			// ShutdownApplication is not awaited because Shutdown closes all open windows itself.
 			ShutdownApplication(0); //no need ot wait since Shutdown closes all open windows.
 		}
+#endif
 
 		private static void ShutdownApplication(int code)
 		{

@@ -253,6 +253,7 @@ namespace Syncit.ViewModel
 
         private async void OnSyncEnabledChanged(bool enabled)
         {
+            UpdateMenuItemsEnabling(enabled);
             if (enabled)
             {
                 UserSignIn currentUserSignIn = ComponentsFactory.UsersSignIns.GetCurrentUserSignIn();

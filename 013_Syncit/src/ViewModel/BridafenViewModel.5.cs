@@ -87,6 +87,7 @@ namespace Syncit.ViewModel
                             if (!ComponentsFactory.SecureContainersManager.SetSecureContainer())
                             {
                                 ShutdownApplication(-1);
+                                return;
                             }
                         }
                         catch (Exception ex)
@@ -160,6 +161,7 @@ namespace Syncit.ViewModel
                             {
                                 // error message is already displayed in the IsSystemOkForSecureContainer
                                 ShutdownApplication(-1);
+                                return;
                             }
 
                             if(!IsUserReadyToMigrate(false))
@@ -173,6 +175,7 @@ namespace Syncit.ViewModel
                                 // We can't show further info becuase of sdk limitations
                                 OnServerDisplayMessage(String.Format(CommonResource.MigrationFailed, string.Empty, ComponentsFactory.Brandable.ProductName), false);
                                 ShutdownApplication(-1);
+                                return;
                             }
 
                             // This runs even when the migration failed and shutdown was requested.
@@ -281,6 +284,15 @@ namespace Syncit.ViewModel
                 ComponentsFactory.Server.AuthState = AuthorizationState.EmployeeLvl;
             }
 
+            // If the last run did not shut down correctly, application data files are deleted
+            // without wiping. The flag is then set to false and saved, so it stays false until
+            // a correct shutdown sets it again.
+            if (!ComponentsFactory.Configuration.IsShutDownCorrectly)
+            {
+                DeleteApplicationDataFiles(deleteProfile: false);
+            }
+
+            ComponentsFactory.Configuration.IsShutDownCorrectly = false;
             await SetStartupSettings(ComponentsFactory.Configuration.SystemStartupCheck);
             SaveCurrentVersion();
             await Task.Run(new Action(RunBackgroundStartupTasks));

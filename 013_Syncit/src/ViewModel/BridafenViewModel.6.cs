@@ -6,26 +6,19 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using Gallerel.L10N.StringRepository;
-using Gallerel.Sync.Client;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.ActivityLog;
-using Gallerel.Sync.Common.DocumentsProcessing;
-using Gallerel.Sync.Common.Exceptions;
 using Gallerel.Utilities;
 using Microsoft.Win32;
 using Syncit.MessagesQueuing;
 using Syncit.Model;
 using Syncit.MVVMCore;
-using Syncit.SecureContainersManager;
 using System.ComponentModel.Design;
 using System.Windows.Forms;
-using Syncit.Wipe;
 using ToolTipIcon = System.Windows.Forms.ToolTipIcon;
-using Gallerel.Sync.Common.EventsManager;
 
 namespace Syncit.ViewModel
 {
-    public class BridafenViewModel : BindableBase
+    public partial class BridafenViewModel : BindableBase
     {
         #region Public Methods
 
@@ -119,7 +112,7 @@ namespace Syncit.ViewModel
                     IoUtils.WipeFolder(ComponentsFactory.Configuration.SyncFolder);
                 }
 
-                DeleteApplicationDataFiles(wipe: true);
+                DeleteApplicationDataFiles(deleteProfile: true);
             }
 
             // The server is told the wipe is done only after local data is erased, and before the
@@ -181,6 +174,7 @@ namespace Syncit.ViewModel
 
         #endregion
          
+#if OLDER_COPY
         /// <summary>
         /// Clearing the profile and cancelling pending requests, then waiting 3 seconds, gives
         /// in-flight requests time to end before callers stop sync or delete files.
@@ -191,6 +185,7 @@ namespace Syncit.ViewModel
             ComponentsFactory.Server.CancelPendingRequests();
             await Task.Delay(3000);
         }
+#endif
 
         public async Task Reset()
         {
@@ -202,7 +197,7 @@ namespace Syncit.ViewModel
             // Configurable, delete the logs
             ComponentsFactory.FolderManager.TryRemove(ComponentsFactory.ApplicationDataLogsFolder);
 
-            DeleteApplicationDataFiles(wipe: false);
+            DeleteApplicationDataFiles(deleteProfile: false);
 
             StartWizard();
 
@@ -296,15 +291,6 @@ namespace Syncit.ViewModel
                     ComponentsFactory.Configuration.SystemStartupCheck = false;
                 }
 
-                // If the last run did not shut down correctly, application data files are deleted
-                // without wiping. The flag is then set to false and saved, so it stays false until
-                // a correct shutdown sets it again.
-                if (!ComponentsFactory.Configuration.IsShutDownCorrectly)
-                {
-                    DeleteApplicationDataFiles(wipe: false);
-                }
-
-                ComponentsFactory.Configuration.IsShutDownCorrectly = false;
                 await ComponentsFactory.Configuration.Save();
 
                 userAutoRunKey?.Close();
@@ -315,9 +301,11 @@ namespace Syncit.ViewModel
             }
         }
 
+#if OLDER_COPY
         private async Task CloseApp()
         {
             await Conflicts.Instance.Stop();
         }
+#endif
     }
 }

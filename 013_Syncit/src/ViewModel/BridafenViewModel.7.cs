@@ -7,21 +7,16 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.FileSystem;
 using Syncit.Model;
 using Syncit.View;
 using Syncit.MVVMCore;
 using System.Configuration;
-using Gallerel.Sync.Common.Utils;
-using Gallerel.L10N.ErrorRepository;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.Utilities;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
-using Syncit.Helpers;
 using Syncit.MessagesQueuing;
 using System.Diagnostics.CodeAnalysis;
-using Gallerel.Sync.Common.OperatingSystem;
 
 namespace Syncit.ViewModel
 {    
@@ -91,6 +86,7 @@ namespace Syncit.ViewModel
             OnClose();
 
             ComponentsFactory.Logger.WriteLine(Severity.Verbose, "CloseApp Done");
+            ShutdownApplication(0);
         }
 
 
@@ -210,6 +206,10 @@ namespace Syncit.ViewModel
         /// </summary>
         public static async Task ResetsForPreWipe()
         {
+            ComponentsFactory.UserProfile = null;
+            ComponentsFactory.Server.CancelPendingRequests();
+            await Task.Delay(3000);
+
             ComponentsFactory.Logger.WriteLine(Severity.Informational, "Resetting for pre Wipe");
 
             try
@@ -226,6 +226,13 @@ namespace Syncit.ViewModel
             }
 
             ComponentsFactory.Logger.WriteLine(Severity.Informational, "ResetsForPreWipe Done");
+
+            await Task.Run(() =>
+            {
+                ComponentsFactory.Configuration.Guid = string.Empty;
+                ComponentsFactory.Configuration.WipeDevice = false;
+                ComponentsFactory.Configuration.Save().Wait();
+            });
         }
 
 

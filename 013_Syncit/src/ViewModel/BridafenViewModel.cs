@@ -7,8 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Gallerel.FSSync;
-using Gallerel.FSSync.Common;
 using Gallerel.L10N.StringRepository;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.Sync.Common;
@@ -17,12 +15,10 @@ using Microsoft.Win32;
 using MenuItem = System.Windows.Forms.MenuItem;
 using Application = System.Windows.Application;
 using Syncit.Authentication;
-using Syncit.Converters;
 using Syncit.MessagesQueuing;
 using Syncit.Model;
 using Syncit.MVVMCore;
 using Syncit.Properties;
-using Syncit.Util;
 using Syncit.View;
 using MessageBox = System.Windows.MessageBox;
 
@@ -132,7 +128,7 @@ namespace Syncit.ViewModel
             await ComponentsFactory.Server.Connect();
         }
 
-        private async void OnSyncEnabledChanged(bool enabled)
+        private async void UpdateMenuItemsEnabling(bool enabled)
         {
             // This is an async method with no await, so it runs synchronously. The three menu
             // items are assumed to be already created here; if this event fires before they exist,
@@ -156,6 +152,7 @@ namespace Syncit.ViewModel
             _updateTimer.Dispose();
         }
 
+#if OLDER_COPY
         /// <summary>
         /// Only logoff, console disconnect and console connect are acted on; other switch reasons,
         /// such as lock, unlock or remote connect, fall through and do nothing. On disconnect, the
@@ -209,6 +206,7 @@ namespace Syncit.ViewModel
                     break;
             }
         }
+#endif
 
         /// <summary>
         /// This is a restart sequence. Exit is called first, then the method waits until no process
@@ -630,7 +628,7 @@ namespace Syncit.ViewModel
             }
 
             // This runs even when the sign-in block threw, because that exception is caught above.
-            SubscribeToHeavyComponentsEvents();
+            InitializeHeavyComponents();
         }
 
         /// <summary>
@@ -696,6 +694,7 @@ namespace Syncit.ViewModel
             }
         }
 
+#if OLDER_COPY
         /// <summary>
         /// SyncEnabled is set before the health check. SyncProfile is true only when the client has
         /// never synced, so the first sync also pulls the profile. The last Fsq error is cleared,
@@ -715,6 +714,7 @@ namespace Syncit.ViewModel
 
             await ComponentsFactory.Configuration.Save(); // stores auth version;
         }
+#endif
 
         private void CallAuthorize()
         {

@@ -1,11 +1,8 @@
 using System;
-using System.Behaviors.Login;
 using System.Windows;
-using System.Windows.Ipc.Interface;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.Sync.Common;
 using Gallerel.Utilities;
-using ComponentsFactory = System.Behaviors.Login.ComponentsFactory;
 
 namespace Syncit.ViewModel
 {

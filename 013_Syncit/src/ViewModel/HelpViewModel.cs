@@ -1,9 +1,7 @@
-using System.Behaviors.Login;
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Windows.Input;
 using Gallerel.L10N.StringRepository.Resources.Common;
-using ComponentsFactory = System.Behaviors.Login.ComponentsFactory;
 
 namespace Syncit.ViewModel
 {

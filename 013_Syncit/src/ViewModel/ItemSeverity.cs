@@ -1,7 +1,6 @@
 using System.Windows.Threading;
 using Syncit.Interfaces;
 using Syncit.MVVMCore;
-using Syncit.Utilities;
 
 namespace Syncit.ViewModel
 {

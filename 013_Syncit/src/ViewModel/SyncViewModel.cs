@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.Sync.Common;
-using Gallerel.Sync.Common.Helpers;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Sync.Common.Utilities;
 using Gallerel.Utilities;

@@ -23,6 +23,8 @@ namespace Gallerel.EnterpriseApi.Models.Enums
         /// <summary>
         /// The disallowed
         /// </summary>
-        Disallowed = 3
+        Disallowed = 3,
+
+        Malicious = Disallowed
     }
 }

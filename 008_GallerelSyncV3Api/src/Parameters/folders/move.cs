@@ -1,7 +1,6 @@
 using System;
 
 using Gallerel.Sync.V3Api.PayloadObjects;
-using Gallerel.Sync.V3Api.Support;
 using Gallerel.Sync.V3Api.Parameters;
 
 namespace Gallerel.Sync.V3Api.Parameters.folders

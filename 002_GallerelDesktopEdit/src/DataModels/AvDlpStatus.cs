@@ -1,0 +1,10 @@
+namespace Gallerel.DesktopEdit.DataModels
+{
+    public enum AvDlpStatus
+    {
+        None = 0,
+        Allowed,
+        Scanning,
+        Disallowed
+    }
+}

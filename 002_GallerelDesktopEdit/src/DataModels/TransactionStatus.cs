@@ -1,0 +1,10 @@
+namespace Gallerel.DesktopEdit.DataModels
+{
+    public enum TransactionStatus
+    {
+        Unknown = 0,
+        MovedToEc,
+        Completed,
+        Failed
+    }
+}
