@@ -582,7 +582,9 @@ namespace Gallerel.Components
         {
             // "C:\S\a\b.txt" with SyncLocation "C:\S" gives "a\b.txt". Replace is case-sensitive
             // and removes every occurrence. Paths outside the location come back unchanged.
-            return string.IsNullOrWhiteSpace(fullPath) ? fullPath : fullPath.Replace(SyncLocation + Path.DirectorySeparatorChar, string.Empty);
+            // Separators are given in the rev-info form (RevInfoHelper), which they already are on Windows.
+            return string.IsNullOrWhiteSpace(fullPath) ? fullPath : fullPath.Replace(SyncLocation + Path.DirectorySeparatorChar, string.Empty)
+                .Replace(Path.DirectorySeparatorChar, Sync.Common.Utilities.RevInfoHelper.DirectorySeparatorChar);
         }
 
         public string GetFullPath(RevInfo folderRevInfo) { return GetFullPath(folderRevInfo.Path); }
@@ -956,6 +958,89 @@ namespace Gallerel.Components
             get { return _configurationData.IsShutDownCorrectly; }
             set { _configurationData.IsShutDownCorrectly = value; }
         }
+        #endregion
+
+        #region Used by SyncIt (013)
+
+        private IndependentFeaturesVM _independentFeaturesVM;
+
+        [XmlIgnore]
+        public IndependentFeaturesVM IndependentFeaturesVM
+        {
+            get { return _independentFeaturesVM ?? (_independentFeaturesVM = new IndependentFeaturesVM(this)); }
+        }
+
+        public string CurrentUser
+        {
+            get { return string.IsNullOrEmpty(User) ? null : User; }
+        }
+
+        /// <summary>
+        /// Reads the configuration again while it still belongs to the given user.
+        /// </summary>
+        public void ReCheckCurrentUserConfiguration(string currentUser)
+        {
+            if (currentUser == CurrentUser)
+            {
+                Load();
+            }
+        }
+
+        /// <summary>
+        /// Setting the sync folder leaves the secure container; any other root is taken as the
+        /// container drive.
+        /// </summary>
+        public string TargetFolders
+        {
+            get { return SyncLocation; }
+            set { SetSecureContainerFolders(value == SyncFolder ? string.Empty : value); }
+        }
+
+        public string CurrentUserEmail
+        {
+            get { return _configurationData.CurrentUserEmail; }
+            set { _configurationData.CurrentUserEmail = value; }
+        }
+
+        public bool RememberPassword
+        {
+            get { return _configurationData.RememberPassword; }
+            set { _configurationData.RememberPassword = value; }
+        }
+
+        public string ApplicationTemporaryPath
+        {
+            get { return Path.Combine(GetApplicationDataFolder(), CurrentVersion); }
+        }
+
+        public string ProtocolLink
+        {
+            get { return "https://" + Auth; }
+        }
+
+        public int FullResetCount
+        {
+            get { return _configurationData.FullResetCount; }
+            set { _configurationData.FullResetCount = value; }
+        }
+
+        public bool WipeDevice
+        {
+            get { return _configurationData.WipeDevice; }
+            set { _configurationData.WipeDevice = value; }
+        }
+
+        public ShellExtenstions ShellExtenstions
+        {
+            get { return _configurationData.ShellExtenstions; }
+            set { _configurationData.ShellExtenstions = value; }
+        }
+
+        public bool IsUserSyncFolder
+        {
+            get { return string.Equals(SyncFolder, DefaultSyncFolder, StringComparison.OrdinalIgnoreCase); }
+        }
+
         #endregion
 
     }

@@ -140,6 +140,16 @@ namespace Gallerel.Components
         public bool? IsFirstRunAfterUpdate = null;
 
         public bool IsShutDownCorrectly = true;
+
+        public string CurrentUserEmail;
+
+        public bool RememberPassword;
+
+        public int FullResetCount;
+
+        public bool WipeDevice;
+
+        public ShellExtenstions ShellExtenstions = new ShellExtenstions();
         #endregion
     }
 }

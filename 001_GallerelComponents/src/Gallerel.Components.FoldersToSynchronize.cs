@@ -78,6 +78,11 @@ namespace Gallerel.Components
             }
         }
 
+        public void Load()
+        {
+            Load(_filePath);
+        }
+
         public void Load(string filePath)
         {
             _filePath = filePath;

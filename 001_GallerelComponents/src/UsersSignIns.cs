@@ -96,6 +96,45 @@ namespace Gallerel.Components
 
             return EmptyUserSignIn;
         }
+        public UserSignIn GetChosenUserSignIn()
+        {
+            // AddAndSave appends, so the last record is the latest sign-in.
+            return UsersSignInsList.LastOrDefault();
+        }
+
+        [IgnoreDataMember]
+        public LoginInfo LoginInfo { get; set; }
+
+        [IgnoreDataMember]
+        public bool IsMigrationComplete { get; set; }
+
+        public UserInfo UserInfo { get; } = new UserInfo();
+
+        /// <summary>
+        /// SignIn records the sign-in of LoginInfo with its token. LogOut forgets the token and is
+        /// true when the user's files are in a secure container (they have to move back).
+        /// </summary>
+        public bool HandleSigning(SigningUi signingUi)
+        {
+            UserSignIn userSignIn = UsersSignInsList.FirstOrDefault(record => record.User == LoginInfo.User && record.Server == LoginInfo.Server);
+            if (signingUi == SigningUi.SignIn)
+            {
+                userSignIn = userSignIn ?? new UserSignIn(LoginInfo.User, LoginInfo.Server, SyncConfig.IsBooterPreDesktopEditVersion());
+                userSignIn.Token = LoginInfo.Token;
+                AddAndSave(userSignIn);
+                return true;
+            }
+
+            if (userSignIn == null)
+            {
+                return false;
+            }
+
+            userSignIn.Token = null;
+            Save();
+            return userSignIn.IsUsingSecureContainer;
+        }
+
         public bool IsCurrentLoginUsesSecureContainer()
         {
             UserSignIn userSignIn = GetCurrentUserSignIn();

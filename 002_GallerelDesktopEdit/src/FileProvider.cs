@@ -45,9 +45,10 @@ namespace Gallerel.DesktopEdit
 
         internal bool Refresh(out string error)
         {
-            var json = ServerFacade.EcRequestResponse(CreateRequest("POST",
-                "/oauth/token?grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(FileData.RefreshToken),
-                ServerFacade.AccessToken));
+            var request = CreateRequest("POST", "/oauth/token",
+                "?grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(FileData.RefreshToken));
+            request.Token = ServerFacade.AccessToken;
+            var json = ServerFacade.EcRequestResponse(request);
             _metadata.Token = json == null ? null : JsonConvert.DeserializeObject<GallerelToken>(json);
             error = _metadata.Token?.error;
             return !string.IsNullOrEmpty(_metadata.Token?.access_token);
@@ -79,7 +80,7 @@ namespace Gallerel.DesktopEdit
         internal async Task GetFileInfo()
         {
             var json = await Task.Run(() =>
-                ServerFacade.EcRequestResponse(CreateRequest("GET", $"/rest/files?id:in={FileData.FileId}")));
+                ServerFacade.EcRequestResponse(CreateRequest("GET", "/rest/files", "?id:in=" + FileData.FileId)));
             var files = json == null ? null : JsonConvert.DeserializeObject<ModelContainer<EcFile>>(json);
             if (ModelContainer<EcFile>.HasData(files))
                 _metadata.FileName = files.Data[0].Name;
@@ -215,13 +216,13 @@ namespace Gallerel.DesktopEdit
                 return BitConverter.ToString(md5.ComputeHash(stream));
         }
 
-        private RestRequestData CreateRequest(string method, string path, string token = null)
+        private RestRequestData CreateRequest(string method, string path, string query = "")
         {
             return new RestRequestData
             {
                 Method = method,
-                Url = ApiHelper.GetMethodUrl(FileData.Host, path),
-                Token = token ?? _metadata.Token?.access_token,
+                Url = ApiHelper.GetMethodUrl(FileData.Host, path) + query,
+                Token = _metadata.Token?.access_token,
                 LoggingCallback = LogError
             };
         }

@@ -24,6 +24,7 @@ namespace Gallerel.Sync.Common
         Complete = Authorized,
         Connected = Authorized,
         Succeed = Authorized,
+        EmployeeLvl = Authorized,
         Failed = Rejected,
         SslCertificateProblem = SslError,
         Initial,
@@ -32,7 +33,6 @@ namespace Gallerel.Sync.Common
         ServerWiped,
         Blocked,
         Error,
-        EmployeeLvl,
         SdkNotSupported
     }
 

@@ -23,18 +23,18 @@ namespace Gallerel.Sync.Common
         EventAboutLanRemoved = NotConnected,
         InternetNotWorking = VpnRequired,
         DownWithoutVpn = VpnRequired,
-        EventAboutLanAppeared = Connected,
-        ConnectedNotSignedIn = Connected,
+        ConnectedNotSignedIn = ConnectedToServer,
         // One value: the server answers.
-        HasNetwork = ConnectedToServer,
-        Online = ConnectedToServer,
-        InternetWorking = ConnectedToServer,
-        Ok = ConnectedToServer,
-        Success = ConnectedToServer,
-        GoodConnectionAndAccess = ConnectedToServer,
+        HasNetwork = Connected,
+        Online = Connected,
+        InternetWorking = Connected,
+        Ok = Connected,
+        Success = Connected,
+        GoodConnectionAndAccess = Connected,
         EventAboutAuthenticationIssue = ProxyIsNotAuthenticated,
         ProxyAuthFailed = ProxyIsNotAuthenticated,
         PosibleProxyAuth = ProxyIsNotAuthenticated,
-        ProxyServerNotAvailable
+        ProxyServerNotAvailable,
+        EventAboutLanAppeared
     }
 }

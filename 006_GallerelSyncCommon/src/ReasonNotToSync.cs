@@ -39,6 +39,22 @@ namespace Gallerel.Sync.Common
         /// Message "The file cannot be synced because the maximum file size that can be synced is 2 GB." in 
         /// case when user uploads a file that exceeds 2 GB.
         /// </summary>
-        BigFile = 135
+        BigFile = 135,
+
+        // Other names the sync engine uses.
+        Quarantine = Quarantined,
+        AwaitingMD5FromServer = AwaitingForMd5FromServer,
+        DoesnotAllowUpload = ForbiddenFileTypeOnServer,
+        NotInAllowFileTypes = ForbiddenFileTypeOnServer,
+        ExceedsMaxFileSizeLimit = ExceedsMaxSizeToSend,
+        PATH_TOO_LONG = PathTooLong,
+        InvalidName = InvalidChars,
+        NotSyncableHidden = Hidden,
+        NotSyncableSystemfile = SystemFile,
+        NeverSyncableSystemFile = ShortcutFile,
+        InvalidTempFile = OfficeTemp,
+        NotSyncableFilename = TempFile,
+        NotSyncablePath = 136,
+        NoUpdatePermission = 137
     }
 }

@@ -22,8 +22,8 @@ namespace Gallerel.Sync.Common
 
         Created = Success,
         NoError = Success,
-        FolderConflict,
-        Conflict = FolderConflict,
-        NotSyncable
+        FolderConflict = NeedsDelete,
+        NotSyncable = NeedsDelete,
+        Conflict = Fail
     }
 }

@@ -46,6 +46,15 @@ namespace Gallerel.Sync.Common
         [DataMember]
         public string ContainerPath;
 
+        [DataMember]
+        public string Email;
+
+        /// <summary>
+        /// The token of the last sign-in (IUsersSignIns.HandleSigning).
+        /// </summary>
+        [DataMember]
+        public GallerelToken Token;
+
         /// <summary>
         /// Nullable so that a record saved without this member reads as unknown.
         /// </summary>

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using Gallerel.Sync.Common;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.Utilities;
 

@@ -461,7 +461,7 @@ namespace Gallerel.Sync.Engine
                     // A rev-info path without a separator is a top-level folder. It is created as
                     // a root with no parent id. Deeper folders need their parent to be known
                     // first.
-                    if (riStylePath.IndexOf(Path.DirectorySeparatorChar) >= 0)
+                    if (riStylePath.IndexOf(Sync.Common.Utilities.RevInfoHelper.DirectorySeparatorChar) >= 0)
                     {
                         if (_fileInfoRepository.Contains(parentPath, true))
                         {
@@ -691,8 +691,8 @@ namespace Gallerel.Sync.Engine
                 }
                 else
                 {
-                    // Fake success for SSC/blocked WS.
-                    renameCompleted = true;
+                    // Fake success for SSC/blocked WS; a check that failed is no answer.
+                    renameCompleted = sskWsSyncable.Success;
                 }
 
                 if (renameCompleted)
@@ -784,7 +784,7 @@ namespace Gallerel.Sync.Engine
                     {
                         // The new key is the destination folder path plus the old file name. The
                         // server state goes to the key adjustment.
-                        var newRIPath = Path.Combine(newParentFolder.Path, Path.GetFileName(file.Path));
+                        var newRIPath = _syncConfig.GetRevInfoStylePath(Path.Combine(newParentFolder.Path, Path.GetFileName(file.Path)));
                         _fileInfoRepository.AdjustKeysOnRename(file.Path, newRIPath, string.Empty, string.Empty, completedOperation.State);
                         _syncEngine.OnMoveFileCompleted(name, newParentFolder.Path);
                     }

@@ -92,7 +92,7 @@ namespace Gallerel.Sync.Engine
 
                 LogAndFirePreDownloadEvents(updating, fullPath);
 
-                var downloadTempFileResult = await GetTempFile(localRevInfo, serverRevInfo, cancellationToken);
+                var downloadTempFileResult = await GetTempFile(localRevInfo, serverRevInfo, cancellationToken, checkMd5);
 
                 if (downloadTempFileResult == null)
                 {
@@ -107,7 +107,7 @@ namespace Gallerel.Sync.Engine
                 }
 
                 var moveFileResult = await MoveTempFileToActualFile(localRevInfo, fullPath, downloadTempFileResult.FullPath,
-                    downloadTempFileResult.LocalMd5, serverRevInfo, cancellationToken);
+                    downloadTempFileResult.LocalMd5, serverRevInfo, cancellationToken, checkMd5);
                 // Success requires both the temp download and the move. Only then are rev info
                 // saved, the read-only attribute for locked files applied, and the post-download
                 // event fired.
@@ -178,7 +178,7 @@ namespace Gallerel.Sync.Engine
         }
 
         private async Task<DownloadFileResult> MoveTempFileToActualFile(RevInfo localRevInfo, string fullPath, string tempFilePath, string tempFileMd5,
-            RevInfo serverRevInfo, CancellationToken cancellationToken)
+            RevInfo serverRevInfo, CancellationToken cancellationToken, bool checkMd5)
         {
             DownloadFileResult result = new DownloadFileResult();
             try
@@ -232,7 +232,8 @@ namespace Gallerel.Sync.Engine
                         serverRevInfo,
                         tempFilePath,
                         cancellationToken,
-                        _progressProvider);
+                        _progressProvider,
+                        checkMd5);
 
                     if (downloadFileResult == null)
                     {
@@ -280,7 +281,7 @@ namespace Gallerel.Sync.Engine
             return result;
         }
 
-        private async Task<DownloadResult> GetTempFile(RevInfo localRevInfo, RevInfo serverRevInfo, CancellationToken cancellationToken)
+        private async Task<DownloadResult> GetTempFile(RevInfo localRevInfo, RevInfo serverRevInfo, CancellationToken cancellationToken, bool checkMd5)
         {
             if (localRevInfo != null)
             {
@@ -324,7 +325,8 @@ namespace Gallerel.Sync.Engine
                 serverRevInfo,
                 tempFilePath,
                 cancellationToken,
-                _progressProvider);
+                _progressProvider,
+                checkMd5);
 
             // A null result means the download failed, and CreateLocal reports it through
             // OnDownloadFailed. A cancelled result is returned as-is, for the caller to report as
@@ -358,7 +360,7 @@ namespace Gallerel.Sync.Engine
             // If MD5 is empty or starts with "Generating", this file is under scanning and shouldn't download at this moment
             if (!revInfo.IsAllowed || revInfo.Quarantined || string.IsNullOrEmpty(revInfo.Md5Sum) || revInfo.Md5Sum.StartsWith("Generating"))
             {
-                _syncEngine.AddOrRemoveFromNotSyncableList(revInfo, removeIfUnSyncable: false);
+                _syncEngine.AddOrRemoveFromNotSyncableList(revInfo, raiseEvent: false);
                 _logger.WriteLine(Severity.Debug, string.Format("File {0}' is temporarily unavailable and has been excluded from the download", fullPath));
                 return true;
             }

@@ -83,7 +83,7 @@ namespace Gallerel.Sync.Engine
                         }
                         if (!spaceAvailableLowSpace)
                         {
-                            this.LowSpaceDisplay();
+                            eb?.Invoke();
                             _logger.WriteLine(Severity.LowLevelError, "Not enough free space to sync");
                         }
                         // The timestamp is set whether or not space was low, so a warning is shown
@@ -123,7 +123,7 @@ namespace Gallerel.Sync.Engine
                                 }
                             }
                             // When the repository is empty, this runs as though syncNow were set.
-                            await this.ProcessRemoteRevs(revInfosFromServer, cancellationToken, syncNow || this._fileInfoRepository.All.Count == 0, sharedBySuffix);
+                            await this.ProcessRemoteRevs(revInfosFromServer, sharedBySuffix, cancellationToken, syncNow || this._fileInfoRepository.All.Count == 0);
                             // The server delete checks receive the filtered server revisions. They
                             // must run after ProcessRemoteRevs, which works on the same filtered
                             // dictionary.
@@ -182,7 +182,7 @@ namespace Gallerel.Sync.Engine
             catch (Exception e)
             {
                 _logger.LogException(e, "");
-                this.SyncIssue(e);
+                dp?.Invoke(e);
             }
             finally
             {
@@ -237,7 +237,7 @@ namespace Gallerel.Sync.Engine
             {
                 if (calledByUser)
                 {
-                    Application.Current.Dispatcher.Invoke(new Action(this.NotifyNotConnected));
+                    Application.Current.Dispatcher.Invoke(new Action(this.OnStatusResetRequested));
                 }
                 return;
             }
@@ -266,7 +266,7 @@ namespace Gallerel.Sync.Engine
                 _logger.WriteLine(Severity.Information, message);
                 if (calledByUser)
                 {
-                    Application.Current.Dispatcher.Invoke(new Action(() => this.ShowMessage(message)));
+                    Application.Current.Dispatcher.Invoke(new Action(() => dy?.Invoke(message)));
                 }
                 return;
             }
@@ -279,7 +279,7 @@ namespace Gallerel.Sync.Engine
                 {
                     var errorMessage = latestVersionFromServer.Location;
                     _logger.WriteLine(Severity.Warning, string.Format("GetClientVersion message from server - {0}", errorMessage));
-                    Application.Current.Dispatcher.Invoke(new Action(() => this.ShowMessage(errorMessage)));
+                    Application.Current.Dispatcher.Invoke(new Action(() => dy?.Invoke(errorMessage)));
                 }
                 _logger.WriteLine(Severity.Warning, string.Format("GetClientVersion error - {0}", latestVersionFromServer.ErrorCode));
                 return;
@@ -291,7 +291,7 @@ namespace Gallerel.Sync.Engine
             if (!string.IsNullOrEmpty(latestVersionFromServer.Location))
             {
                 _logger.WriteLine(Severity.Information, "New Version Available");
-                var updateAccepted = await this.ConfirmUpdate();
+                var updateAccepted = await (dw?.Invoke() ?? Task.FromResult(false));
                 if (updateAccepted)
                 {
                     if (_usersSignIns.GetCurrentUserSignIn().IsSyncEnabled)
@@ -349,7 +349,7 @@ namespace Gallerel.Sync.Engine
             {
                 if (calledByUser)
                 {
-                    Application.Current.Dispatcher.Invoke(new Action(this.NotifyNoNewVersion));
+                    Application.Current.Dispatcher.Invoke(new Action(this.OnStatusRefreshRequested));
                 }
                 _logger.WriteLine(Severity.Information, "No new Version Available");
             }

@@ -315,10 +315,10 @@ namespace Gallerel.Sync.Engine
                         return;
 
                     // only sync folders that the user has chosen to sync
-                    if (ri.IsFolder && !revInfosFromServer.ContainsKey(ri.Path))
+                    if (ri.IsFolder && !revInfosFromServer.ContainsKey(ri.Path) && !string.IsNullOrEmpty(ri.FolderId))
                     {
-                        // Unlike the local-file walk, there is no check for an empty folder id
-                        // here. Every unlisted folder is sent to the server.
+                        // As in the local-file walk, a folder never uploaded (no id) is not asked
+                        // about: an empty id counts as not syncable, which would delete it.
                         var folderDeleted = await _serverFacade.IsFolderDeleted(ri.FolderId);
                         var folderIsSyncable = await _serverFacade.IsFolderSyncable(ri.FolderId);
                         if (folderDeleted.State || !folderIsSyncable.State)

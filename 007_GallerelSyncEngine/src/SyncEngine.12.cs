@@ -91,9 +91,9 @@ namespace Gallerel.Sync.Engine
                                                     // The finally block turns them back on even if
                                                     // creation throws.
                                                     DisableWatchers(true);
-                                                    OnDownloadFolderRequested(pathToRemove);
+                                                    OnDownloadingNewFile(pathToRemove);
                                                     Directory.CreateDirectory(pathToRemove);
-                                                    OnDownloadFolderCompleted(pathToRemove);
+                                                    OnDownloadCompleted(pathToRemove);
                                                     localRevInfo.DeletedDuringUnsyncableState = false;
                                                     removingFilesFromTheCache = true; //saving of files information will take place
                                                     // The finally block still runs before this continue
@@ -446,7 +446,7 @@ namespace Gallerel.Sync.Engine
                                         if (_actionQueueManager.AddConflict(conflictQueueItem))
                                         {
                                             _logger.WriteLine(Severity.Critical, "Need to show the conflict dialog!");
-                                            FileConflictDetected(conflictQueueItem);
+                                            db?.Invoke(conflictQueueItem);
                                         }
                                         else
                                         {
@@ -490,7 +490,7 @@ namespace Gallerel.Sync.Engine
                                     _scDrivePhysicalSize, false))
                                 {
                                     _logger.WriteLine(Severity.Warning, "Not enough free space available ");
-                                    RaiseFreeSpaceNotAvailableEvent(fullPath);
+                                    ea?.Invoke(fullPath);
                                     continue;
                                 }
 
@@ -583,7 +583,7 @@ namespace Gallerel.Sync.Engine
                             _scDrivePhysicalSize, false))
                         {
                             _logger.WriteLine(Severity.Warning, "Not enough free space available ");
-                            RaiseFreeSpaceNotAvailableEvent(fullPath);
+                            ea?.Invoke(fullPath);
                             continue;
                         }
 

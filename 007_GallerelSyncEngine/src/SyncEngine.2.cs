@@ -716,7 +716,7 @@ namespace Gallerel.Sync.Engine
                 string message = string.Format(CommonResource.FolderInUseCanntRename, sourcePath);
                 if (!isSuppressBusyFolderError)
                 {
-                    di(message);
+                    di?.Invoke(message);
                 }
                 return false;
             }
@@ -724,7 +724,7 @@ namespace Gallerel.Sync.Engine
             {
                 _logger.LogException(ex, string.Format("Failed to rename folder '{0}' to its original name '{1}'", sourcePath, destinationPath));
                 string message = string.Format(CommonResource.SuffixRenameFailed, sourcePath);
-                di(message);
+                di?.Invoke(message);
                 return false;
             }
             finally
@@ -771,7 +771,7 @@ namespace Gallerel.Sync.Engine
             if (readytoSync && (!Syncing && WorkToDo))
             {
                 Syncing = true;
-                dk();
+                dk?.Invoke();
             }
         }
 
@@ -816,14 +816,14 @@ namespace Gallerel.Sync.Engine
             return result;
         }
 
-        private void EnqueueActionItemAndFireEvent(QueueAction action, string name, string fullPath, string oldName,
-            string oldFullPath)
+        private void EnqueueActionItemAndFireEvent(QueueAction action, string name, string fullPath, string oldName = null,
+            string oldFullPath = null)
         {
             _actionQueueManager.TryToEnqueueItem(action, name, fullPath, oldName, oldFullPath, CancellationToken.None);
             if (!Syncing && WorkToDo)
             {
                 Syncing = true;
-                dk();
+                dk?.Invoke();
             }
         }
 
@@ -1357,7 +1357,7 @@ namespace Gallerel.Sync.Engine
             if (revInfo.Quarantined)
             {
                 NotSyncableFiles.AddOrUpdate(ReasonNotToSync.Quarantine, revInfo.Path);
-                dz(revInfo);
+                dz?.Invoke(revInfo);
             }
             else
             {
@@ -1369,7 +1369,7 @@ namespace Gallerel.Sync.Engine
                 NotSyncableFiles.AddOrUpdate(ReasonNotToSync.AwaitingMD5FromServer, revInfo.Path);
                 if (raiseEvent)
                 {
-                    dz(revInfo);
+                    dz?.Invoke(revInfo);
                 }
             }
             else
@@ -1382,11 +1382,11 @@ namespace Gallerel.Sync.Engine
                 NotSyncableFiles.AddOrUpdate(ReasonNotToSync.DoesnotAllowUpload, revInfo.Path);
                 if (String.Equals(revInfo.TemporarilyUnavailableState, "locked"))
                 {
-                    dz(revInfo);
+                    dz?.Invoke(revInfo);
                 }
                 else if (raiseEvent)
                 {
-                    dz(revInfo);
+                    dz?.Invoke(revInfo);
                 }
             }
             else

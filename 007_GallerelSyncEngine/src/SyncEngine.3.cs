@@ -371,11 +371,11 @@ namespace Gallerel.Sync.Engine
                         _fileInfoRepository.Save(false);
                         _foldersToSync.RenameFolderToSync(oldPath, newPath);
 
-                        cm(oldFullPath, newFullPath);
+                        cm?.Invoke(oldFullPath, newFullPath);
                         _logger.WriteLine(Severity.Debug, "Folder rename done");
 
                         var message1 = string.Format(CommonResource.RenamingClientFolder, oldPath, newPath);
-                        dv(message1);
+                        dv?.Invoke(message1);
                     }
                 }
             }
@@ -396,7 +396,7 @@ namespace Gallerel.Sync.Engine
                 return null;
             }
 
-            if (IoUtils.GetOSFileSystemId(folder) == ri.FileSystemId)
+            if (IoUtils.GetOSFileSystemId(folder, true) == ri.FileSystemId)
             {
                 return folder;
             }
@@ -574,7 +574,7 @@ _syncConfig.SharedByRight);
         private void DownloadUpdate(CurrentVersion latestVersionFromServer)
         {
             _logger.WriteLine(Severity.Debug, "Client synchronized, starting update...");
-            dt();
+            dt?.Invoke();
 
             var wC = new WebClient();
 
@@ -762,7 +762,8 @@ _syncConfig.SharedByRight);
 
                     _logger.WriteLine(Severity.Debug, $"New Version {updateVersion} extracted");
 
-                    ds(updateVersion);
+                    NewClientVersion = updateVersion;
+                    ds?.Invoke(updateVersion);
 
                     #endregion
                 }
@@ -1499,7 +1500,7 @@ _syncConfig.SharedByRight);
                             var parentPath = folderPath.Substring(0, folderPath.LastIndexOf(Path.DirectorySeparatorChar));
                             if (!this.NotSyncableFiles.Contains(ReasonNotToSync.PATH_TOO_LONG, parentPath))
                             {
-                                dr(folderPath, folder, true);
+                                dr?.Invoke(folderPath, folder, true);
                             }                          
                             this.NotSyncableFiles.AddOrUpdate(ReasonNotToSync.PATH_TOO_LONG, folderPath);
                         }

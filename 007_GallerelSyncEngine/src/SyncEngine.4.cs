@@ -241,7 +241,7 @@ namespace Gallerel.Sync.Engine
                                             if (duplicateConflict)
                                             {
                                                 _logger.WriteLine(Severity.Error, "Need to show the conflict dialog!");
-                                                db(conflict);
+                                                db?.Invoke(conflict);
                                             }
                                             else
                                             {
@@ -395,6 +395,7 @@ namespace Gallerel.Sync.Engine
         }
 
 
+#if OLDER_COPY
         private async Task ProcessRemoteRevs(Dictionary<string, RevInfo> revInfosFromServer,
             CancellationToken cancellationToken, bool downloadNow, Dictionary<string, string> unsyncableFolders)
         {
@@ -568,6 +569,7 @@ namespace Gallerel.Sync.Engine
                 _logger.LogException(exception, "Error entering items in ProcessRemoteRevs: " + exception.Message);
             }
         }
+#endif
 
         private bool AdjustSharedFolderName(RevInfo serverRevInfo)
         {
@@ -619,7 +621,7 @@ namespace Gallerel.Sync.Engine
         /// holding process does not change the result; the name is then passed on as an empty
         /// string.
         /// </summary>
-        internal bool CheckForHoldingProcess(string fullPath, bool notifyUser)
+        internal bool CheckForHoldingProcess(string fullPath, bool notifyUser = true)
         {
             var result = false;
             try
@@ -638,7 +640,7 @@ namespace Gallerel.Sync.Engine
                     }
                     if (notifyUser)
                     {
-                        ec(fullPath, holdingProcess);
+                        ec?.Invoke(fullPath, holdingProcess);
                     }
                 }
             }
@@ -659,7 +661,7 @@ namespace Gallerel.Sync.Engine
                 if (PathHasInvalidChars(name, out invalidChars, out invalidCharList))
                 {
                     _logger.WriteLine(Severity.Warning,$"Not syncing: Invalid characters found: {name}");
-                    cd(name, oldName, invalidCharList);
+                    cd?.Invoke(name, oldName, invalidCharList);
                     return false;
                 }
 
@@ -667,7 +669,7 @@ namespace Gallerel.Sync.Engine
                 if (PathHasInvalidTrimChar(true, name, out invalidTrimChar))
                 {
                     _logger.WriteLine(Severity.Warning,$"Not syncing: Disallowed Trailing characters found on the Server : {name}");
-                    ce(name, oldName, invalidTrimChar);
+                    ce?.Invoke(name, oldName, invalidTrimChar);
                     return false;
                 }
 
@@ -722,7 +724,7 @@ namespace Gallerel.Sync.Engine
                             invalidCharactersToDisplay = invalidCharactersToDisplay.Substring(0,
                                 invalidCharactersToDisplay.Length - 1);
                         }
-                        dq(serverRevInfo.Path,
+                        dq?.Invoke(serverRevInfo.Path,
                             invalidCharactersToDisplay);
                         NotSyncableFiles.AddOrUpdate(ReasonNotToSync.InvalidName, serverRevInfo.Path);
                         _logger.WriteLine(Severity.Debug,
@@ -744,7 +746,7 @@ namespace Gallerel.Sync.Engine
                         var folderName = fullPath.Substring(0, fullPath.LastIndexOf(Path.DirectorySeparatorChar));
                         if (!NotSyncableFiles.Contains(folderName))
                         {
-                            dr(fullPath, serverRevInfo.Path, serverRevInfo.IsFolder);
+                            dr?.Invoke(fullPath, serverRevInfo.Path, serverRevInfo.IsFolder);
                         }
                         NotSyncableFiles.AddOrUpdate(ReasonNotToSync.PathTooLong, fullPath);
                     }
@@ -788,10 +790,10 @@ namespace Gallerel.Sync.Engine
                         // again even if the creation fails.
                         DisableWatchers(true);
                         _logger.WriteLine(Severity.Information, "New Folder from Server: " + revInfo.Path);
-                        ci(path);
+                        ci?.Invoke(path);
 
                         Directory.CreateDirectory(path);
-                        cr(path);
+                        cr?.Invoke(path);
                         revInfo.FileSystemId = IoUtils.GetOSFileSystemId(path, true);
                     }
                     finally
@@ -827,7 +829,7 @@ namespace Gallerel.Sync.Engine
 
         public void AdddFilesToSend(string fullPath)
         {
-            co(fullPath);
+            co?.Invoke(fullPath);
         }
 
         public void HandleMissingCache(string fullFilePath, RevInfo serverRevInfo)
@@ -857,7 +859,7 @@ namespace Gallerel.Sync.Engine
                     if (duplicateConflict)
                     {
                         _logger.WriteLine(Severity.Error, "Need to show the conflict dialog! (HandleMissingCache case)");
-                        db(conflict);
+                        db?.Invoke(conflict);
                     }
                 }
                 return;

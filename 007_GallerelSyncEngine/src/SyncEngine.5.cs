@@ -380,7 +380,7 @@ namespace Gallerel.Sync.Engine
             return false;
         }
 
-        private bool IsAutoSyncFolder(string folderPath, Dictionary<string, RevInfo> revInfosFromServer)
+        private bool IsAutoSyncFolder(string folderPath, Dictionary<string, RevInfo> revInfosFromServer = null)
         {
             if (string.IsNullOrWhiteSpace(folderPath))
                 return false;
@@ -403,7 +403,7 @@ namespace Gallerel.Sync.Engine
             return false;
         }
 
-        private bool IsExcluded(string path, bool deleted, Dictionary<string, RevInfo> revInfosFromServer)
+        private bool IsExcluded(string path, bool deleted = false, Dictionary<string, RevInfo> revInfosFromServer = null)
         {
             if (path == null)
             {
@@ -509,7 +509,7 @@ namespace Gallerel.Sync.Engine
             {
                 try
                 {
-                    dc(path);
+                    dc?.Invoke(path);
                 }
                 catch (Exception e)
                 {
@@ -583,6 +583,7 @@ namespace Gallerel.Sync.Engine
         /// This method checks for updates of Desktop Application from the server.
         /// </summary>
         /// <param name="calledByUser">If UIC calls this method or by a timer with in DA.</param>
+#if OLDER_COPY
         public void CheckForUpdate(bool calledByUser)
         {
             if (!_syncConfig.DisableBridafenAutoUpdate)
@@ -884,6 +885,11 @@ namespace Gallerel.Sync.Engine
                 updateCheck.Start(TaskScheduler.Default);
             }
         }
+#endif
+        public void CheckForUpdate(bool calledByUser)
+        {
+            CheckForUpdate((object)calledByUser);
+        }
 
         public bool NotSyncableFilesContains(ReasonNotToSync reasonNotToSync, string path)
         {
@@ -902,12 +908,12 @@ namespace Gallerel.Sync.Engine
 
         internal void OnDownloadingNewFile(string fullPath)
         {
-            ci(fullPath);
+            ci?.Invoke(fullPath);
         }
 
         internal void OnDownloadCompleted(string fullPath)
         {
-            cr(fullPath);
+            cr?.Invoke(fullPath);
         }
 
         public void DeleteTemporaryFolder(string oldSyncLocation)

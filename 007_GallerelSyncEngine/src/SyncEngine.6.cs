@@ -13,6 +13,25 @@ namespace Gallerel.Sync.Engine
 
   public partial class SyncEngine : ActionQueueBase, ISyncEngine
   {
+    private Action<string, string, char[]> cd;
+    private Action<string, string, char> ce;
+    private Action<RenameFailed> cf;
+    private Action<DeleteFailed> cg;
+    private Action<string> ch, ci, cj, co, cp, cq, cr, cs, ct, cu, cv, cw, cz, da, dc, di, ds, dv, dy, ea;
+    private Action<string, string, string> ck, cl, cx, dg;
+    private Action<string, string> cm, cn, dd, de, df, dq, ec;
+    private Action<int> cy;
+    private Action<ConflictQueueItem> db;
+    private Action<string, string, Exception> dh;
+    private Action dj, dk, dl, dm, dt, dx, eb, ee, ef;
+    private Action<StopSyncReason> dn;
+    private Action<Exception> dp;
+    private Action<string, string, bool> dr;
+    private Action<string, bool, bool> du;
+    private Func<Task<bool>> dw;
+    private Action<RevInfo> dz;
+    private Action<uint> ed;
+
     /// <summary>
     /// Each public event adds and removes handlers on its own private delegate field, and the
     /// internal On... methods raise those fields directly.
@@ -241,9 +260,9 @@ namespace Gallerel.Sync.Engine
     /// Forwards the message and both flags unchanged. oncePerSession is false unless the caller
     /// sets it.
     /// </summary>
-    public void OnDisplayMessage(string message, bool addToActivityWindow, bool oncePerSession = false)
+    public void OnDisplayMessage(string message, bool addToActivityWindow = true, bool oncePerSession = false)
     {
-      du(message, addToActivityWindow, oncePerSession);
+      du?.Invoke(message, addToActivityWindow, oncePerSession);
     }
 
     internal void OnSyncCompleted()
@@ -264,28 +283,28 @@ namespace Gallerel.Sync.Engine
       {
         // Only reached when no cancellation was requested, so SyncCompleted subscribers are not
         // told about a pass that was stopped.
-        dm();
+        dm?.Invoke();
       }
     }
 
     internal void OnRenamingFolderOnServer(string riPath, string newPath, string folderId)
     {
-      ck(riPath, newPath, folderId);
+      ck?.Invoke(riPath, newPath, folderId);
     }
 
     internal void OnRenamingFileOnServer(string riPath, string newPath, string fileId)
     {
-      cl(riPath, newPath, fileId);
+      cl?.Invoke(riPath, newPath, fileId);
     }
 
     internal void OnRenamingClientFile(string oldPath, string newPath)
     {
-      cn(oldPath, newPath);
+      cn?.Invoke(oldPath, newPath);
     }
 
     internal void OnRenameCompleted(string riPath, string newPath, string folderId)
     {
-      cx(riPath, newPath, folderId);
+      cx?.Invoke(riPath, newPath, folderId);
     }
 
     /// <summary>
@@ -293,12 +312,12 @@ namespace Gallerel.Sync.Engine
     /// </summary>
     internal void OnDeleteOnServerFailed(DeleteFailed deleteFailed)
     {
-      cg(deleteFailed);
+      cg?.Invoke(deleteFailed);
     }
 
     internal void OnRenameOnServerFailed(RenameFailed renameFailed)
     {
-      cf(renameFailed);
+      cf?.Invoke(renameFailed);
     }
 
     /// <summary>
@@ -313,11 +332,11 @@ namespace Gallerel.Sync.Engine
         Path = oldRiPath
       };
 
-      cf(renameFailed);
+      cf?.Invoke(renameFailed);
     }
     internal void OnDeletingOnServer(string path)
     {
-      cz(path);
+      cz?.Invoke(path);
     }
   }
 }

@@ -36,47 +36,51 @@ namespace Gallerel.Sync.Engine
 
         internal void OnRefreshTree()
         {
-            dj();
+            dj?.Invoke();
         }
 
         internal void OnDeleteOnServerCompleted(string path)
         {
-            cp(path);
+            cp?.Invoke(path);
         }
+
+        private Action<string> _notifyDeleting => OnDeletingOnClinet;
+
+        private Action<string> _notifyDeleted => OnDeleteOnClinetCompleted;
 
         internal void OnDeletingOnClinet(string path)
         {
-            da(path);
+            da?.Invoke(path);
         }
 
         internal void OnDeleteOnClinetCompleted(string path)
         {
-            cq(path);
+            cq?.Invoke(path);
         }
 
         internal void OnMovingFile(string fileName, string targetFolderName)
         {
-            dd(fileName, targetFolderName);
+            dd?.Invoke(fileName, targetFolderName);
         }
 
         internal void OnMovingFolder(string folderName, string targetFolderName)
         {
-            de(folderName, targetFolderName);
+            de?.Invoke(folderName, targetFolderName);
         }
 
         internal void OnMoveFileCompleted(string fileName, string targetFolderName)
         {
-            df(fileName, targetFolderName);
+            df?.Invoke(fileName, targetFolderName);
         }
 
         internal void OnMoveFolderCompleted(string folderName, string targetFolderName, string oldFolderId)
         {
-            dg(folderName, targetFolderName, oldFolderId);
+            dg?.Invoke(folderName, targetFolderName, oldFolderId);
         }
 
         internal void OnMoveFailed(string folderToMovePath, string folderToMoveToPath, Exception ex = null)
         {
-            dh(folderToMovePath, folderToMoveToPath, ex);
+            dh?.Invoke(folderToMovePath, folderToMoveToPath, ex);
         }
 
 
@@ -85,67 +89,67 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         internal void OnUploading(string path)
         {
-            ch(path);
+            ch?.Invoke(path);
         }
 
         internal void OnUploadCompleted(string path)
         {
-            cv(path);
+            cv?.Invoke(path);
         }
 
         internal void OnDownloadingUpdate(string path)
         {
-            cj(path);
+            cj?.Invoke(path);
         }
 
         internal void OnServerFileUpdated(string path)
         {
-            cu(path);
+            cu?.Invoke(path);
         }
 
         internal void OnServerFileUploaded(string path)
         {
-            cv(path);
+            cv?.Invoke(path);
         }
 
         internal void OnDownloadFailed(string path)
         {
-            cs(path);
+            cs?.Invoke(path);
         }
 
         internal void OnDownloadCanceled(string path)
         {
-            ct(path);
+            ct?.Invoke(path);
         }
 
         internal void OnLocalFileUpdated(string obj)
         {
-            cw(obj);
+            cw?.Invoke(obj);
         }
 
         internal void OnItemsEnqueuedForSync(uint itemsCount)
         {
-            ed(itemsCount);
+            ed?.Invoke(itemsCount);
         }
 
         internal void OnMessageQueueClearRequested()
         {
-            ee();
+            ee?.Invoke();
         }
 
         private void OnFileSyncProgress(int progress)
         {
-            cy(progress);
+            cy?.Invoke(progress);
         }
 
         private void OnStatusRefreshRequested()
         {
-            dx();
+            dx?.Invoke();
         }
 
         private void OnStatusResetRequested()
         {
-            ef();
+            ef?.Invoke();
         }
 
         #endregion

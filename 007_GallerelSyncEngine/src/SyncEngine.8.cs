@@ -225,7 +225,7 @@ namespace Gallerel.Sync.Engine
                         {
                             {
                                 _logger.WriteLine(Severity.Info, "FileSystemWatcher event handler - Queuing Rename: " + oldFullPath + " to " + newPath);
-                                EnqueueActionItemAndFireEvent(QueueAction.Rename, newFileName, newPath, oldFileName, oldFullPath);
+                                EnqueueActionItemAndFireEvent(QueueAction.Rename, Path.GetFileName(newPath), newPath, Path.GetFileName(oldFullPath), oldFullPath);
                             }
                         }
 
@@ -233,7 +233,7 @@ namespace Gallerel.Sync.Engine
                     else if (Directory.Exists(newPath) && newPath.IsDifferentInCaseOnly(oldFullPath)) //Folder Rename by local folder rename, client user only - then name can change via Rename event
                     {
                         _logger.WriteLine(Severity.Info, "FileSystemWatcher event handler - Queuing Rename: " + oldFullPath + " to " + newPath);
-                        EnqueueActionItemAndFireEvent(QueueAction.Rename, newFileName, newPath, oldFileName, oldFullPath);
+                        EnqueueActionItemAndFireEvent(QueueAction.Rename, Path.GetFileName(newPath), newPath, Path.GetFileName(oldFullPath), oldFullPath);
                     }
                 }
                 catch(Exception ex)

@@ -54,7 +54,7 @@ namespace Gallerel.Sync.Engine
 								// they cannot run against a half-built rev info set; they resume
 								// only after CommonSync.
 								await _actionQueueManager.PauseHandling();
-								OnSyncEnabledEvent();
+								dk?.Invoke();
 								bool clear = DateTime.Now >= nextCacheClear;
 								DateTime pollStart = DateTime.Now;
 
@@ -169,12 +169,12 @@ namespace Gallerel.Sync.Engine
 
 			Debug.Assert(ThreadingHelper.IsOrderlyInvokeRequired());
 			Syncing = true;
-			OnSyncEnabledEvent();
+			dk?.Invoke();
 			if (_serverFacade.ConnectedToServerAndAuthorized)
 			{
 				var start = DateTime.Now;
 				_logger.WriteLine(Severity.Warning, $"Performance: Begin Single List: {start.ToShortTimeString()}");
-				OnSyncDisabledEvent();
+				dl?.Invoke();
 				using (await AsyncLock.LockAsync())
 				{
 					if (cancellationToken.IsCancellationRequested)

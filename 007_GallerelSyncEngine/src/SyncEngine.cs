@@ -96,7 +96,7 @@ namespace Gallerel.Sync.Engine
             // still fire after the download completes.
             var progress = new Progress<int>(value =>
             {
-                DownloadProgressChanged?.Invoke(value);
+                OnFileSyncProgress(value);
             });
 
             Downloader = new Downloader(_logger, this, _syncConfig, _fileInfoRepository, _serverFacade, progress);
@@ -133,17 +133,19 @@ namespace Gallerel.Sync.Engine
         {
             try
             {
+#if OLDER_COPY
                 await _actionQueueManager.ActionQueuePriority.PopulateAsync();
+#endif
             }
             catch (Exception e)
             {
-                _logger.Error(e);
+                _logger.LogException(e);
             }
             finally
             {
                 // Runs even when populating the priority queue fails, so polling restarts after
                 // every repository change.
-                ResetPollingAdaptively();
+                ResetPollInterval();
             }
         }
 
@@ -157,6 +159,7 @@ namespace Gallerel.Sync.Engine
 
             try
             {
+#if OLDER_COPY
                 // Connected but not signed in yet: open special files as on a first sign in.
                 if (pingResult == ConnectivityStatus.ConnectedNotSignedIn)
                 {
@@ -189,10 +192,11 @@ namespace Gallerel.Sync.Engine
                         await OpenSpecialFilesOnLoginSubsequentTime();
                     }
                 }
+#endif
             }
             catch (Exception e)
             {
-                _logger.Error(e);
+                _logger.LogException(e);
             }
         }
 

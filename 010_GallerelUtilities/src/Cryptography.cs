@@ -90,7 +90,8 @@ namespace Gallerel.Utilities
                 foreach (var chainElement in chain.ChainElements)
                 {
                     var elementSignatureValid = true;
-                    foreach (var status in chainElement.ChainElementStatus)
+                    // Mono leaves ChainElementStatus null for an element without errors.
+                    foreach (var status in chainElement.ChainElementStatus ?? new X509ChainStatus[0])
                     {
                         if ((status.Status & X509ChainStatusFlags.NotSignatureValid) != 0)
                         {

@@ -110,6 +110,32 @@ namespace Syncit
 
         public static IDesktopEditProvider DesktopEditProvider { get { return DesktopEditApiProviderLazy.Value; } }
 
+        public static Conflicts Conflicts { get { return global::Syncit.Conflicts.Instance; } }
+
+        /// <summary>
+        /// The signed-in user's profile as last read from the server.
+        /// </summary>
+        public static Gallerel.Sync.Common.Profile UserProfile { get; set; }
+
+        public static readonly SyncSettings Settings = new SyncSettings();
+
+        public static readonly SyncStateMachine SyncStateMachine = new SyncStateMachine();
+
+        public static readonly SyncList SyncList = new SyncList();
+
+        public static readonly ActivityList Activity = new ActivityList();
+
+        public static readonly FolderManager FolderManager = new FolderManager();
+
+        public static readonly UtilityMethods UtilityMethods = new UtilityMethods();
+
+        /// <summary>
+        /// The only log folder: the server call logs ("List Calls").
+        /// </summary>
+        public static string ApplicationDataLogsFolder { get { return MakeListCallsFolderPath(); } }
+
+        public static string ApplicationDataSyncLogsFolder { get { return MakeListCallsFolderPath(); } }
+
         #endregion Properties
 
         #region Users defined properties

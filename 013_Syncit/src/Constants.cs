@@ -21,5 +21,9 @@ namespace Syncit
         /// </summary>
         public const int    TimeoutToStopNormally         = 2000;
         public const string Win32EncryptableVolume        = "Win32_EncryptableVolume";
+        /// <summary>
+        /// Every this many starts the sync logs are removed (FullResetAtEvery20times).
+        /// </summary>
+        public const int    FullResetFrequency            = 20;
     }
 }

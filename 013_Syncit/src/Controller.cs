@@ -224,7 +224,7 @@ namespace Syncit
         /// </summary>
         public static async void ExecuteStopSync()
         {
-            await ComponentsFactory.SyncEngine.Stop();
+            await ComponentsFactory.SyncEngine.Stop(StopSyncReason.UserStopped);
         }
     }
 }

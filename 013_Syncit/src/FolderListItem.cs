@@ -60,7 +60,7 @@ namespace Syncit
             CallSave = true;
         }
 
-        public FolderListItem( string id, string title, bool selected, bool enabled, FolderType specialFolder, string tooltip, FolderListItem parent = null )
+        public FolderListItem( string id, string title, bool selected, bool enabled, FolderType specialFolder = FolderType.Normal, string tooltip = null, FolderListItem parent = null )
         {
             Id = id;
             Items = new ObservableCollection< FolderListItem >();

@@ -12,6 +12,29 @@ namespace Syncit
 
     public static class Helper
     {
+        /// <summary>
+        /// Adds a handler to an event's delegate field without a lock (compare-and-swap loop).
+        /// </summary>
+        public static void InterlockedAdd(ref Action field, Action value)
+        {
+            Action current;
+            do
+            {
+                current = field;
+            }
+            while (System.Threading.Interlocked.CompareExchange(ref field, (Action)Delegate.Combine(current, value), current) != current);
+        }
+
+        public static void InterlockedRemove(ref Action field, Action value)
+        {
+            Action current;
+            do
+            {
+                current = field;
+            }
+            while (System.Threading.Interlocked.CompareExchange(ref field, (Action)Delegate.Remove(current, value), current) != current);
+        }
+
         public static string GetApplicationDataFolder()
         {
             return Path.Combine(IoUtils.GetApplicationDataFolder(), Path.Combine(ComponentsFactory.Brandable.CompanyName, ComponentsFactory.Brandable.ProductName));

@@ -49,6 +49,14 @@ namespace Syncit
             ActionCheckBox.Visibility = Visibility.Collapsed;
         }
 
+        /// <summary>
+        /// A Yes/No question with its own title.
+        /// </summary>
+        internal MessageDialog(string title, string message) : this(message, MessageBoxButton.YesNo)
+        {
+            Title = title;
+        }
+
         internal MessageDialog(string message, CustomButtonModel[] buttons, MessageBoxButtonEnum messageBoxButton = MessageBoxButtonEnum.OK) : this()
         {
             MessageTextBlock.Text = message;

@@ -70,6 +70,8 @@ Node Sibling(int parentId, string name, Node except = null) =>
 bool Under(Node n, ICollection<int> ids) => n != null && (ids.Contains(n.Id) || Under(nodes.GetValueOrDefault(n.ParentId), ids));
 string PathOf(Node n) => nodes.TryGetValue(n.ParentId, out var p) && p.Id != BaseDir ? PathOf(p) + "/" + n.Name : n.Name;
 Node Add(Node n) { n.Id = nextId++; nodes[n.Id] = n; return n; }
+// A folder below a top folder is syncable when its top folder is.
+bool Syncable(Node n) => nodes.TryGetValue(n.ParentId, out var p) && p.Id != BaseDir ? Syncable(p) : n.Syncable;
 
 IResult RestError(int status, string code, string message, string field = null) =>
     Results.Json(new { errors = new[] { new { code, message, field } } }, statusCode: status);
@@ -88,7 +90,7 @@ object User() => new
 object RestFolder(Node n) => new
 {
     id = n.Id, name = n.Name, parentId = n.ParentId, userId = 1, created = n.Created, modified = n.Modified, deleted = false,
-    permDeleted = false, type = "d", description = "", syncable = n.Syncable, path = PathOf(n),
+    permDeleted = false, type = "d", description = "", syncable = Syncable(n), path = PathOf(n),
     creator = new { id = 1, email = Email, name = "Local User" }, permissions
 };
 object RestFile(Node n) => new
@@ -100,7 +102,7 @@ object RestFile(Node n) => new
 object AcfsFolder(Node n) => new
 {
     folderId = n.Id.ToString(), parentId = n.ParentId.ToString(), name = n.Name, created = Unix(n.Created), modified = Unix(n.Modified),
-    deleted = 0, path = PathOf(n), tags = "", creator, userRole = owner, continuousSync = true, isSyncable = n.Syncable, isDeleted = false
+    deleted = 0, path = PathOf(n), tags = "", creator, userRole = owner, continuousSync = true, isSyncable = Syncable(n), isDeleted = false
 };
 object AcfsFile(Node n) => new
 {

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Gallerel.ServerAccessUtilities;
@@ -11,7 +12,7 @@ using Xunit;
 namespace Gallerel.Tests
 {
     /// <summary>
-    /// Runs the stub server (stubs/GallerelServer, built beforehand by `dotnet build stubs/GallerelServer`) on
+    /// Runs the stub server (stubs/GallerelServer/bin, built beforehand with Gallerel.sln or `dotnet build stubs/GallerelServer`) on
     /// https://localhost:443 for the tests of a collection, trusts its certificate for Mono, and stops it at the end.
     /// Use: [Collection(StubServerCollection.Name)] on the class and a StubServerFixture constructor argument;
     /// the client's host (Configuration.Auth) is Host; SignIn() gives an access token; DataDir holds the stored files.
@@ -26,11 +27,8 @@ namespace Gallerel.Tests
         public StubServerFixture()
         {
             DataDir = Path.Combine(_folder, "data");
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var server = Path.Combine(root, "stubs", "GallerelServer", "bin", "GallerelServer.dll");
-            var deadline = DateTime.UtcNow.AddMinutes(5);
+            var server = Path.Combine(SourceFolder(), "..", "..", "stubs", "GallerelServer", "bin", "GallerelServer.dll");
+            var deadline = DateTime.UtcNow.AddMinutes(10);
             // Port 443 may be held by another run's stub: start again until this one gets it.
             while (true)
             {
@@ -43,11 +41,19 @@ namespace Gallerel.Tests
                 Thread.Sleep(2000);
             }
             Task.Run(() => _server.StandardOutput.ReadToEnd());
-            // cert-sync twice: its first run may remove the new certificate together with an older one of the same name.
-            Run("cert-sync", $"--quiet --user \"{Path.Combine(_folder, "localhost.pem")}\"");
-            Run("cert-sync", $"--quiet --user \"{Path.Combine(_folder, "localhost.pem")}\"");
-            Run("certmgr", $"-add -c Trust \"{Path.Combine(_folder, "localhost.cer")}\"");
-            if (Get("/healthz") != "OK\n") throw new InvalidOperationException("The stub server is not healthy.");
+            try
+            {
+                // cert-sync twice: its first run may remove the new certificate together with an older one of the same name.
+                Run("cert-sync", $"--quiet --user \"{Path.Combine(_folder, "localhost.pem")}\"");
+                Run("cert-sync", $"--quiet --user \"{Path.Combine(_folder, "localhost.pem")}\"");
+                Run("certmgr", $"-add -c Trust \"{Path.Combine(_folder, "localhost.cer")}\"");
+                if (Get("/healthz") != "OK\n") throw new InvalidOperationException("The stub server is not healthy.");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public string Get(string path)
@@ -80,6 +86,8 @@ namespace Gallerel.Tests
             return OAuthHelper.Token(request, out _).access_token;
         }
 
+        static string SourceFolder([CallerFilePath] string file = "") => Path.GetDirectoryName(file);
+
         static void Run(string program, string arguments)
         {
             using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
@@ -91,7 +99,7 @@ namespace Gallerel.Tests
 
         public void Dispose()
         {
-            _server.Kill();
+            if (!_server.HasExited) _server.Kill();
             _server.WaitForExit();
             Directory.Delete(_folder, true);
         }

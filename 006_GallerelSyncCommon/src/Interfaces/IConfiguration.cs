@@ -188,6 +188,43 @@ namespace Gallerel.Sync.Common.Interfaces
 
         string SecurityProtocols { get; set; }
 
+        // Used by SyncIt (013).
+        IndependentFeaturesVM IndependentFeaturesVM { get; }
+
+        /// <summary>
+        /// The signed-in user, null when nobody is signed in.
+        /// </summary>
+        string CurrentUser { get; }
+
+        void ReCheckCurrentUserConfiguration(string currentUser);
+
+        /// <summary>
+        /// The root the sync works on: the sync folder, or the secure container drive ("S:\").
+        /// </summary>
+        string TargetFolders { get; set; }
+
+        string CurrentUserEmail { get; set; }
+
+        bool RememberPassword { get; set; }
+
+        /// <summary>
+        /// The folder of the current version's files (an update is extracted there).
+        /// </summary>
+        string ApplicationTemporaryPath { get; }
+
+        string ProtocolLink { get; }
+
+        int FullResetCount { get; set; }
+
+        bool WipeDevice { get; set; }
+
+        ShellExtenstions ShellExtenstions { get; set; }
+
+        /// <summary>
+        /// True when the sync folder is the default one.
+        /// </summary>
+        bool IsUserSyncFolder { get; }
+
         #region Constants
 
         /// <summary>

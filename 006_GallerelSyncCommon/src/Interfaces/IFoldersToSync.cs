@@ -39,6 +39,11 @@ namespace Gallerel.Sync.Common.Interfaces
 
         void Load(string filePath);
 
+        /// <summary>
+        /// Loads the file given to the last Load(filePath) again.
+        /// </summary>
+        void Load();
+
         void Save();
 
         IEnumerable<string> FoldersIdsToSync();

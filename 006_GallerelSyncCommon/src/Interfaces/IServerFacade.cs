@@ -242,5 +242,35 @@ namespace Gallerel.Sync.Common.Interfaces
         /// <param name="folderId"></param>
         /// <returns></returns>
         Task<UploadResult> UploadToFolder(string path, int folderId);
+
+        // Used by SyncIt (013).
+        /// <summary>
+        /// Connects again (a ping) after the connection was lost.
+        /// </summary>
+        Task Connect();
+
+        /// <summary>
+        /// The profile as last read from the server or its saved copy.
+        /// </summary>
+        Profile Profile { get; }
+
+        Task UpdateProfile(Profile profile, CommandSource commandSource);
+
+        /// <summary>
+        /// Revokes the access token on the server (log out).
+        /// </summary>
+        Task RevokeAsync();
+
+        /// <summary>
+        /// Shows the message for a sign-in error code.
+        /// </summary>
+        Task HandleErrorCodes(string errorCode);
+
+        /// <summary>
+        /// Cancels the requests in progress.
+        /// </summary>
+        void CancelPendingRequests();
+
+        string IssuedRefreshToken { get; set; }
     }
 }

@@ -157,6 +157,11 @@ namespace Gallerel.Sync.Common.Interfaces
 
         Task StartSync();
 
+        /// <summary>
+        /// Starts the action queue, runs a full sync and starts the server polling.
+        /// </summary>
+        Task Start();
+
         Task Stop(StopSyncReason reason);
 
         /// <summary>
@@ -232,5 +237,27 @@ namespace Gallerel.Sync.Common.Interfaces
         /// and removes time content at moment when it's modified last time.
         /// </summary>
         void DeleteFileWithoutWatchers(string path);
+
+        // Used by SyncIt (013).
+        event Action<string> SyncFailureDetected;
+
+        event Action<string> NotifySyncResult;
+
+        event Action<string> SyncFailed;
+
+        /// <summary>
+        /// The version of the update extracted last.
+        /// </summary>
+        string NewClientVersion { get; }
+
+        /// <summary>
+        /// Loads the file records (cache) of the current sync folder, again when reload is set.
+        /// </summary>
+        void LoadRevInfoStore(bool reload);
+
+        /// <summary>
+        /// Polls the server now: a sync now, or else a listing of the top folders.
+        /// </summary>
+        Task ExecuteRevInfoPolling(bool syncNow, bool fullPoll);
     }
 }

@@ -44,5 +44,22 @@ namespace Gallerel.Sync.Common.Interfaces
         void Delete(string user, string server);
 
         void Save();
+
+        // Used by SyncIt (013).
+        /// <summary>
+        /// The sign-in the user chose last (the one of the configured user and server).
+        /// </summary>
+        UserSignIn GetChosenUserSignIn();
+
+        LoginInfo LoginInfo { get; set; }
+
+        /// <summary>
+        /// Adds (SignIn) or removes (LogOut) the sign-in of LoginInfo; true when it changed.
+        /// </summary>
+        bool HandleSigning(SigningUi signingUi);
+
+        bool IsMigrationComplete { get; set; }
+
+        UserInfo UserInfo { get; }
     }
 }

@@ -7,7 +7,7 @@ namespace Gallerel.Sync.Common.Utilities
     /// </summary>
     public static class FileExistChecker
     {
-        public static bool IsExist(string filePath)
+        public static bool IsExist(this string filePath)
         {
             FileStream fileStream = null;
             try

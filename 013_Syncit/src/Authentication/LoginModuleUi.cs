@@ -20,6 +20,8 @@ namespace Syncit.Authentication
     {
         public string ComputerUniqueId { get; set; }
 
+        public LoginModuleUiVM LoginModuleUiVM { get; } = new LoginModuleUiVM();
+
         private GallerelToken _myToken;
         private OAuthWindow _authWeb;
         /// <summary>
@@ -55,6 +57,17 @@ namespace Syncit.Authentication
 
             ComponentsFactory.Server.Logout();
             wn.Close();
+        }
+
+        /// <summary>
+        /// Sign-in at start: opens the sign-in window when a server is set and no token is saved.
+        /// </summary>
+        public void GoForEndUserAuth()
+        {
+            if (!string.IsNullOrEmpty(ComponentsFactory.Configuration.Auth) && string.IsNullOrEmpty(ComponentsFactory.Configuration.Image1))
+            {
+                this.Authorize();
+            }
         }
 
         public void Authorize()

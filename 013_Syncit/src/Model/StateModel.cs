@@ -21,6 +21,9 @@ namespace Syncit.Model
         public event Action<string, string> SyncFolderUpdated = (oldFolder, newFolder) => { };
         public event Action Restart = () => { };
 
+        /// <summary>
+        /// A change is kept on the current sign-in too, where the sync engine reads it.
+        /// </summary>
         public bool SyncEnabled
         {
             get { return _syncEnabled; }
@@ -29,6 +32,8 @@ namespace Syncit.Model
                 if (_syncEnabled != value)
                 {
                     _syncEnabled = value;
+                    ComponentsFactory.UsersSignIns.GetCurrentUserSignIn().IsSyncEnabled = value;
+                    ComponentsFactory.UsersSignIns.Save();
                     SyncEnabledChanged(value);
                 }
             }

@@ -181,9 +181,8 @@ namespace Syncit.View
                 }
                 else if (msg == StartSyncit.WM_EXITBRIDAFEN)
                 {
-                    // Close passes through Bridafen_Closing, so unless ShutDown is set this only
-                    // hides the window.
-                    Close();
+                    // Close() would only hide the window (Bridafen_Closing); "-exit" ends the program.
+                    BridafenVm.Exit();
                 }
                 else if (msg == StartSyncit.WM_SHOWSINGLEKITEDRIVE)
                 {

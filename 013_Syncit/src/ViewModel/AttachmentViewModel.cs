@@ -32,7 +32,7 @@ namespace Syncit.ViewModel
 			
 			_fullPath = fullPath;
 			_name = Path.GetFileName(fullPath);
-			_iconImageSource = fullPath.FilePathToAssociatedIconImageSource();
+			_iconImageSource = WpfUtilities.FilePathToAssociatedIconImageSource(fullPath);
 
 			if (WpfUtilities.IsInDesignMode)
 			{

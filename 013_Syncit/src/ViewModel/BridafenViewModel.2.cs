@@ -75,13 +75,14 @@ namespace Syncit.ViewModel
                 }
                 if (_loginModule != null)
                     _loginModule.AuthorizeEvent -= OnLoginModuleAuthorizeEvent;
-                ComponentsFactory.Server.ConnectionStatusChanged -= OnServerConnectionStatusChanged;
+                ComponentsFactory.Server.ConnectionStatusChanged -= PingFinished;
                 ComponentsFactory.Configuration.AuthChanged -= OnConfigurationAuthChanged;
                 ComponentsFactory.Server.InvalidAccess -= OnServerInvalidAccess;
                 ComponentsFactory.Server.WipeAction -= OnServerWipeAction;
                 ComponentsFactory.Server.DisplayMessage -= OnServerDisplayMessage;
                 ComponentsFactory.Server.LogError -= OnServerLogError;
                 ComponentsFactory.Server.AuthorizationState -= OnServerAuthorizationState;
+                ComponentsFactory.Server.AuthorizationState -= OnAuthStateChanged;
                 ComponentsFactory.Server.RetryingToConnect -= OnServerRetryingToConnect;
                 ComponentsFactory.Configuration.Loaded -= OnConfigurationLoaded;
                 AccountVm.CheckForUpdatesClicked -= SettingsVM_CheckForUpdatesClicked;
@@ -90,7 +91,7 @@ namespace Syncit.ViewModel
                 AccountVm.EditProxyClicked -= SettingsVM_EditProxyClicked;
                 AccountVm.SystemStartupCheckClicked -= SettingsVM_SystemStartupCheckClicked;
                 ComponentsFactory.SyncEngine.SyncStarted -= SyncEngine_SyncStarted;
-                ComponentsFactory.SyncEngine.NewVersionExtracted -= SyncEngineNewVersionExtracted;
+                ComponentsFactory.SyncEngine.NewVersionExtracted -= OnNewVersionAvailableAction;
                 ComponentsFactory.SyncEngine.DownloadNewVersion -= SyncEngine_DownloadNewVersion;
                 ComponentsFactory.SyncEngine.UnknownClientException -= SyncEngineUnknownClientException;
                 ComponentsFactory.SyncEngine.Conflict -= SyncEngine_Conflict;
@@ -108,7 +109,7 @@ namespace Syncit.ViewModel
                 ComponentsFactory.SyncEngine.SyncStopped -= OnSyncEngineSyncStopped;
                 ComponentsFactory.SyncEngine.SyncCompleted -= OnSyncEngineSyncCompleted;
                 ComponentsFactory.SyncEngine.FilesAdddedToSend -= SyncEngine_FilesAdddedToSend;
-                ComponentsFactory.SyncEngine.AskToInstallNewVersion -= SyncEngineAskToInstallNewVersion;
+                ComponentsFactory.SyncEngine.AskToInstallNewVersion -= AskForUpdateAsync;
                 ComponentsFactory.SyncEngine.NoNewVersionAvailable -= SyncEngine_NoNewVersionAvailable;
                 ComponentsFactory.SyncEngine.CheckForNewVersionMessage -= SyncEngine_CheckForNewVersionMessage;
                 ComponentsFactory.SyncEngine.RenameCompleted -= SyncEngine_RenameCompleted;

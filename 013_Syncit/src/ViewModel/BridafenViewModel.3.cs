@@ -614,7 +614,7 @@ namespace Syncit.ViewModel
 
 				// Stopping with the Error reason keeps Sync Now disabled, because
 				// OnSyncEngineSyncStopped ignores error stops.
-				ComponentsFactory.SyncEngine.StopSync(StopSyncReason.Error);
+				ComponentsFactory.SyncEngine.Stop(StopSyncReason.Error);
 			});
 		}
 

@@ -393,7 +393,7 @@ namespace Syncit.ViewModel
             AppNotifyIcon.Icon = Resources.disconnected;
             LoadingVisibility = Visibility.Collapsed;
 
-            FooterVm.SetStatus(CommonResource.NotConnected, Visibility.Hidden, Visibility.Collapsed);
+            FooterVm.SetStatus(string.Format(CommonResource.NotConnected, AccountVm.HostName), Visibility.Hidden, Visibility.Collapsed);
             _itemSign.Text = CommonResource.SignInMenu;
 
             _itemSendFile.Enabled = false;

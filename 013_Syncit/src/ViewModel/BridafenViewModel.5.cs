@@ -173,7 +173,7 @@ namespace Syncit.ViewModel
                             if (!ComponentsFactory.SecureContainersManager.MigrateToSyncFolder())
                             {
                                 // We can't show further info becuase of sdk limitations
-                                OnServerDisplayMessage(String.Format(CommonResource.MigrationFailed, string.Empty, ComponentsFactory.Brandable.ProductName), false);
+                                OnServerDisplayMessage(String.Format(CommonResource.MigrationFailed, string.Empty, ComponentsFactory.Brandable.ProductName, ComponentsFactory.Configuration.SyncFolder), false);
                                 ShutdownApplication(-1);
                                 return;
                             }

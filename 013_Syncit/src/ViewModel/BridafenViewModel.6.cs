@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using Gallerel.L10N.StringRepository;
+using Resources = Gallerel.L10N.StringRepository.Resources;
 using Gallerel.Sync.Common;
 using Gallerel.Utilities;
 using Microsoft.Win32;

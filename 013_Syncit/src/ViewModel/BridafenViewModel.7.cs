@@ -302,7 +302,7 @@ namespace Syncit.ViewModel
                     break;
 
                 case AuthorizationState.Initial:
-                    FooterVm.SetStatus(CommonResource.NotConnected, Visibility.Hidden, Visibility.Collapsed);
+                    FooterVm.SetStatus(string.Format(CommonResource.NotConnected, AccountVm.HostName), Visibility.Hidden, Visibility.Collapsed);
                     _itemSign.Text = CommonResource.SignInMenu;
                     _itemSendFile.Enabled = false;
                     Model.StateModel.Instance.SyncNowEnabled = false;
@@ -310,11 +310,11 @@ namespace Syncit.ViewModel
                     break;
 
                 case AuthorizationState.Failed:
-                    FooterVm.SetStatus(CommonResource.NotConnected, Visibility.Hidden, Visibility.Collapsed);
+                    FooterVm.SetStatus(string.Format(CommonResource.NotConnected, AccountVm.HostName), Visibility.Hidden, Visibility.Collapsed);
                     break;
 
                 case AuthorizationState.Expired:
-                    FooterVm.SetStatus(CommonResource.NotConnected, Visibility.Hidden, Visibility.Collapsed);
+                    FooterVm.SetStatus(string.Format(CommonResource.NotConnected, AccountVm.HostName), Visibility.Hidden, Visibility.Collapsed);
                     break;
             }
 

@@ -71,7 +71,8 @@ namespace Syncit.ViewModel
 
             // outside events subscription section
             _loginModule.AuthorizeEvent += OnLoginModuleAuthorizeEvent;
-            ComponentsFactory.Server.ConnectionStatusChanged += OnServerConnectionStatusChanged;
+            _loginModule.LoginModuleUiVM.WipeConfirmed += OnRemoteWipe;
+            ComponentsFactory.Server.ConnectionStatusChanged += PingFinished;
             ComponentsFactory.Configuration.AuthChanged += OnConfigurationAuthChanged;
             ComponentsFactory.Configuration.SyncFolderChanged += OnSyncFolderChanged;
             ComponentsFactory.Server.InvalidAccess += OnServerInvalidAccess;
@@ -79,6 +80,7 @@ namespace Syncit.ViewModel
             ComponentsFactory.Server.DisplayMessage += OnServerDisplayMessage;
             ComponentsFactory.Server.LogError += OnServerLogError;
             ComponentsFactory.Server.AuthorizationState += OnServerAuthorizationState;
+            ComponentsFactory.Server.AuthorizationState += OnAuthStateChanged;
             ComponentsFactory.Server.RetryingToConnect += OnServerRetryingToConnect;
             ComponentsFactory.Configuration.Loaded += OnConfigurationLoaded;
             ComponentsFactory.Logger.ErrorOccurred += OnLoggerErrorOccurred;
@@ -287,7 +289,7 @@ namespace Syncit.ViewModel
         private async void OnControllerDefaultSyncFolderSet()
         {
             var configuration = ComponentsFactory.Configuration;
-            var defaultSyncFolder = configuration.GetDefaultSyncFolder();
+            var defaultSyncFolder = configuration.DefaultSyncFolder;
 
             // A folder that is already verified is left unchanged. Otherwise the default folder is
             // accepted without checking if the user picked it, and is checked first if not.
@@ -560,16 +562,14 @@ namespace Syncit.ViewModel
                     // IsMigrated is copied only when that user has a drive letter.
                     var currentChosenUser = ComponentsFactory.UsersSignIns.GetChosenUserSignIn();
 
-                    if (currentChosenUser != null && currentChosenUser.DriveLetter != null)
+                    if (currentChosenUser != null && currentChosenUser.SecureContainerDriveLetter != null)
                     {
                         StateModel.Instance.IsMigrated = currentChosenUser.IsMigrated;
                     }
                 }
 
-                // If the configuration has a user but chosenUser is null, the Equals call throws a
-                // NullReferenceException. That exception is caught below, and only the heavy event
-                // subscriptions then follow.
-                if (ComponentsFactory.Configuration.User != null && !ComponentsFactory.Configuration.User.Equals(chosenUser.User)) //Prevent User and Login Race condition
+                // A configured user other than the chosen sign-in's is switched to that sign-in.
+                if (ComponentsFactory.Configuration.User != null && chosenUser != null && !ComponentsFactory.Configuration.User.Equals(chosenUser.User)) //Prevent User and Login Race condition
                 {
                     // Sync is disabled before the user and auth are switched, and the per-user
                     // files are loaded before the configuration reload, so no sync runs against a
@@ -577,7 +577,7 @@ namespace Syncit.ViewModel
                     StateModel.Instance.SyncEnabled = false;
 
                     ComponentsFactory.Configuration.User = chosenUser.User;
-                    ComponentsFactory.Configuration.Auth = chosenUser.Auth;
+                    ComponentsFactory.Configuration.Auth = chosenUser.Server;
 
                     SetApplicationDataFiles();
 
@@ -593,8 +593,8 @@ namespace Syncit.ViewModel
                     if (chosenUser != null && !chosenUser.IsMigrated)
                     {
                         ComponentsFactory.Configuration.User = chosenUser.User;
-                        ComponentsFactory.Configuration.Auth = chosenUser.Auth;
-                        ComponentsFactory.Configuration.SyncFolder = chosenUser.SyncFolder;
+                        ComponentsFactory.Configuration.Auth = chosenUser.Server;
+                        ComponentsFactory.Configuration.SyncFolder = chosenUser.LastSyncFolder;
                     }
 
                     SetApplicationDataFiles();
@@ -612,12 +612,12 @@ namespace Syncit.ViewModel
 
                         if (isAuthState)
                         {
-                            await ComponentsFactory.Server.HealthCheck();
+                            await ComponentsFactory.Server.Ping();
                         }
                     }
                     else
                     {
-                        await ComponentsFactory.Server.HealthCheck();
+                        await ComponentsFactory.Server.Ping();
                     }
                     _loginModule.GoForEndUserAuth(); // LOGIN FLOW!!!
                 }
@@ -875,7 +875,7 @@ namespace Syncit.ViewModel
             AccountVm.EditProxyClicked += SettingsVM_EditProxyClicked;
             AccountVm.SystemStartupCheckClicked += SettingsVM_SystemStartupCheckClicked;
             ComponentsFactory.SyncEngine.SyncStarted += SyncEngine_SyncStarted;
-            ComponentsFactory.SyncEngine.NewVersionExtracted += SyncEngineNewVersionExtracted;
+            ComponentsFactory.SyncEngine.NewVersionExtracted += OnNewVersionAvailableAction;
             ComponentsFactory.SyncEngine.DownloadNewVersion += SyncEngine_DownloadNewVersion;
             ComponentsFactory.SyncEngine.UnknownClientException += SyncEngineUnknownClientException;
             ComponentsFactory.SyncEngine.Conflict += SyncEngine_Conflict;
@@ -894,7 +894,7 @@ namespace Syncit.ViewModel
             ComponentsFactory.SyncEngine.SyncStopped += OnSyncEngineSyncStopped;
             ComponentsFactory.SyncEngine.SyncCompleted += OnSyncEngineSyncCompleted;
             ComponentsFactory.SyncEngine.FilesAdddedToSend += SyncEngine_FilesAdddedToSend;
-            ComponentsFactory.SyncEngine.AskToInstallNewVersion += SyncEngineAskToInstallNewVersion;
+            ComponentsFactory.SyncEngine.AskToInstallNewVersion += AskForUpdateAsync;
             ComponentsFactory.SyncEngine.NoNewVersionAvailable += SyncEngine_NoNewVersionAvailable;
             ComponentsFactory.SyncEngine.CheckForNewVersionMessage += SyncEngine_CheckForNewVersionMessage;
             ComponentsFactory.SyncEngine.FileTemporarilyUnavailableOnServer += SyncEngine_FileTemporarilyUnavailableOnServer;

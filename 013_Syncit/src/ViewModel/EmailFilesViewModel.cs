@@ -622,7 +622,7 @@ namespace Syncit.ViewModel
             args.Effects = DragDropEffects.Copy;
         }
 
-        static string AttachmentRestrictionsToCanText(AttachmentRestriction restriction)
+        internal static string AttachmentRestrictionsToCanText(AttachmentRestriction restriction)
         {
             string result = string.Empty;
             switch (restriction)

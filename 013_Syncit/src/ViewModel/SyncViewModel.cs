@@ -528,7 +528,7 @@ namespace Syncit.ViewModel
 
                     // A null result means the fetch failed. In that case the persisted folder list
                     // is used instead of the server data and is not reconciled against it.
-                    var topFolders = await ComponentsFactory.SyncEngine.GetTopFoldersRevInfos().ConfigureAwait(false);
+                    var topFolders = await ComponentsFactory.SyncEngine.GetTopFoldersRevInfos(true, false, System.Threading.CancellationToken.None).ConfigureAwait(false);
                     // topFolders can be null when exception is get
                     bool noChange = (topFolders == null);
 

@@ -1,0 +1,38 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Gallerel.Sync.Common;
+
+namespace Gallerel.Sync.V3Api
+{
+    /// <summary>
+    /// IServerFacade members SyncIt (013) calls.
+    /// </summary>
+    public partial class V3ApiProvider
+    {
+        public Task Connect() => Ping();
+
+        public Profile Profile => _profileData == null ? null : _v3Adapter.ToProfile(_profileData);
+
+        /// <summary>
+        /// The server has no call that changes the profile, so nothing is sent.
+        /// </summary>
+        public Task UpdateProfile(Profile profile, CommandSource commandSource)
+        {
+            Logger.WriteLine(Severity.Info, $"Profile change from {commandSource} is not sent: the server has no call for it");
+            return Task.CompletedTask;
+        }
+
+        public Task RevokeAsync() => Task.Run(() => Logout());
+
+        public Task HandleErrorCodes(string errorCode) => Task.Run(() => CheckAndHandleErrorInResponse(errorCode, false, true));
+
+        public void CancelPendingRequests()
+        {
+            var pending = _cancellationTokenSource;
+            _cancellationTokenSource = new CancellationTokenSource();
+            pending?.Cancel();
+        }
+
+        public string IssuedRefreshToken { get; set; }
+    }
+}
