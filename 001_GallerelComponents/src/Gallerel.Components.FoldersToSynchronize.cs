@@ -334,9 +334,7 @@ namespace Gallerel.Components
                 if (shouldSave)
                 {
                     Save();
-                    // Handlers receive null rather than the list, so they have to read
-                    // FoldersToSync themselves.
-                    FoldersToSyncUpdated?.Invoke(null);
+                    FoldersToSyncUpdated?.Invoke(FoldersToSync);
                 }
             }
             catch (IOException e)

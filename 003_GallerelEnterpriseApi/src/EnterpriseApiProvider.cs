@@ -396,7 +396,7 @@ namespace Gallerel.EnterpriseApi
                 requestData = new PostRequestData(
                     requestUri, RequestType.PostJson, "6", mail, cancellationToken);
                 var request = await RequestFactory.Instance.CreateRequest(requestData);
-                await request.GetResponseAsync();
+                request.GetSafeResponse();
                 // Data becomes true only once the response has been awaited without the callback
                 // ending early; a cancelled call returns the entity with Data still false.
                 e.Data = true;

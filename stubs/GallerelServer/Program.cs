@@ -125,7 +125,8 @@ app.MapGet("/oauth_callback.php", () => Results.Text("Signed in."));
 app.MapPost("/oauth/token", async (HttpRequest r) =>
 {
     // Desktop Edit's token refresh (002 FileProvider.Refresh) sends its values in the query and no body.
-    var f = r.ContentLength > 0 ? await r.ReadFormAsync() : new FormCollection(r.Query.ToDictionary(q => q.Key, q => q.Value));
+    var f = r.HasFormContentType ? await r.ReadFormAsync() : FormCollection.Empty;
+    if (f.Count == 0) f = new FormCollection(r.Query.ToDictionary(q => q.Key, q => q.Value));
     var grant = f["grant_type"].ToString();
     var granted = grant == "authorization_code" ? codes.TryRemove(f["code"].ToString(), out _)
         : grant == "refresh_token" && refresh.TryRemove(f["refresh_token"].ToString(), out _);

@@ -106,9 +106,10 @@ namespace Gallerel.Tests
         }
 
         [Fact]
-        public void StatusAnswers()
+        public void RequestsAnswerWithoutQueryAndKeepValuesAsSent()
         {
             Assert.Equal("{\"running\":true,\"version\":\"1\"}", Call("GET", "status"));
+            Assert.Contains("\"AbC==\":{", Call("GET", $"progress?host={StubServerFixture.Host}&fileId=AbC=="));
         }
 
         [Fact]

@@ -70,14 +70,19 @@ namespace Gallerel.Tests
             return id;
         }
 
-        static int ServerFile(int folderId, string name, string text)
+        static string ScratchFile(string text, string name = "file.txt")
         {
             var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_scratch, Guid.NewGuid().ToString("N"))).FullName, name);
             File.WriteAllText(path, text);
-            return _api.UploadFileToFolderAsync(path, folderId, new Progress<int>()).Result.Data.Id;
+            return path;
         }
 
-        /// <summary>What the server holds below the top folder: "path" (folders) or "path=text" (files).</summary>
+        static int ServerFile(int folderId, string name, string text)
+        {
+            return _api.UploadFileToFolderAsync(ScratchFile(text, name), folderId, new Progress<int>()).Result.Data.Id;
+        }
+
+        /// <summary>What the server holds in the top folder: folder paths, and "name=text" for files.</summary>
         static string[] ServerTree(int topFolder)
         {
             using (var client = new WebClient())
@@ -88,7 +93,7 @@ namespace Gallerel.Tests
                 client.Headers["Authorization"] = "Bearer " + _server.AccessToken;
                 var files = reply["payload"]["files"].Select(f => (string)f["name"] + "=" + Encoding.UTF8.GetString(
                     client.DownloadData($"https://{StubServerFixture.Host}/rest/files/{f["fileId"]}/content")));
-                return folders.Concat(files).OrderBy(x => x).ToArray();
+                return folders.Concat(files).OrderBy(x => x, StringComparer.Ordinal).ToArray();
             }
         }
 
@@ -144,10 +149,12 @@ namespace Gallerel.Tests
             var top = TopFolder(name);
             await _engine.SyncNow();
 
-            File.WriteAllText(Local(name, "new.txt"), "made here");
+            // New files are moved in: Mono may report a written file's Changed before its Created.
             Directory.CreateDirectory(Local(name, "made"));
+            WaitFor(() => ServerTree(top).Contains(name + "/made"));
+            File.Move(ScratchFile("made here"), Local(name, "new.txt"));
             WaitFor(() => ServerTree(top).SequenceEqual(new[] { name, name + "/made", "new.txt=made here" }));
-            File.WriteAllText(Local(name, "made", "inner.txt"), "inner");
+            File.Move(ScratchFile("inner"), Local(name, "made", "inner.txt"));
             WaitFor(() => ServerTree(top).Contains("inner.txt=inner"));
 
             File.WriteAllText(Local(name, "new.txt"), "changed here");
@@ -160,6 +167,68 @@ namespace Gallerel.Tests
             File.Move(Local(name, "renamed.txt"), Local(name, "made.2", "renamed.txt"));
             File.Delete(Local(name, "made.2", "inner.txt"));
             WaitFor(() => ServerTree(top).SequenceEqual(new[] { name, name + "/made.2", "renamed.txt=changed here" }));
+        }
+
+        [Fact]
+        public async Task StopEndsTheQueueUntilSyncStartsAgain()
+        {
+            var name = "Stop" + Guid.NewGuid().ToString("N");
+            var top = TopFolder(name);
+            await _engine.SyncNow();
+
+            await _engine.Stop(StopSyncReason.UserStoppedSync);
+            Thread.Sleep(2000);
+            File.WriteAllText(Local(name, "late.txt"), "late");
+            Thread.Sleep(5000);
+            Assert.DoesNotContain("late.txt=late", ServerTree(top));
+
+            await _engine.StartSync();
+            WaitFor(() => ServerTree(top).Contains("late.txt=late"));
+        }
+
+        [Fact]
+        public async Task ConflictIsResolvedByUploadOrByDownload()
+        {
+            var name = "Conflict" + Guid.NewGuid().ToString("N");
+            var top = TopFolder(name);
+            ServerFile(top, "up.txt", "server");
+            ServerFile(top, "down.txt", "server");
+            await _engine.SyncNow();
+            var conflicts = new System.Collections.Concurrent.ConcurrentDictionary<string, ConflictQueueItem>();
+            Action<ConflictQueueItem> onConflict = c => conflicts[Path.GetFileName(c.FullFilePath)] = c;
+            _engine.Conflict += onConflict;
+
+            Thread.Sleep(1100); // the server's times are in whole seconds
+            ServerFile(top, "up.txt", "server edit");
+            ServerFile(top, "down.txt", "server edit");
+            File.WriteAllText(Local(name, "up.txt"), "local edit");
+            File.WriteAllText(Local(name, "down.txt"), "local edit");
+            await _engine.SyncNow();
+            _engine.Conflict -= onConflict;
+            conflicts["up.txt"].ConflictResolution = ConflictResolution.Upload;
+            conflicts["down.txt"].ConflictResolution = ConflictResolution.Download;
+            await _engine.ResolveConflict(conflicts["up.txt"], CancellationToken.None);
+            await _engine.ResolveConflict(conflicts["down.txt"], CancellationToken.None);
+
+            Assert.Equal(new[] { name, "down.txt=server edit", "up.txt=local edit" }, ServerTree(top));
+            Assert.Equal("server edit", File.ReadAllText(Local(name, "down.txt")));
+            Assert.Equal("local edit", File.ReadAllText(Local(name, "up.txt")));
+        }
+
+        [Fact]
+        public async Task FilesTheRulesExcludeAreNotSent()
+        {
+            var name = "Rules" + Guid.NewGuid().ToString("N");
+            var top = TopFolder(name);
+            await _engine.SyncNow();
+
+            foreach (var excluded in new[] { "~$draft.docx", "scratch.tmp", "desktop.ini", "link.lnk" })
+                File.WriteAllText(Local(name, excluded), "x");
+            File.Move(ScratchFile("kept"), Local(name, "kept.txt"));
+            WaitFor(() => ServerTree(top).Contains("kept.txt=kept"));
+            await _engine.SyncNow();
+
+            Assert.Equal(new[] { name, "kept.txt=kept" }, ServerTree(top));
         }
     }
 }
