@@ -127,8 +127,9 @@ namespace Gallerel.Sync.Engine
             {
                 // Enumerates a snapshot of the whole queue to reach the last item, so the cost
                 // grows with queue length. Another thread may enqueue after the snapshot is taken.
-                var recentItem = _actionQueue.Last(i => true);
-                if (recentItem.Action == action && recentItem.FullPath.Equals(fullPath))
+                // The queue may have been emptied by the handler thread since the check above.
+                var recentItem = _actionQueue.LastOrDefault();
+                if (recentItem != null && recentItem.Action == action && recentItem.FullPath.Equals(fullPath))
                 {
                     _logger.WriteLine(Severity.Debug, string.Format("Same Action {0} at tail for the {1}", recentItem, fullPath));
                     return true;

@@ -150,9 +150,8 @@ namespace Gallerel.Tests
             await _engine.SyncNow();
 
             // New files are moved in: Mono may report a written file's Changed before its Created.
-            Directory.CreateDirectory(Local(name, "made"));
-            WaitFor(() => ServerTree(top).Contains(name + "/made"));
             File.Move(ScratchFile("made here"), Local(name, "new.txt"));
+            Directory.CreateDirectory(Local(name, "made"));
             WaitFor(() => ServerTree(top).SequenceEqual(new[] { name, name + "/made", "new.txt=made here" }));
             File.Move(ScratchFile("inner"), Local(name, "made", "inner.txt"));
             WaitFor(() => ServerTree(top).Contains("inner.txt=inner"));
