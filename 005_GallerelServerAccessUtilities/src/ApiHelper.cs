@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Threading;
 using Gallerel.Sync.Common;
+using Gallerel.Utilities.Network;
 using Newtonsoft.Json;
 
 namespace Gallerel.ServerAccessUtilities
@@ -47,25 +48,7 @@ namespace Gallerel.ServerAccessUtilities
             request.Method = data.Method;
             request.ContentType = data.ContentType;
             request.UserAgent = data.UserAgent;
-            var proxy = data.Proxy ?? Proxy;
-            if (proxy != null)
-            {
-                switch (proxy.Type)
-                {
-                    case ProxyType.None:
-                        request.Proxy = null;
-                        break;
-                    case ProxyType.Manual:
-                        request.Proxy = new WebProxy(proxy.Address + (string.IsNullOrEmpty(proxy.Port) ? "" : ":" + proxy.Port), true);
-                        break;
-                }
-
-                if (proxy.UseAuth && request.Proxy != null)
-                {
-                    request.Proxy.Credentials = new NetworkCredential(proxy.UserName, proxy.Password);
-                }
-            }
-
+            Helper.SetProxy(request, data.Proxy ?? Proxy);
             cancellationTokenSource?.Token.Register(request.Abort);
             return request;
         }

@@ -61,8 +61,9 @@ namespace Gallerel.Sync.Engine
         public async Task Start(CancellationTokenSource cancellationTokenSource)
         {
             // Start runs only once. A second call while a background task exists changes neither
-            // the token source nor the task.
-            if(null == BackgroundTask)
+            // the token source nor the task. A loop that ended (its token was cancelled by the
+            // engine's stop on a lost connection) is started again.
+            if(null == BackgroundTask || BackgroundTask.IsCompleted)
             {
                 CancellationTokenSource = cancellationTokenSource;
                 await Start();
@@ -71,7 +72,7 @@ namespace Gallerel.Sync.Engine
 
         public override async Task Start()
         {
-            if (null == BackgroundTask)
+            if (null == BackgroundTask || BackgroundTask.IsCompleted)
             {
                 await Start(async () => await ProcessActionQueue(CancellationTokenSource.Token));
             }

@@ -888,7 +888,7 @@ namespace Gallerel.Sync.Engine
 #endif
         public void CheckForUpdate(bool calledByUser)
         {
-            CheckForUpdate((object)calledByUser);
+            Task.Run(() => CheckForUpdate((object)calledByUser));
         }
 
         public bool NotSyncableFilesContains(ReasonNotToSync reasonNotToSync, string path)

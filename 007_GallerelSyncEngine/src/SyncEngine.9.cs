@@ -160,9 +160,17 @@ namespace Gallerel.Sync.Engine
 				CancellationTokenSource = new CancellationTokenSource();
 				await _actionQueueManager.Start(CancellationTokenSource);
 				await SyncNowThread(CancellationTokenSource.Token);
-				await Start(SyncLoop, CancellationTokenSource.Token);
+				// Stop drops the task but the loop goes on polling, so one is started only when
+				// none runs.
+				if (_syncLoopTask == null || _syncLoopTask.IsCompleted)
+				{
+					await Start(SyncLoop, CancellationTokenSource.Token);
+					_syncLoopTask = BackgroundTask;
+				}
 			}
 		}
+
+		private Task _syncLoopTask;
 
 		public async Task SyncNowThread(CancellationToken cancellationToken)
 		{

@@ -156,6 +156,7 @@ namespace Gallerel.Sync.Engine
         private async void ServerFacadeConnectionStatusChanged(ConnectivityStatus pingResult, bool isSleeping)
         {
             _connectivityStatus = pingResult;
+            OnConnectivityStatusChanged(pingResult);
 
             try
             {

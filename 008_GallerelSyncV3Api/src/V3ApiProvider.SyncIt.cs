@@ -9,7 +9,11 @@ namespace Gallerel.Sync.V3Api
     /// </summary>
     public partial class V3ApiProvider
     {
-        public Task Connect() => Ping();
+        /// <summary>
+        /// Pings, unless a ping is in progress: its health check raises RetryingToConnect, whose
+        /// handler connects again, so pinging there would never end.
+        /// </summary>
+        public Task Connect() => PingLock.IsHeld ? Task.CompletedTask : Ping();
 
         public Profile Profile => _profileData == null ? null : _v3Adapter.ToProfile(_profileData);
 
@@ -22,7 +26,11 @@ namespace Gallerel.Sync.V3Api
             return Task.CompletedTask;
         }
 
-        public Task RevokeAsync() => Task.Run(() => Logout());
+        public Task RevokeAsync() => Task.Run(() =>
+        {
+            Logout();
+            AuthState = Common.AuthorizationState.NotAuthorized;
+        });
 
         public Task HandleErrorCodes(string errorCode) => Task.Run(() => CheckAndHandleErrorInResponse(errorCode, false, true));
 

@@ -37,7 +37,7 @@ namespace Gallerel.Sync.V3Api
                     // returns without contacting the server and leaves ConnectionStatus as it was.
                     if (!string.IsNullOrEmpty(SyncConfig.Auth) && !_pingCallsSuspended)
                     {
-                        var networkAvailability = await _connectivityManager.GetConnectivityStatus(SyncConfig.Auth);
+                        var networkAvailability = await _connectivityManager.GetConnectivityStatus(SyncConfig.Auth, ApiHelper.Proxy);
                         // Processing the result runs on a thread-pool thread while the lock is
                         // still held, so the next ping cannot start until the status has been
                         // applied.

@@ -18,7 +18,7 @@ namespace Gallerel.Utilities
         private readonly int _secondsBetweenAttempts;
         private readonly int _numberOfAttempts;
         private readonly Action<string> _logMessage;
-        private string _url;
+        private string _url, _host;
 
         public event Action<int> Retrying = delegate { };
         public event Action<Exception> ExceptionOccurred = delegate { };
@@ -54,12 +54,13 @@ namespace Gallerel.Utilities
         /// <summary>
         /// EventAboutLanAppeared when the host answers (any HTTP status), EventAboutAuthenticationIssue
         /// when a proxy asks for credentials, else EventAboutLanRemoved. The URL is made from the
-        /// first host given and kept until ResetUrl.
+        /// host given and kept until ResetUrl or another host. The probe goes through the proxy given.
         /// </summary>
-        public async Task<ConnectivityStatus> GetConnectivityStatus(string host)
+        public async Task<ConnectivityStatus> GetConnectivityStatus(string host, InternetProxy proxy = null)
         {
-            if (_url == null)
+            if (_url == null || _host != host)
             {
+                _host = host;
                 _url = Uri.UriSchemeHttps + Uri.SchemeDelimiter + host + "/";
             }
 
@@ -70,6 +71,7 @@ namespace Gallerel.Utilities
                     var request = WebRequest.CreateHttp(_url);
                     request.Method = "HEAD";
                     request.Timeout = 5000;
+                    Network.Helper.SetProxy(request, proxy);
                     using (await Task.Run(() => request.GetResponse()))
                     {
                     }

@@ -4,6 +4,9 @@
 // localhost made at start, whose public part is written as localhost.pem and localhost.cer to the certificate
 // folder. Files are stored in <data>/files/<id>; ids, MD5 fingerprints and tokens are issued here. State other
 // than the files lives in memory. It knows no licence and reports none as valid.
+// A remote wipe is ordered with POST /stub/wipe, which answers the order's token: from then on every signed-in acfs
+// and rest call answers with the wipe error, until a device confirms with that token (PATCH
+// /rest/devices/me/actions/wipe, Bearer token); a confirmation with another token is refused.
 // Start: dotnet stubs/GallerelServer/bin/GallerelServer.dll [--port 443] [--data DIR] [--certs DIR]
 //        (or the variables GALLEREL_STUB_PORT, GALLEREL_STUB_DATA, GALLEREL_STUB_CERTS).
 using System.Collections.Concurrent;
@@ -54,6 +57,7 @@ var codes = new ConcurrentDictionary<string, bool>();
 var access = new ConcurrentDictionary<string, bool>();
 var refresh = new ConcurrentDictionary<string, bool>();
 var mails = new List<object>();
+string wipeToken = null;
 var mimes = new FileExtensionContentTypeProvider();
 var creator = new { userId = 1, name = Email };
 var owner = new { roleId = 5, rights = 0L, name = "Owner" };
@@ -149,6 +153,12 @@ void Acfs(string path, Func<IFormCollection, IResult> handle) =>
         var f = r.HasFormContentType ? await r.ReadFormAsync() : FormCollection.Empty;
         if (!access.ContainsKey(f["access_token"].ToString()))
             return AcfsError(path, 91, "Invalid access token", 401);
+        if (wipeToken is { } wipe)
+            return Results.Json(new
+            {
+                error = 1,
+                payload = new { code = 91, msg = "Remote wipe", param = "", method = "/v3/acfs" + path, remote_wipe_users = new[] { Email }, remote_wipe_token = wipe }
+            }, statusCode: 401);
         lock (gate) return handle(f);
     });
 Acfs("/account/logout", f => { access.TryRemove(f["access_token"].ToString(), out _); return Results.Json(new { error = 0 }); });
@@ -215,12 +225,23 @@ Acfs("/folders/move", f =>
 });
 
 // The wipe confirmation carries the remote-wipe token, not an access token.
-app.MapMethods("/rest/devices/me/actions/wipe", new[] { "PATCH" }, () => Results.NoContent());
+app.MapMethods("/rest/devices/me/actions/wipe", new[] { "PATCH" }, (HttpRequest r) =>
+{
+    if (wipeToken == null || r.Headers.Authorization.ToString() != "Bearer " + wipeToken)
+        return RestError(401, "ERR_AUTH_UNAUTHORIZED", "Invalid wipe token");
+    wipeToken = null;
+    return Results.NoContent();
+});
+// Stub only: orders a remote wipe of the user's devices; the answer is the order's token.
+app.MapPost("/stub/wipe", () => Results.Text(wipeToken = NewToken()));
 
 // The rest/... calls (003 EnterpriseApiProvider): Bearer access token; errors as {"errors":[...]}.
 var rest = app.MapGroup("/rest").AddEndpointFilter(async (c, next) =>
-    access.ContainsKey(c.HttpContext.Request.Headers.Authorization.ToString().Replace("Bearer ", ""))
-        ? await next(c) : RestError(401, "ERR_AUTH_UNAUTHORIZED", "Invalid access token"));
+    !access.ContainsKey(c.HttpContext.Request.Headers.Authorization.ToString().Replace("Bearer ", ""))
+        ? RestError(401, "ERR_AUTH_UNAUTHORIZED", "Invalid access token")
+        : wipeToken is { } wipe
+            ? Results.Json(new { errors = new[] { new { code = "ERR_REMOTE_WIPE", message = "Remote wipe", remoteWipeToken = wipe, remoteWipeUsers = new[] { Email } } } }, statusCode: 401)
+            : await next(c));
 rest.MapGet("/users/me", () => Results.Json(User()));
 rest.MapGet("/users/{id:int}", (int id) => id == 1 ? Results.Json(User()) : RestError(404, "ERR_ENTITY_NOT_FOUND", "User not found"));
 rest.MapGet("/folders/{id:int}", (int id) => Live(id, true) is { } n ? Results.Json(RestFolder(n)) : NotFound(id));

@@ -1,7 +1,7 @@
 // Stand-in for FsStorageManager of Gallerel.FSSync, which registers the Explorer shell extension
 // on the sync folder and can't be had. It keeps the registered folder's setting and registers
 // nothing in Explorer.
-namespace Syncit
+namespace Gallerel.FSSync
 {
     using System.Threading.Tasks;
 

@@ -1,7 +1,7 @@
 // Stand-in for the overlay-icon pipe server of Gallerel.FSSync (the Explorer shell extension),
 // which can't be had. It answers a file path, one line per connection, with the engine's icon
 // state for it: "synced", "inprocess", "notsynced" or "none".
-namespace Syncit
+namespace Gallerel.FSSync.Common
 {
     using System.IO;
     using System.IO.Pipes;

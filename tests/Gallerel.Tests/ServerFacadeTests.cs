@@ -60,13 +60,28 @@ namespace Gallerel.Tests
         }
 
         [Fact]
-        public void TokenIsIssuedAndLogoutRevokesIt()
+        public async Task TokenIsIssuedAndRevokeSignsOut()
         {
             Assert.True(_server.ConnectedToServerAndAuthorized);
+            var states = new System.Collections.Generic.List<AuthorizationState>();
+            _server.AuthorizationState += states.Add;
 
-            _server.Logout();
+            await _server.RevokeAsync();
 
             Assert.Contains("ERR_AUTH_UNAUTHORIZED", Rest("users/me"));
+            Assert.Equal(AuthorizationState.NotAuthorized, Assert.Single(states));
+        }
+
+        [Fact]
+        public async Task ConnectFromTheRetryHandlerDoesNotPingWithoutEnd()
+        {
+            var retries = 0;
+            _server.RetryingToConnect += attempt => { retries++; _server.Connect(); };
+
+            await _server.Connect();
+            Thread.Sleep(3000);
+
+            Assert.Equal(1, retries);
         }
 
         [Fact]
@@ -164,13 +179,28 @@ namespace Gallerel.Tests
         }
 
         [Fact]
-        public void RemoteWipeCodeRaisesTheWipe()
+        public async Task WipeOrderedOnTheServerReachesTheClientUntilConfirmed()
         {
             string wipeToken = null;
             _server.WipeAction += token => wipeToken = token;
+            await _server.GetTopFolders(false, CancellationToken.None);
+            string order;
+            using (var client = new WebClient())
+                order = client.UploadString($"https://{StubServerFixture.Host}/stub/wipe", "");
 
-            Assert.True(_server.CheckAndHandleErrorInResponse("{\"error\":1,\"payload\":{\"code\":91,\"remote_wipe_users\":[\"user@localhost\"],\"remote_wipe_token\":\"w1\"}}", false, true));
-            Assert.Equal("w1", wipeToken);
+            await _server.GetTopFolders(false, CancellationToken.None);
+            Assert.Equal(order, wipeToken);
+
+            _server.ConfirmWipe("another token");
+            wipeToken = null;
+            await _server.GetTopFolders(false, CancellationToken.None);
+            Assert.Equal(order, wipeToken);
+
+            _server.ConfirmWipe(order);
+            wipeToken = null;
+            var top = await _server.GetTopFolders(false, CancellationToken.None);
+            Assert.Null(wipeToken);
+            Assert.NotNull(top);
         }
 
         class Message : IMessage

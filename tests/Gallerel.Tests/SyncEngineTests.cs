@@ -25,6 +25,8 @@ namespace Gallerel.Tests
         static ISyncEngine _engine;
         static IFoldersToSync _folders;
         static IServerFacade _server;
+        static IConfiguration _configuration;
+        static string _log;
         static EnterpriseApiProvider _api;
         static string _syncFolder, _scratch;
         static int _baseDir;
@@ -35,11 +37,12 @@ namespace Gallerel.Tests
             var folder = TestComponents.NewFolder();
             _scratch = Directory.CreateDirectory(Path.Combine(folder, "scratch")).FullName;
             _syncFolder = Directory.CreateDirectory(Path.Combine(folder, "bridafen")).FullName;
-            var configuration = TestComponents.Configuration(folder);
+            var configuration = _configuration = TestComponents.Configuration(folder);
             configuration.Auth = StubServerFixture.Host;
             configuration.User = "1";
             configuration.SyncFolder = _syncFolder;
             var logger = TestComponents.Logger(configuration, folder);
+            _log = Path.Combine(folder, "bridafenLog.log");
             var brandable = new TestComponents.Brandable();
             var signIns = TestComponents.Create<IUsersSignIns>(configuration, logger, Path.Combine(folder, "bridafen.User'sSignIns.rec"));
             signIns.AddAndSave(new UserSignIn("1", StubServerFixture.Host, true));
@@ -183,6 +186,45 @@ namespace Gallerel.Tests
 
             await _engine.StartSync();
             WaitFor(() => ServerTree(top).Contains("late.txt=late"));
+        }
+
+        [Fact]
+        public async Task LostConnectionStopsTheEngineUntilSyncStartsAgain()
+        {
+            var name = "Offline" + Guid.NewGuid().ToString("N");
+            var top = TopFolder(name);
+            await _engine.SyncNow();
+
+            // The facade loses the server when its probe can't reach it.
+            var token = _server.AccessToken;
+            _configuration.Auth = "localhost:1";
+            await _server.Ping();
+            Assert.Equal(ConnectivityStatus.EventAboutLanRemoved, _server.ConnectionStatus);
+            _configuration.Auth = StubServerFixture.Host;
+            _server.AccessToken = token;
+            await _server.Ping();
+            File.Move(ScratchFile("offline"), Local(name, "late.txt"));
+            Thread.Sleep(5000);
+            Assert.DoesNotContain("late.txt=offline", ServerTree(top));
+
+            await _engine.StartSync();
+            WaitFor(() => ServerTree(top).Contains("late.txt=offline"));
+            File.Move(ScratchFile("queued"), Local(name, "queued.txt"));
+            WaitFor(() => ServerTree(top).Contains("queued.txt=queued"));
+        }
+
+        [Fact]
+        public async Task SecondStartLeavesOneSyncLoop()
+        {
+            int Polls() => File.ReadAllLines(_log).Count(l => l.Contains("Begin Single List Poll"));
+            await _engine.StartSync();
+            var polls = Polls();
+
+            await _engine.Start();
+            await _engine.Start();
+            Thread.Sleep(3000);
+
+            Assert.InRange(Polls() - polls, 0, 1);
         }
 
         [Fact]

@@ -58,6 +58,20 @@ namespace Gallerel.Tests
         }
 
         [Fact]
+        public void FirstFolderChangeReportsTheConfiguredFolder()
+        {
+            var configured = Path.Combine(TestComponents.NewFolder(), "bridafen");
+            ComponentsFactory.Configuration.SyncFolder = configured;
+            var state = new StateModel();
+            string oldFolder = null;
+            state.SyncFolderUpdated += (previous, chosen) => oldFolder = previous;
+
+            state.SyncFolder = Path.Combine(TestComponents.NewFolder(), "bridafen");
+
+            Assert.Equal(configured, oldFolder);
+        }
+
+        [Fact]
         public void SyncIsReadyOnlyWhenSignedInEnabledAndVerified()
         {
             var state = new StateModel { IsUserAuthorized = true, SyncFolderMessage = null };

@@ -39,7 +39,9 @@ namespace Gallerel.Tests
 
         public static IConfiguration Configuration(string folder)
         {
-            return Create<IConfiguration>(new Brandable(), Path.Combine(folder, "bridafen.config"));
+            var configuration = Create<IConfiguration>(new Brandable(), Path.Combine(folder, "bridafen.config"));
+            configuration.SecondsToWaitForNetwork = 2;
+            return configuration;
         }
 
         public static ILogger Logger(IConfiguration configuration, string folder)

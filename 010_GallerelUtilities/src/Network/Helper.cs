@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
+using Gallerel.Sync.Common;
 
 namespace Gallerel.Utilities.Network
 {
@@ -23,6 +25,33 @@ namespace Gallerel.Utilities.Network
             {
                 var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + adapter));
                 return string.Concat(hash.Select(b => b.ToString("x2")));
+            }
+        }
+
+        /// <summary>
+        /// Sends the request through the proxy the settings name: none, the system's (Auto) or
+        /// the given address, with the credentials when it asks for them.
+        /// </summary>
+        public static void SetProxy(HttpWebRequest request, InternetProxy proxy)
+        {
+            if (proxy == null)
+            {
+                return;
+            }
+
+            switch (proxy.Type)
+            {
+                case ProxyType.None:
+                    request.Proxy = null;
+                    break;
+                case ProxyType.Manual:
+                    request.Proxy = new WebProxy(proxy.Address + (string.IsNullOrEmpty(proxy.Port) ? "" : ":" + proxy.Port), true);
+                    break;
+            }
+
+            if (proxy.UseAuth && request.Proxy != null)
+            {
+                request.Proxy.Credentials = new NetworkCredential(proxy.UserName, proxy.Password);
             }
         }
     }

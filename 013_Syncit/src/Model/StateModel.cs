@@ -90,14 +90,17 @@ namespace Syncit.Model
             get { return IsUserAuthorized ? Visibility.Visible : Visibility.Collapsed; }
         }
 
+        /// <summary>
+        /// The configured sync folder until one is chosen.
+        /// </summary>
         public string SyncFolder
         {
-            get { return _syncFolder; }
+            get { return _syncFolder ?? ComponentsFactory.Configuration.SyncFolder; }
             set
             {
-                if (_syncFolder != value)
+                if (SyncFolder != value)
                 {
-                    var oldFolder = _syncFolder;
+                    var oldFolder = SyncFolder;
                     _syncFolder = value;
                     SyncFolderUpdated(oldFolder, value);
                 }

@@ -25,6 +25,23 @@ namespace Syncit.View
                 viewModel.AddToAttachment(fileNames);
         }
 
+        // Files dropped on the window go to the view model's drag commands.
+        private void OnPreviewDragOver(object sender, DragEventArgs e)
+        {
+            RunDragCommand((DataContext as EmailFilesViewModel)?.PreviewDragOverCommand, e);
+        }
+
+        private void OnDrop(object sender, DragEventArgs e)
+        {
+            RunDragCommand((DataContext as EmailFilesViewModel)?.DropCommand, e);
+        }
+
+        private static void RunDragCommand(System.Windows.Input.ICommand command, DragEventArgs e)
+        {
+            if (command != null && command.CanExecute(e))
+                command.Execute(e);
+        }
+
         private void OnClosing(object sender, CancelEventArgs e)
         {
             var viewModel = DataContext as EmailFilesViewModel;

@@ -47,6 +47,11 @@ namespace Syncit.ViewModel
             set
             {
                 _hostName = value;
+                // A server typed while signed out is the one the sign-in item connects to.
+                if (!StateModel.Instance.IsUserAuthorized)
+                {
+                    ComponentsFactory.Configuration.Auth = (value ?? string.Empty).ToLowerRemoveSpaces();
+                }
                 RaisePropertyChanged();
             }
         }

@@ -91,7 +91,7 @@ namespace Syncit.ViewModel
                 AccountVm.EditProxyClicked -= SettingsVM_EditProxyClicked;
                 AccountVm.SystemStartupCheckClicked -= SettingsVM_SystemStartupCheckClicked;
                 ComponentsFactory.SyncEngine.SyncStarted -= SyncEngine_SyncStarted;
-                ComponentsFactory.SyncEngine.NewVersionExtracted -= OnNewVersionAvailableAction;
+                ComponentsFactory.SyncEngine.NewVersionExtracted -= OnNewVersionExtracted;
                 ComponentsFactory.SyncEngine.DownloadNewVersion -= SyncEngine_DownloadNewVersion;
                 ComponentsFactory.SyncEngine.UnknownClientException -= SyncEngineUnknownClientException;
                 ComponentsFactory.SyncEngine.Conflict -= SyncEngine_Conflict;

@@ -512,7 +512,7 @@ namespace Syncit.ViewModel
 			var itemLog = new MenuItem {Text = CommonResource.ItemLog};
 			itemLog.Click += itemLog_Click;
             _itemSign = new MenuItem { Text = CommonResource.SignOutMenu };
-            _itemSign.Click += itemSign_Click;
+            _itemSign.Click += (sender, e) => OnLogInItem();
 
 			// Sync Now starts disabled; the sync completed and stopped handlers turn it on.
 			_syncNowMenuItem = new MenuItem

@@ -294,7 +294,7 @@ namespace Syncit.ViewModel
                         if (Application.Current == null)
                             return;
 
-                        CallAuthorize();
+                        SignIn(ComponentsFactory.UsersSignIns.GetCurrentUserSignIn());
                         // DesktopEditProvider.Start runs on a thread-pool thread so the UI thread
                         // is not blocked while it starts.
                         await Task.Run(() => ComponentsFactory.DesktopEditProvider.Start());

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
+using Gallerel.FSSync;
 using Gallerel.Sync.Common;
 using Syncit.Model;
 using Syncit.MVVMCore;
@@ -37,6 +38,15 @@ namespace Syncit.ViewModel
         private void Restart()
         {
             StartSyncit.ReturnCode = 2;
+        }
+
+        /// <summary>
+        /// The engine extracts a new version on the download's thread; the restart closes windows,
+        /// so it runs on the UI thread.
+        /// </summary>
+        private void OnNewVersionExtracted(string newVersion)
+        {
+            Application.Current?.Dispatcher.Invoke(() => OnNewVersionAvailableAction(newVersion));
         }
 
         private void OnClose()

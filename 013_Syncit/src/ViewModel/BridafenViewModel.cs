@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using Gallerel.FSSync;
+using Gallerel.FSSync.Common;
 using Gallerel.L10N.StringRepository;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.Sync.Common;
@@ -875,7 +877,7 @@ namespace Syncit.ViewModel
             AccountVm.EditProxyClicked += SettingsVM_EditProxyClicked;
             AccountVm.SystemStartupCheckClicked += SettingsVM_SystemStartupCheckClicked;
             ComponentsFactory.SyncEngine.SyncStarted += SyncEngine_SyncStarted;
-            ComponentsFactory.SyncEngine.NewVersionExtracted += OnNewVersionAvailableAction;
+            ComponentsFactory.SyncEngine.NewVersionExtracted += OnNewVersionExtracted;
             ComponentsFactory.SyncEngine.DownloadNewVersion += SyncEngine_DownloadNewVersion;
             ComponentsFactory.SyncEngine.UnknownClientException += SyncEngineUnknownClientException;
             ComponentsFactory.SyncEngine.Conflict += SyncEngine_Conflict;
