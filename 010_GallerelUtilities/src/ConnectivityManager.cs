@@ -18,7 +18,6 @@ namespace Gallerel.Utilities
         private readonly int _secondsBetweenAttempts;
         private readonly int _numberOfAttempts;
         private readonly Action<string> _logMessage;
-        private string _url, _host;
 
         public event Action<int> Retrying = delegate { };
         public event Action<Exception> ExceptionOccurred = delegate { };
@@ -54,21 +53,17 @@ namespace Gallerel.Utilities
         /// <summary>
         /// EventAboutLanAppeared when the host answers (any HTTP status), EventAboutAuthenticationIssue
         /// when a proxy asks for credentials, else EventAboutLanRemoved. The URL is made from the
-        /// host given and kept until ResetUrl or another host. The probe goes through the proxy given.
+        /// host given at each probe. The probe goes through the proxy given.
         /// </summary>
         public async Task<ConnectivityStatus> GetConnectivityStatus(string host, InternetProxy proxy = null)
         {
-            if (_url == null || _host != host)
-            {
-                _host = host;
-                _url = Uri.UriSchemeHttps + Uri.SchemeDelimiter + host + "/";
-            }
+            var url = Uri.UriSchemeHttps + Uri.SchemeDelimiter + host + "/";
 
             for (var attempt = 1; ; attempt++)
             {
                 try
                 {
-                    var request = WebRequest.CreateHttp(_url);
+                    var request = WebRequest.CreateHttp(url);
                     request.Method = "HEAD";
                     request.Timeout = 5000;
                     Network.Helper.SetProxy(request, proxy);
@@ -100,7 +95,7 @@ namespace Gallerel.Utilities
                     }
 
                     IsRetryingToConnect = true;
-                    _logMessage($"{_url} not reached (attempt {attempt}): {e.Message}");
+                    _logMessage($"{url} not reached (attempt {attempt}): {e.Message}");
                     Retrying(attempt);
                     IsSleeping = true;
                     await Task.Delay(TimeSpan.FromSeconds(_secondsBetweenAttempts));
@@ -109,9 +104,11 @@ namespace Gallerel.Utilities
             }
         }
 
+        /// <summary>
+        /// Nothing is kept between probes: each makes its URL from the host it is given.
+        /// </summary>
         public void ResetUrl()
         {
-            _url = null;
         }
     }
 }
