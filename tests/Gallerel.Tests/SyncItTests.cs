@@ -1,6 +1,9 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using Gallerel.Utilities.Reflection;
+using Microsoft.CSharp;
 using Syncit;
 using Syncit.MessagesQueuing;
 using Syncit.Model;
@@ -69,6 +72,38 @@ namespace Gallerel.Tests
             state.SyncFolder = Path.Combine(TestComponents.NewFolder(), "bridafen");
 
             Assert.Equal(configured, oldFolder);
+        }
+
+        // Makes the engine as SyncIt does (the map, then ComponentsFactory) and ends at once.
+        private const string EngineOnly = @"
+class P {
+    static void Main(string[] args) {
+        Gallerel.Utilities.Reflection.ComponentLoader.Load(System.IO.Path.Combine(args[0], ""Components.xml.dll""));
+        var factory = System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(args[0], ""SyncIt.exe"")).GetType(""Syncit.ComponentsFactory"");
+        System.Console.Write(factory.GetProperty(""SyncEngine"").GetValue(null));
+    }
+}";
+
+        [Fact]
+        public void ProgramWithTheEngineEndsCleanlyWhenNoFolderWasChosen()
+        {
+            var home = TestComponents.NewFolder();
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var program = Path.Combine(home, "EngineOnly.exe");
+            var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(
+                new[] { Path.Combine(bin, "Gallerel.Utilities.dll") }, program) { GenerateExecutable = true }, EngineOnly);
+            Assert.Empty(compiled.Errors);
+
+            var start = new ProcessStartInfo("mono", $"\"{program}\" \"{bin}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables["MONO_PATH"] = bin;
+            start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            using (var process = Process.Start(start))
+            {
+                Assert.Equal("Gallerel.Sync.Engine.SyncEngine", process.StandardOutput.ReadToEnd());
+                Assert.True(process.WaitForExit(60000));
+                Assert.Equal(0, process.ExitCode);
+            }
         }
 
         [Fact]

@@ -54,6 +54,8 @@ namespace Gallerel.Utilities.PInvoke
 
         private static void SetSyncFolderKey(string path, int sync)
         {
+            // No folder chosen yet: nothing to mark for the overlay icons.
+            if (string.IsNullOrEmpty(path)) return;
             using (var key = Registry.CurrentUser.CreateSubKey(SyncFolderKey))
             {
                 key.SetValue("Path", path);
