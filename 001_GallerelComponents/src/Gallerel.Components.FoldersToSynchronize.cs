@@ -377,8 +377,8 @@ namespace Gallerel.Components
         /// Rewrites a trailing old-style shared-by suffix into the current
         /// SharedByLeft/SharedByRight form. For example, with old markers "(" and ")", "Docs(ann)"
         /// becomes "Docs" followed by SharedByLeft + "ann" + SharedByRight. The text from the first
-        /// OldSharedByLeft to the end of the name is assumed to end with OldSharedByRight. If that
-        /// text is shorter than both markers together, Substring throws.
+        /// OldSharedByLeft to the end of the name is rewritten only when it ends with
+        /// OldSharedByRight and is at least as long as both markers together.
         /// </summary>
         private void AdjustSharedBySuffixes()
         {
@@ -386,7 +386,9 @@ namespace Gallerel.Components
             {
                 var fileName = folderToSync.Name;
                 var oldSharedByIndex = fileName.IndexOf(_syncConfig.OldSharedByLeft, StringComparison.Ordinal);
-                if(oldSharedByIndex != -1)
+                if(oldSharedByIndex != -1
+                   && fileName.EndsWith(_syncConfig.OldSharedByRight, StringComparison.Ordinal)
+                   && fileName.Length - oldSharedByIndex >= _syncConfig.OldSharedByLeft.Length + _syncConfig.OldSharedByRight.Length)
                 {
                     var oldSharedBy = fileName.Substring(oldSharedByIndex);
 

@@ -38,12 +38,15 @@ namespace Gallerel.Tests
             folders.Load(path);
             folders.UpdateFolder("Documents", true);
             folders.UpdateFolder("Photos", false);
+            folders.UpdateFolder("Notes [Shared by ", true);
 
             var loaded = TestComponents.Create<IFoldersToSync>(configuration, logger, null);
             loaded.Load(path);
 
             Assert.True(loaded.GetFolderToSync("Documents").Sync);
             Assert.False(loaded.GetFolderToSync("Photos").Sync);
+            // A name holding the old shared-by marker without its end is kept as it is.
+            Assert.True(loaded.GetFolderToSync("Notes [Shared by ").Sync);
             // A folder chosen before the server gave it an id is not asked for by id.
             Assert.Empty(loaded.FoldersIdsToSync());
         }
