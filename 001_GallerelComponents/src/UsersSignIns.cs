@@ -288,13 +288,18 @@ namespace Gallerel.Components
                     Logger.WriteLine(Severity.Debug, $"Saving UsersSignIns file '{FilePath}'");
 
                     DataContractSerializer dataContractSerializer = new DataContractSerializer(typeof(UsersSignIns));
-                    // File.Create truncates the existing file first; a failure mid-write leaves it
-                    // partial and is only logged.
-                    using (FileStream fileStream = File.Create(FilePath))
+                    // The data is written to a temporary file first, so a failure mid-write leaves
+                    // the existing file intact and is only logged.
+                    string tempFilePath = FilePath + ".tmp";
+                    using (FileStream fileStream = File.Create(tempFilePath))
                     using (XmlDictionaryWriter xmlDictionaryWriter = XmlDictionaryWriter.CreateBinaryWriter(fileStream))
                     {
                         dataContractSerializer.WriteObject(xmlDictionaryWriter, this);
                     }
+                    if (File.Exists(FilePath))
+                        File.Replace(tempFilePath, FilePath, null);
+                    else
+                        File.Move(tempFilePath, FilePath);
                 }
             }
             catch (Exception exception)
