@@ -75,7 +75,8 @@ namespace Gallerel.Components
                     Logger.WriteLine(Sync.Common.Severity.Debug, $"Saving UsersSignIns XML file '{FilePath}'");
                     DataContractSerializer dataContractSerializer = new DataContractSerializer(typeof(UsersSignInsXml));
 
-                    using (FileStream fileStream = File.Create(FilePath))
+                    string tempPath = FilePath + ".tmp";
+                    using (FileStream fileStream = File.Create(tempPath))
                     {
                         // CloseOutput lets the XML writer close the file stream as well; the outer
                         // using then disposes an already closed stream.
@@ -91,6 +92,8 @@ namespace Gallerel.Components
                             dataContractSerializer.WriteObject(xmlDictionaryWriter, this);
                         }
                     }
+                    File.Copy(tempPath, FilePath, true);
+                    File.Delete(tempPath);
                 }
             }
             catch (Exception exception)
