@@ -287,7 +287,7 @@ namespace Gallerel.DesktopEdit
                         {
                             try
                             {
-                                return NativeMethods.SetForegroundWindow(process.MainWindowHandle);
+                                return NativeMethods.SetForegroundWindow(processToMonitor.MainWindowHandle);
                             }
                             catch (Exception bringProcessToFrontException)
                             {
@@ -300,7 +300,7 @@ namespace Gallerel.DesktopEdit
                         {
                             try
                             {
-                                process.Kill();
+                                processToMonitor.Kill();
                                 return true;
                             }
                             catch (Exception killProcessException)
