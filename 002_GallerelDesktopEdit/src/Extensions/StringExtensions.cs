@@ -18,7 +18,7 @@ namespace Gallerel.DesktopEdit.Extensions
                 {
                     extensionType = subKey == null
                         ? SupportedExtension.unknown
-                        : ((string) subKey.GetValue("Extension")).IsSupportedExtension(out defaultApplicationName);
+                        : ((string) subKey.GetValue("Extension") ?? string.Empty).IsSupportedExtension(out defaultApplicationName);
                 }
             }
 
