@@ -58,7 +58,7 @@ namespace Gallerel.DesktopEdit.UtilityModels
         {
             return string.Format("{{\"status\":\"{0}\",\"message\":\"{1}\"}}"
                     , Enum.GetName(Status.GetType(), Status)
-                    , string.IsNullOrEmpty(ErrorMessage) ? string.Empty : ErrorMessage
+                    , string.IsNullOrEmpty(ErrorMessage) ? string.Empty : ErrorMessage.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t")
                 );
         }
 
