@@ -303,11 +303,13 @@ namespace Gallerel.EnterpriseApi
             {
                 var user = await GetCurrentUserAsync();
                 // The user lookup runs inside this callback, so a cancellation or a user error
-                // simply ends the callback; result stays true in that case, and FilesId is left
+                // simply ends the callback; a user error makes result false, and FilesId is left
                 // untouched.
                 if (cancellationToken.IsCancellationRequested
                     || user.Errors != null && user.Errors.Errors != null && user.Errors.Errors.Count > 0)
                 {
+                    if (!cancellationToken.IsCancellationRequested)
+                        result = false;
                     return;
                 }
 
@@ -350,6 +352,9 @@ namespace Gallerel.EnterpriseApi
                     sendData.FilesId = filesId.ToArray();
                 }
             }, _logger);
+
+            if (entity.Errors != null && entity.Errors.Errors != null && entity.Errors.Errors.Count > 0)
+                result = false;
 
             return result;
         }
