@@ -68,7 +68,7 @@ namespace Gallerel.EnterpriseApi
         {
             //given the base uri and the end point
             var request = WebRequest.CreateHttp(requestData.Uri);
-            // A manual proxy replaces the request's proxy; otherwise, default-proxy credentials go
+            // A manual or direct proxy replaces the request's proxy; otherwise, default-proxy credentials go
             // on the proxy the request already has.
             if (_proxy != null)
             {
@@ -156,12 +156,14 @@ namespace Gallerel.EnterpriseApi
                             break;
                         }
                     case ProxyType.Direct:
-                        // Direct clears _proxy but not _defaultProxyCredentials, so credentials
-                        // from an earlier Default setting remain.
-                        _proxy = null;
+                        // Direct uses an empty proxy and clears _defaultProxyCredentials, so no
+                        // earlier proxy setting remains.
+                        _proxy = new System.Net.WebProxy();
+                        _defaultProxyCredentials = null;
                         break;
                     case ProxyType.Default:
                         //use default proxy with given credentials
+                        _proxy = null;
                         if (proxy.UseAuth)
                             _defaultProxyCredentials = new System.Net.NetworkCredential(proxy.UserName, proxy.Password);
 
@@ -285,6 +287,7 @@ namespace Gallerel.EnterpriseApi
                 //get this exception
                 if (requestData.CancellationToken.IsCancellationRequested)
                     throw new OperationCanceledException(we.Message, we, requestData.CancellationToken);
+                throw;
             }
         }
     }
