@@ -163,9 +163,16 @@ namespace Gallerel.ServerAccessUtilities
             }
             else  if (!string.IsNullOrWhiteSpace(response.Error))
             {
-                GallerelTokenError gallerelTokenError = JsonConvert.DeserializeObject<GallerelTokenError>(response.Error);
-                errorCode = gallerelTokenError.error_description;
-                data.LoggingCallback?.Invoke(Severity.CRITICAL, gallerelTokenError);
+                try
+                {
+                    GallerelTokenError gallerelTokenError = JsonConvert.DeserializeObject<GallerelTokenError>(response.Error);
+                    errorCode = gallerelTokenError.error_description;
+                    data.LoggingCallback?.Invoke(Severity.CRITICAL, gallerelTokenError);
+                }
+                catch (JsonException exc)
+                {
+                    data.LoggingCallback?.Invoke(Severity.CRITICAL, exc);
+                }
             }
 
             return gallerelToken;
