@@ -92,7 +92,7 @@ namespace Gallerel.Sync.Common
         public override int GetHashCode()
         {
             // Built from the same three fields as Equals, so equal proxies get equal hashes.
-            return Address.GetHashCode() + UserName.GetHashCode() + Password.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Address) + StringComparer.OrdinalIgnoreCase.GetHashCode(UserName) + Password.GetHashCode();
         }
     }
 }
