@@ -1068,8 +1068,14 @@ namespace Gallerel.Sync.Engine
                                     // The watchers are off during the move, so the rename does not
                                     // itself trigger a new action.
                                     _syncEngine.DisableWatchers(false);
-                                    File.Move(fullPath, newFileName);
-                                    _syncEngine.EnableWatchers();
+                                    try
+                                    {
+                                        File.Move(fullPath, newFileName);
+                                    }
+                                    finally
+                                    {
+                                        _syncEngine.EnableWatchers();
+                                    }
 
                                     _fileInfoRepository.Remove(riStylePath);
 
@@ -1296,12 +1302,14 @@ namespace Gallerel.Sync.Engine
                 {
                     File.Move(newPath, fullPath);
                 }
-
-                _syncEngine.EnableWatchers();
             }
             catch (Exception exception)
             {
                 _logger.LogException(exception, $"Failed to rename file or folder '{newPath}' to its original name '{fullPath}'");
+            }
+            finally
+            {
+                _syncEngine.EnableWatchers();
             }
         }
 
@@ -1415,7 +1423,7 @@ namespace Gallerel.Sync.Engine
                             {
                                 conflictQueueItem.LocalRevInfo.UpdateWithUploadedFile(
                                     state.State,
-                                    folder,
+                                    conflictQueueItem.FullFilePath,
                                     md5,
                                     fileInfo.Length,
                                     fileInfo.LastWriteTime);
