@@ -241,6 +241,7 @@ namespace Gallerel.Sync.Engine
                             string.Format(
                                 "Downloading of data to temporary file '{0}' has failed. See exceptions above",
                                 tempFilePath));
+                        return result;
                     }
                     else if (!downloadFileResult.IsCancellationRequested)
                     {
@@ -258,6 +259,14 @@ namespace Gallerel.Sync.Engine
                             File.Move(tempFilePath, fullPath);
                             File.SetAttributes(fullPath, FileAttributes.Normal);
                         }
+                        else
+                        {
+                            return result;
+                        }
+                    }
+                    else
+                    {
+                        return result;
                     }
                 }
 
