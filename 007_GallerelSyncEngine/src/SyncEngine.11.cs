@@ -115,10 +115,8 @@ namespace Gallerel.Sync.Engine
                             {
                                 _logger.WriteLine(Severity.Debug,"[CheckForServerDeletesFromLocalFiles] Need to Delete File: " + riPath);
                                 _notifyDeleting.Invoke(fullFilePath);
-                                // The cache entry is dropped before the disk delete is attempted.
-                                // If the delete fails, the file stays on disk but is no longer
-                                // tracked.
-                                _fileInfoRepository.Remove(riPath, true);
+                                // The cache entry is dropped only after the disk delete succeeds.
+                                // If the delete fails, the file stays on disk and stays tracked.
                             
                                 //delete file from cache
                                 try
@@ -127,19 +125,20 @@ namespace Gallerel.Sync.Engine
                                     // deletion here cannot be undone from the desktop.
                                     Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(fullFilePath,
                                         Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.DeletePermanently);
+                                    _fileInfoRepository.Remove(riPath, true);
 
                                     if (revInfo.ContinuousSync)
                                         ResetPollInterval();
 
                                     _logger.WriteLine(Severity.Debug," [CheckForServerDeletesFromLocalFiles] File was deleted :" + fullFilePath);
+                                    // The deleted notification is raised only when the disk
+                                    // delete succeeded.
+                                    _notifyDeleted.Invoke(fullFilePath);
                                 }
                                 catch
                                 {
                                     _logger.WriteLine(Severity.Error," [CheckForServerDeletesFromLocalFiles] File was not deleted because of a lock exception: " +fullFilePath );
                                 } 
-                                // The deleted notification is raised even when the disk delete
-                                // failed and was only logged.
-                                _notifyDeleted.Invoke(fullFilePath);
                             }
                         }
                         else
@@ -266,6 +265,10 @@ namespace Gallerel.Sync.Engine
                                 }
 
                                 _notifyDeleted.Invoke(fullFolderPath);
+                            }
+                            else
+                            {
+                                await CheckForServerDeletesFromLocalFiles(fullFolderPath, downloadNow, revInfosFromServer, unsyncableFolders);
                             }
                         }
                         else
