@@ -557,7 +557,7 @@ namespace Gallerel.Sync.Engine
                     if (topRevInfo != null)
                     {
                         FolderToSync folder = _foldersToSync.GetFolderToSync(topRevInfo);
-                        flag = ((topRevInfo.ParentId == "0" || topRevInfo.ContinuousSync  ) && folder.Sync);
+                        flag = ((topRevInfo.ParentId == "0" || topRevInfo.ContinuousSync  ) && folder != null && folder.Sync);
                     }
                 }
             }
