@@ -41,12 +41,14 @@ namespace Gallerel.Sync.Engine
                     if (revInfosFromServer == null)
                     {
                         _logger.WriteLine(Severity.Info, "SyncNow  revInfosFromServer is null");
-                        return;
+                        syncStatus = false;
                     }
+                    else
+                    {
+                        await CommonSync(true, revInfosFromServer, cancellationToken);
 
-                    await CommonSync(true, revInfosFromServer, cancellationToken);
-
-                    CheckForUpdatedSync(false);
+                        CheckForUpdatedSync(false);
+                    }
                 }
                 catch (SystemException e)
                 {
@@ -468,10 +470,10 @@ _syncConfig.SharedByRight);
 
                 try
                 {
-                    var startTime = _syncConfig.PatchStartTime.ToLongTimeString();
+                    var startTime = _syncConfig.PatchStartTime.TimeOfDay;
                     if (_syncConfig.PatchStartDate > DateTime.MinValue &&
                         _syncConfig.PatchStartDate <= DateTime.Now &&
-                        string.Compare(startTime, DateTime.Now.ToLongTimeString(), StringComparison.Ordinal) <= 0)
+                        startTime <= DateTime.Now.TimeOfDay)
                     {
                         _logger.WriteLine(Severity.Info, "Doing Scheduled Sync");
 
@@ -1173,7 +1175,10 @@ _syncConfig.SharedByRight);
 
                                 }
 
-                                File.Delete(fullPath);
+                                else
+                                {
+                                    File.Delete(fullPath);
+                                }
                             }
                             else
                             {
