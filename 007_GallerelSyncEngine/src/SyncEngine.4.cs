@@ -167,7 +167,6 @@ namespace Gallerel.Sync.Engine
 
                     if (serverRevInfo == null)
                     {
-                        HandleMissingCache(fileInfo.FullName, null);
                         continue;
                     }
 
@@ -472,7 +471,7 @@ namespace Gallerel.Sync.Engine
                                     }
 
                                     // Comparing Md5 Sums to determine if it a really conflict
-                                    var md5 = Cryptography.GetMd5(serverRevInfo.Path);
+                                    var md5 = Cryptography.GetMd5(fileInfo.FullName);
                                     if (md5 == null)
                                     {
                                         // Can't compare files
@@ -593,7 +592,8 @@ namespace Gallerel.Sync.Engine
                     if (newServerParent != oldClientParent)
                     {
                         var oldPath = sameFolderRevInfo.Path;
-                        res = RenameFolderWithoutWatchers(_syncConfig.GetFullPath(oldPath), _syncConfig.GetFullPath(sameFolderRevInfo.Path));
+                        var newPath = oldPath.Replace(oldClientParent, newServerParent);
+                        res = RenameFolderWithoutWatchers(_syncConfig.GetFullPath(oldPath), _syncConfig.GetFullPath(newPath));
 
                         if (res)
                         {
