@@ -811,7 +811,7 @@ namespace Gallerel.Sync.Engine
                                                                    }
                                                                    return;
                                                                }
-                                                               if (!updateFileDir.EndsWith("mac") && updateFileDir.EndsWith(".mac"))
+                                                               if (!updateFileDir.EndsWith("mac"))
                                                                {
                                                                    var tempUpdateFilePath2 = updateFileDir + Path.DirectorySeparatorChar + "KiteSetup.msi";
                                                                    if (File.Exists(tempUpdateFilePath2))
