@@ -84,8 +84,26 @@ namespace Gallerel.Sync.Engine
                     parentPath = _syncConfig.GetRevInfoStylePath(parentPath);
 
                     // The parent folder's RevInfo supplies the folder id for the server lookup, so
-                    // this line relies on the parent already being tracked in the repository.
-                    RevInfo server = await _serverFacade.GetFileInfo(_fileInfoRepository.GetRevInfo(parentPath).FolderId.ToString(CultureInfo.InvariantCulture), original.FileId.ToString(CultureInfo.InvariantCulture));
+                    // the lookup is skipped when the parent is not tracked in the repository.
+                    RevInfo parent = _fileInfoRepository.GetRevInfo(parentPath);
+                    if (parent == null)
+                    {
+                        return;
+                    }
+                    RevInfo server;
+                    try
+                    {
+                        server = await _serverFacade.GetFileInfo(parent.FolderId.ToString(CultureInfo.InvariantCulture), original.FileId.ToString(CultureInfo.InvariantCulture));
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogException(ex, "Exception in FileSystemWatcher_Changed");
+                        return;
+                    }
+                    if (server == null)
+                    {
+                        return;
+                    }
                     // Both sides must differ and the stored stamp must be older than the server's
                     // time in local time; a newer server edit is treated as a possible conflict
                     // and left to the full sync instead of being queued as an update.
