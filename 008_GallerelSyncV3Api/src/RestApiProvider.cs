@@ -88,9 +88,7 @@ namespace Gallerel.Sync.V3Api
                     // starts with "filename", and the outer catch logs that as a peek failure.
                     string filenameString = dispositions != null && dispositions.Contains("attachment")
                         ? dispositions.First(x => x.StartsWith("filename")) : null;
-                    string[] filenameList = filenameString != null ? filenameString.Split('=') : null;
-                    // A value that itself holds '=' splits into more than two pieces and yields a
-                    // null name; for example filename="a=b.txt" gives three pieces.
+                    string[] filenameList = filenameString != null ? filenameString.Split(new[] { '=' }, 2) : null;
                     fileName = filenameList != null && filenameList.Length == 2 ? filenameList[1].Trim('\"').Utf8Decode() : null;
                     mimeType = response.Headers["content-type"];
                 }
@@ -166,7 +164,7 @@ namespace Gallerel.Sync.V3Api
                     string[] dispositions = !string.IsNullOrEmpty(disposition) ? disposition.Split(new string[] { "; " }, StringSplitOptions.None) : null;
                     string filenameString = dispositions != null && dispositions.Contains("attachment")
                         ? dispositions.First(x => x.StartsWith("filename")) : null;
-                    string[] filenameList = filenameString != null ? filenameString.Split('=') : null;
+                    string[] filenameList = filenameString != null ? filenameString.Split(new[] { '=' }, 2) : null;
                     // This uses the same header parsing as Peek; the name is decoded only once a
                     // non-empty value is found.
                     string filename = filenameList != null && filenameList.Length == 2 ? filenameList[1].Trim('\"') : null;
@@ -230,14 +228,15 @@ namespace Gallerel.Sync.V3Api
                                                 }
                                                 catch (Exception exception)
                                                 {
-                                                    // A mid-stream read failure is only reported here,
-                                                    // so execution goes on and the partly written path
-                                                    // is still returned as filepath.
+                                                    // A mid-stream read failure is reported here and
+                                                    // the download returns null.
                                                     if (data.LoggingCallback != null)
                                                     {
                                                         data.LoggingCallback.Invoke(Severity.Warning, new Exception(String.Format(DesktopEditResource.DownloadFailed, filename), exception));
                                                     }
                                                     Logger.LogException(exception, $"Error downloading file: {filename}");
+                                                    fileAlreadyExists = false;
+                                                    return null;
                                                 }
                                             }
                                         }

@@ -137,6 +137,16 @@ namespace Gallerel.Tests
         }
 
         [Fact]
+        public void FileWithAnEqualsSignInItsNameIsDownloaded()
+        {
+            var name = "a=b" + Guid.NewGuid().ToString("N") + ".txt";
+
+            Assert.Equal("{\"success\":true}", Call("POST", "open", OpenBody(name, "first version\n")));
+
+            Assert.EndsWith(name, Expect(DesktopEditResource.FileDownloaded.Split('\'')[0]).Split('\'')[1]);
+        }
+
+        [Fact]
         public void FileOfAnotherTypeIsRefused()
         {
             var name = Guid.NewGuid().ToString("N") + ".png";
