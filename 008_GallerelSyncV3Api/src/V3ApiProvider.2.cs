@@ -261,6 +261,7 @@ namespace Gallerel.Sync.V3Api
             }
             catch (Exception ex)
             {
+                if (failed != null) failed.Error = GetApiResponseError(ErrorPayload.ErrorCode.Unknown, ex.Message);
                 Logger.LogException(ex, string.Format("Rename File - Id: {0}, Exception:", fileId));
             }
 
@@ -295,6 +296,7 @@ namespace Gallerel.Sync.V3Api
                     if (sharpFileNames != null)
                     {
                         result.Result = new RevInfo(sharpFileNames.FileId.ToString());
+                        result.Error = null;
                     }
                 }
             }
@@ -665,7 +667,10 @@ namespace Gallerel.Sync.V3Api
                 accountProfile = _v3Adapter.ToProfile(_profileData);
 
                 // Save for later offline usage
-                SaveProfileData(_profileData);
+                if (_profileData != null)
+                {
+                    SaveProfileData(_profileData);
+                }
             }
 
             return accountProfile;
