@@ -605,10 +605,10 @@ namespace Gallerel.Sync.V3Api
                             Logger.LogException(e, "");
                         }
 
-                        // Runs on every failure, including retried ones. A non-bypassed proxy with
-                        // no credentials throws ProxyAuthException out of the ping, and this is
-                        // not caught here.
-                        if (httpWebRequest.Proxy != null)
+                        // Runs on every failure that was not retried; a retried call runs its own
+                        // check. A non-bypassed proxy with no credentials throws
+                        // ProxyAuthException out of the ping, and this is not caught here.
+                        if (!retried && httpWebRequest.Proxy != null)
                         {
                             var bypassed = httpWebRequest.Proxy.IsBypassed(httpWebRequest.RequestUri);
                             if (!bypassed)
