@@ -156,7 +156,7 @@ namespace Gallerel.Sync.V3Api
                                     if (p != null)
                                     {
                                         HandleErrorInResponse(p);
-                                        return null;
+                                        return new UploadFolderState<RevInfo> { SuccessCode = UploadFolderSuccessCode.Conflict, State = null };
                                     }
 
                                     foreach (var folder in callResult.Folders)
