@@ -57,8 +57,7 @@ namespace Gallerel.Sync.V3Api
                         // Only the first error is examined; any further errors in the list are
                         // ignored.
                         Error error = results.Errors.Errors.First();
-                        // Codes not listed here raise no callback at all, so the caller hears
-                        // nothing back for them.
+                        // Codes not listed here are reported through onSendMailFailure.
                         switch(error.Code)
                         {
                             case "ERR_USER_TYPE_NO_ACCESS":
@@ -69,6 +68,9 @@ namespace Gallerel.Sync.V3Api
                                 break;
                             case "ERR_PROFILE_SEND_FILE_EXTERNAL_DISABLED":
                                 this.onSendMailRejected(ServerErrorsEAPIResource.ExternalMailDisabled, false);
+                                break;
+                            default:
+                                this.onSendMailFailure(error.Code);
                                 break;
                         }
                     }
