@@ -7,10 +7,10 @@ namespace Gallerel.SystemManagement.VirtualDiskWrapper.Interop.Parameters
     enum GET_VIRTUAL_DISK_INFO_PROVIDER_SUBTYPE
     {
         /// <summary>
-        /// Numbering starts at 1, so Dynamically_expandable is 2 and Differencing is 3, and zero
+        /// Numbering starts at 2, so Dynamically_expandable is 3 and Differencing is 4, and zero
         /// has no name.
         /// </summary>
-        Fixed = 1,
+        Fixed = 2,
         Dynamically_expandable,
         Differencing
     }
