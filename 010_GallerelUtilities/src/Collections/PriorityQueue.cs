@@ -33,7 +33,7 @@ namespace Gallerel.Utilities.Collections
 			// Capacity doubles when full, for example 16 to 32.
 			if (Count >= _heap.Length)
 			{
-				System.Array.Resize(ref _heap, Count * 2);
+				System.Array.Resize(ref _heap, System.Math.Max(Count * 2, 1));
 			}
 			_heap[Count] = v;
 			ShiftUp(Count++);
@@ -114,8 +114,8 @@ namespace Gallerel.Utilities.Collections
 
 		internal bool Contains(T item, IEqualityComparer<T> comparer)
 		{
-			// Searches the whole backing array, including unused slots that hold default(T).
-			return _heap.Contains(item, comparer);
+			// Searches only the occupied slots of the backing array.
+			return _heap.Take(Count).Contains(item, comparer);
 		}
 	}
 }
