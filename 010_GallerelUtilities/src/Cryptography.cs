@@ -157,9 +157,8 @@ namespace Gallerel.Utilities
             catch (Exception ex)
             {
                 onException.Invoke(ex);
-                // The retry has no handler, so a second failure propagates to the caller, and its
-                // result carries no prefix.
-                return ProtectString(toEncrypt);
+                // The retry has no handler, so a second failure propagates to the caller.
+                return EncryptPrefix + ProtectString(toEncrypt);
             }
             return toEncrypt;
         }
