@@ -74,6 +74,7 @@ namespace telbeTix
                         _resultFileName = directoryPath + Path.DirectorySeparatorChar + Settings.Default.ProductName + "task.result";
 
                         DetachAll();
+                        File.Delete(requestFilePath);
                         continue;
                     }
 
@@ -455,6 +456,11 @@ namespace telbeTix
                         continue;
                     }
 
+                    if (outerSubKey.GetValue(DriveLetterKey) == null || outerSubKey.GetValue(DataKey) == null)
+                    {
+                        continue;
+                    }
+
                     var driveLetter = UnprotectString((string)outerSubKey.GetValue(DriveLetterKey));
                     var data = UnprotectString((string)outerSubKey.GetValue(DataKey));
                     var path = outerSubKeyName.Replace('|', '\\');  // outerSubKey path is saved replacing the \ with | since windows doesn't let us use \ in a registry key name, as \ is the path separator 
@@ -507,7 +513,14 @@ namespace telbeTix
                 }
 
                 //cleanup
-                Registry.LocalMachine.DeleteSubKeyTree("Software\\Gallerel", false);   // delete all the subkeys and their values of the Software\\Gallerel key
+                foreach (var outerSubKeyName in subKeys)
+                {
+                    var outerSubKey = rkGallerel.OpenSubKey(outerSubKeyName, true);
+                    if (outerSubKey?.GetValue(DataKey) != null)
+                    {
+                        outerSubKey.SetValue(AttachedKey, 0);   // mark all the containers under the Software\\Gallerel key as not attached
+                    }
+                }
             }
 
             var logInfo = $"telbeTixs - Detach All completed";
@@ -1245,6 +1258,11 @@ namespace telbeTix
                             Trace.WriteLine($"{DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")}" + $"FindSCDrivePassword Exception migrating : {ex.Message} {ex.StackTrace}");
                             File.WriteAllText(_resultFileName, $"Error - FindSCDrivePassword:  {ex.Message} {ex.StackTrace}");
                         }
+                    }
+
+                    if (subKey.GetValue(DriveLetterKey) == null || subKey.GetValue(IdKey) == null || subKey.GetValue(DataKey) == null)
+                    {
+                        continue;
                     }
 
                     var driveLetterFromRegistry = UnprotectString((string)subKey.GetValue(DriveLetterKey));
