@@ -180,8 +180,19 @@ namespace Syncit.Authentication
             }
             catch (Exception exception)
             {
-                // An exception here is only logged, and no AuthorizeEvent is raised for it.
+                // An exception here is logged and reported as a failure through AuthorizeEvent.
                 ComponentsFactory.Logger.LogException(exception, "");
+
+                GallerelToken token = new GallerelToken()
+                {
+                    error = "Exception getting token"
+                };
+
+                this.AuthorizeEvent(
+                    new LoginModuleAuthorizeEventArgs(
+                        state: AuthorizationState.Failed,
+                        token: token,
+                        guid: this.ComputerUniqueId));
             }
         }
 
@@ -223,6 +234,8 @@ namespace Syncit.Authentication
                 // Moved forward before checking, so a failed check still defers the next full
                 // check by fifteen minutes, while the cache stays unset until one succeeds.
                 nextCertCheck = DateTime.Now.AddMinutes(15);
+                _currentVerifiedHost = null;
+                _currentVerifiedCert = null;
 
                 if (Cryptography.VerifyCertificateChain(chain))
                 {
