@@ -151,6 +151,11 @@ namespace Syncit
                     try
                     {
                         Monitor.Enter(((ICollection)this._conflictsQueue).SyncRoot, ref lockTaken);
+                        if (this._conflictsQueue.Count == 0)
+                        {
+                            break;
+                        }
+
                         conflictQueueItem = this._conflictsQueue.Dequeue();
                     }
                     finally
@@ -250,7 +255,7 @@ namespace Syncit
             // outlive the queue.
             if (_conflictDialog != null)
             {
-                this._conflictDialog.Close();
+                Application.Current.Dispatcher.Invoke(() => { this._conflictDialog.Close(); });
             }
         }
         private async Task ResolveConflicts(ConflictQueueItem conflictQueueItem, CancellationToken cancellationToken)
