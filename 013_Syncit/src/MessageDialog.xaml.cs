@@ -163,7 +163,7 @@ namespace Syncit
 
         private void OnCancelButtonClick(object sender, RoutedEventArgs e)
         {
-            DialogResult = true;
+            DialogResult = false;
         }
         /// <summary>
         /// Custom buttons are appended on every call, and each passed model's Command is replaced
