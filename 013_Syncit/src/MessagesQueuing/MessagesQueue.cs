@@ -428,11 +428,14 @@ namespace Syncit.MessagesQueuing
                         }
                         finally
                         {
-                            // The head is removed only after its dialog has closed, whether it
-                            // succeeded or failed.
+                            // The shown item is removed only after its dialog has closed, whether it
+                            // succeeded or failed, and only if it is still at the head.
                             lock (_messagesSyncRoot)
                             {
-                                _messages.RemoveFirst();
+                                if (_messages.First != null && ReferenceEquals(_messages.First.Value, item))
+                                {
+                                    _messages.RemoveFirst();
+                                }
                             }
                         }
                     }
