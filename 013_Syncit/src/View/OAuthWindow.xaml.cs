@@ -36,8 +36,7 @@ namespace Syncit.View {
                 }
                 var newProxy = value;
                 // A null field always takes the new value; otherwise only a changed proxy is
-                // stored. Passing the same proxy again keeps the field and restores the system
-                // proxy.
+                // stored. Passing the same proxy again keeps the field and applies it again.
                 if (this._proxy != null && (!this._proxy.Equals(newProxy)) || this._proxy == null) {
                     this._proxy = newProxy;
                     // A proxy with an empty address falls back to the system proxy instead of
@@ -50,7 +49,12 @@ namespace Syncit.View {
                     }
                 }
                 else {
-                    WinINet.RestoreSystemProxy();
+                    if (!string.IsNullOrEmpty(this._proxy.Address)) {
+                        WinINet.SetConnectionProxy(false, this._proxy.Address);
+                    }
+                    else {
+                        WinINet.RestoreSystemProxy();
+                    }
                 }
             }
         }
