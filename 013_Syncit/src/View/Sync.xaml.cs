@@ -46,9 +46,19 @@ namespace Syncit.View
             if (parentRow.IsUnloadedBridafenFolder)
             {
                 SyncViewModel syncViewModel = (SyncViewModel)DataContext;
-                // The fetch runs off the UI thread so the tree stays responsive; nothing awaits or
-                // observes this task's failure.
-                Task.Run(async () => { await syncViewModel.PopulateRootFolders(); });
+                // The fetch runs off the UI thread so the tree stays responsive; a failure is
+                // logged.
+                Task.Run(async () =>
+                {
+                    try
+                    {
+                        await syncViewModel.PopulateRootFolders();
+                    }
+                    catch (Exception ex)
+                    {
+                        ComponentsFactory.Logger.LogException(ex);
+                    }
+                });
             }
         }
     }
