@@ -602,7 +602,7 @@ namespace Syncit.ViewModel
 			await Task.Run(() =>
 			{
 				//If sync folder uploading progress bar is displayed, close it
-                var subWin = System.Windows.Application.Current.Windows.OfType<SubWindows>().FirstOrDefault();
+                var subWin = System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.Windows.OfType<SubWindows>().FirstOrDefault());
 				if (subWin != null)
 				{
 					subWin.Dispatcher.Invoke(() =>
