@@ -245,7 +245,9 @@ namespace Gallerel.Sync.Engine
                 foreach (var f in d)
                 {
                     var indexOfOldSharedBySuffix = f.IndexOf(_syncConfig.OldSharedByLeft, StringComparison.Ordinal);
-                    if (indexOfOldSharedBySuffix != -1)
+                    if (indexOfOldSharedBySuffix != -1
+                        && f.EndsWith(_syncConfig.OldSharedByRight, StringComparison.Ordinal)
+                        && f.Length - indexOfOldSharedBySuffix >= _syncConfig.OldSharedByLeft.Length + _syncConfig.OldSharedByRight.Length)
                     {
                         var oldSharedBySuffix = f.Substring(indexOfOldSharedBySuffix);
                         var nameInParenthesis = oldSharedBySuffix.Substring(_syncConfig.OldSharedByLeft.Length,

@@ -104,7 +104,9 @@ namespace Gallerel.Sync.Common.Utilities
         {
             var result = string.Empty;
             var indexOfStartOfSharedByPart = name.IndexOf(configuration.OldSharedByLeft, StringComparison.Ordinal);
-            if (indexOfStartOfSharedByPart != -1)
+            if (indexOfStartOfSharedByPart != -1
+                && name.EndsWith(configuration.OldSharedByRight, StringComparison.Ordinal)
+                && name.Length - indexOfStartOfSharedByPart >= configuration.OldSharedByLeft.Length + configuration.OldSharedByRight.Length)
             {
                 var nameWithoutLeftPart = name.Substring(indexOfStartOfSharedByPart);
                 // Assumes the name ends with the old right delimiter; the email is the text
@@ -138,7 +140,9 @@ namespace Gallerel.Sync.Common.Utilities
                 {
                     var path = revInfo.Path;
                     var indexOfStartOfSharedByPart = path.IndexOf(configuration.OldSharedByLeft, StringComparison.Ordinal);
-                    if (indexOfStartOfSharedByPart != -1)
+                    if (indexOfStartOfSharedByPart != -1
+                        && path.EndsWith(configuration.OldSharedByRight, StringComparison.Ordinal)
+                        && path.Length - indexOfStartOfSharedByPart >= configuration.OldSharedByLeft.Length + configuration.OldSharedByRight.Length)
                     {
                         var pathWithoutLeftPart = path.Substring(indexOfStartOfSharedByPart);
                         var email = pathWithoutLeftPart.Substring(configuration.OldSharedByLeft.Length,
