@@ -36,12 +36,12 @@ namespace Gallerel.Sync.Engine
 
         internal void OnRefreshTree()
         {
-            dj?.Invoke();
+            _refreshTree?.Invoke();
         }
 
         internal void OnDeleteOnServerCompleted(string path)
         {
-            cp?.Invoke(path);
+            _deleteOnServerCompleted?.Invoke(path);
         }
 
         private Action<string> _notifyDeleting => OnDeletingOnClinet;
@@ -50,106 +50,106 @@ namespace Gallerel.Sync.Engine
 
         internal void OnDeletingOnClinet(string path)
         {
-            da?.Invoke(path);
+            _deletingOnClient?.Invoke(path);
         }
 
         internal void OnDeleteOnClinetCompleted(string path)
         {
-            cq?.Invoke(path);
+            _deleteOnClientCompleted?.Invoke(path);
         }
 
         internal void OnMovingFile(string fileName, string targetFolderName)
         {
-            dd?.Invoke(fileName, targetFolderName);
+            _movingFile?.Invoke(fileName, targetFolderName);
         }
 
         internal void OnMovingFolder(string folderName, string targetFolderName)
         {
-            de?.Invoke(folderName, targetFolderName);
+            _movingFolder?.Invoke(folderName, targetFolderName);
         }
 
         internal void OnMoveFileCompleted(string fileName, string targetFolderName)
         {
-            df?.Invoke(fileName, targetFolderName);
+            _moveFileCompleted?.Invoke(fileName, targetFolderName);
         }
 
         internal void OnMoveFolderCompleted(string folderName, string targetFolderName, string oldFolderId)
         {
-            dg?.Invoke(folderName, targetFolderName, oldFolderId);
+            _moveFolderCompleted?.Invoke(folderName, targetFolderName, oldFolderId);
         }
 
         internal void OnMoveFailed(string folderToMovePath, string folderToMoveToPath, Exception ex = null)
         {
-            dh?.Invoke(folderToMovePath, folderToMoveToPath, ex);
+            _moveFailed?.Invoke(folderToMovePath, folderToMoveToPath, ex);
         }
 
 
         /// <summary>
-        /// OnUploadCompleted and OnServerFileUploaded both report through cv.
+        /// OnUploadCompleted and OnServerFileUploaded both report through _serverFileUploaded.
         /// </summary>
         internal void OnUploading(string path)
         {
-            ch?.Invoke(path);
+            _uploading?.Invoke(path);
         }
 
         internal void OnUploadCompleted(string path)
         {
-            cv?.Invoke(path);
+            _serverFileUploaded?.Invoke(path);
         }
 
         internal void OnDownloadingUpdate(string path)
         {
-            cj?.Invoke(path);
+            _downloadingUpdate?.Invoke(path);
         }
 
         internal void OnServerFileUpdated(string path)
         {
-            cu?.Invoke(path);
+            _serverFileUpdated?.Invoke(path);
         }
 
         internal void OnServerFileUploaded(string path)
         {
-            cv?.Invoke(path);
+            _serverFileUploaded?.Invoke(path);
         }
 
         internal void OnDownloadFailed(string path)
         {
-            cs?.Invoke(path);
+            _downloadFailed?.Invoke(path);
         }
 
         internal void OnDownloadCanceled(string path)
         {
-            ct?.Invoke(path);
+            _downloadCanceled?.Invoke(path);
         }
 
         internal void OnLocalFileUpdated(string obj)
         {
-            cw?.Invoke(obj);
+            _localFileUpdated?.Invoke(obj);
         }
 
         internal void OnItemsEnqueuedForSync(uint itemsCount)
         {
-            ed?.Invoke(itemsCount);
+            _itemsEnqueuedForSync?.Invoke(itemsCount);
         }
 
         internal void OnMessageQueueClearRequested()
         {
-            ee?.Invoke();
+            _messageQueueClearRequested?.Invoke();
         }
 
         private void OnFileSyncProgress(int progress)
         {
-            cy?.Invoke(progress);
+            _progress?.Invoke(progress);
         }
 
         private void OnStatusRefreshRequested()
         {
-            dx?.Invoke();
+            _noNewVersionAvailable?.Invoke();
         }
 
         private void OnStatusResetRequested()
         {
-            ef?.Invoke();
+            _cantCheckForUpdateMessage?.Invoke();
         }
 
         #endregion

@@ -13,24 +13,24 @@ namespace Gallerel.Sync.Engine
 
   public partial class SyncEngine : ActionQueueBase, ISyncEngine
   {
-    private Action<string, string, char[]> cd;
-    private Action<string, string, char> ce;
-    private Action<RenameFailed> cf;
-    private Action<DeleteFailed> cg;
-    private Action<string> ch, ci, cj, co, cp, cq, cr, cs, ct, cu, cv, cw, cz, da, dc, di, ds, dv, dy, ea;
-    private Action<string, string, string> ck, cl, cx, dg;
-    private Action<string, string> cm, cn, dd, de, df, dq, ec;
-    private Action<int> cy;
-    private Action<ConflictQueueItem> db;
-    private Action<string, string, Exception> dh;
-    private Action dj, dk, dl, dm, dt, dx, eb, ee, ef;
-    private Action<StopSyncReason> dn;
-    private Action<Exception> dp;
-    private Action<string, string, bool> dr;
-    private Action<string, bool, bool> du;
-    private Func<Task<bool>> dw;
-    private Action<RevInfo> dz;
-    private Action<uint> ed;
+    private Action<string, string, char[]> _renamedFolderOnServerWithInvalidCharacters;
+    private Action<string, string, char> _renamedFolderOnServerWithInvalidTrailingCharacter;
+    private Action<RenameFailed> _renameOnServerFailed;
+    private Action<DeleteFailed> _deleteOnServerFailed;
+    private Action<string> _uploading, _downloadingNewFile, _downloadingUpdate, _filesAdddedToSend, _deleteOnServerCompleted, _deleteOnClientCompleted, _downloadCompleted, _downloadFailed, _downloadCanceled, _serverFileUpdated, _serverFileUploaded, _localFileUpdated, _deletingOnServer, _deletingOnClient, _notSyncable, _renameFailed, _newVersionExtracted, _displayNotification, _checkForNewVersionMessage, _notEnoughFreeSpace;
+    private Action<string, string, string> _renamingServerFolder, _renamingServerFile, _renameCompleted, _moveFolderCompleted;
+    private Action<string, string> _renamingClientFolder, _renamingClientFile, _movingFile, _movingFolder, _moveFileCompleted, _invalidCharacters, _processHoldsFile;
+    private Action<int> _progress;
+    private Action<ConflictQueueItem> _conflict;
+    private Action<string, string, Exception> _moveFailed;
+    private Action _refreshTree, _syncStarted, _preparingToSync, _syncCompleted, _downloadNewVersion, _noNewVersionAvailable, _lowAmountOfSpace, _messageQueueClearRequested, _cantCheckForUpdateMessage;
+    private Action<StopSyncReason> _syncStopped;
+    private Action<Exception> _unknownClientException;
+    private Action<string, string, bool> _numberOfCharsAllowed;
+    private Action<string, bool, bool> _displayMessage;
+    private Func<Task<bool>> _askToInstallNewVersion;
+    private Action<RevInfo> _fileTemporarilyUnavailableOnServer;
+    private Action<uint> _itemsEnqueuedForSync;
 
     /// <summary>
     /// Each public event adds and removes handlers on its own private delegate field, and the
@@ -38,104 +38,104 @@ namespace Gallerel.Sync.Engine
     /// </summary>
     public event Action<string> LocalFileUpdated
     {
-      add { cw += value; }
-      remove { cw -= value; }
+      add { _localFileUpdated += value; }
+      remove { _localFileUpdated -= value; }
     }
 
     public event Action<string, string, string> RenameCompleted
     {
-      add { cx += value; }
-      remove { cx -= value; }
+      add { _renameCompleted += value; }
+      remove { _renameCompleted -= value; }
     }
 
     public event Action<int> Progress
     {
-      add { cy += value; }
-      remove { cy -= value; }
+      add { _progress += value; }
+      remove { _progress -= value; }
     }
 
     public event Action<string> DeletingOnServer
     {
-      add { cz += value; }
-      remove { cz -= value; }
+      add { _deletingOnServer += value; }
+      remove { _deletingOnServer -= value; }
     }
 
     public event Action<string> DeletingOnClient
     {
-      add { da += value; }
-      remove { da -= value; }
+      add { _deletingOnClient += value; }
+      remove { _deletingOnClient -= value; }
     }
 
     public event Action<ConflictQueueItem> Conflict
     {
-      add { db += value; }
-      remove { db -= value; }
+      add { _conflict += value; }
+      remove { _conflict -= value; }
     }
 
     public event Action<string> NotSyncable
     {
-      add { dc += value; }
-      remove { dc -= value; }
+      add { _notSyncable += value; }
+      remove { _notSyncable -= value; }
     }
 
     public event Action<string, string> MovingFile
     {
-      add { dd += value; }
-      remove { dd -= value; }
+      add { _movingFile += value; }
+      remove { _movingFile -= value; }
     }
 
     public event Action<string, string> MovingFolder
     {
-      add { de += value; }
-      remove { de -= value; }
+      add { _movingFolder += value; }
+      remove { _movingFolder -= value; }
     }
 
     public event Action<string, string> MoveFileCompleted
     {
-      add { df += value; }
-      remove { df -= value; }
+      add { _moveFileCompleted += value; }
+      remove { _moveFileCompleted -= value; }
     }
 
     public event Action<string, string, string> MoveFolderCompleted
     {
-      add { dg += value; }
-      remove { dg -= value; }
+      add { _moveFolderCompleted += value; }
+      remove { _moveFolderCompleted -= value; }
     }
 
     public event Action<string, string, Exception> MoveFailed
     {
-      add { dh += value; }
-      remove { dh -= value; }
+      add { _moveFailed += value; }
+      remove { _moveFailed -= value; }
     }
 
     public event Action<string> RenameFailed
     {
-      add { di += value; }
-      remove { di -= value; }
+      add { _renameFailed += value; }
+      remove { _renameFailed -= value; }
     }
 
     public event Action RefreshTree
     {
-      add { dj += value; }
-      remove { dj -= value; }
+      add { _refreshTree += value; }
+      remove { _refreshTree -= value; }
     }
 
     public event Action SyncStarted
     {
-      add { dk += value; }
-      remove { dk -= value; }
+      add { _syncStarted += value; }
+      remove { _syncStarted -= value; }
     }
 
     public event Action PreparingToSync
     {
-      add { dl += value; }
-      remove { dl -= value; }
+      add { _preparingToSync += value; }
+      remove { _preparingToSync -= value; }
     }
 
     public event Action SyncCompleted
     {
-      add { dm += value; }
-      remove { dm -= value; }
+      add { _syncCompleted += value; }
+      remove { _syncCompleted -= value; }
     }
 
     /// <summary>
@@ -143,50 +143,50 @@ namespace Gallerel.Sync.Engine
     /// </summary>
     public event Action<StopSyncReason> SyncStopped
     {
-      add { dn += value; }
-      remove { dn -= value; }
+      add { _syncStopped += value; }
+      remove { _syncStopped -= value; }
     }
 
     public event Action<Exception> UnknownClientException
     {
-      add { dp += value; }
-      remove { dp -= value; }
+      add { _unknownClientException += value; }
+      remove { _unknownClientException -= value; }
     }
 
     public event Action<string, string> InvalidCharacters
     {
-      add { dq += value; }
-      remove { dq -= value; }
+      add { _invalidCharacters += value; }
+      remove { _invalidCharacters -= value; }
     }
 
     public event Action<string, string, bool> NumberOfCharsAllowed
     {
-      add { dr += value; }
-      remove { dr -= value; }
+      add { _numberOfCharsAllowed += value; }
+      remove { _numberOfCharsAllowed -= value; }
     }
 
     public event Action<string> NewVersionExtracted
     {
-      add { ds += value; }
-      remove { ds -= value; }
+      add { _newVersionExtracted += value; }
+      remove { _newVersionExtracted -= value; }
     }
 
     public event Action DownloadNewVersion
     {
-      add { dt += value; }
-      remove { dt -= value; }
+      add { _downloadNewVersion += value; }
+      remove { _downloadNewVersion -= value; }
     }
 
     public event Action<string, bool, bool> DisplayMessage
     {
-      add { du += value; }
-      remove { du -= value; }
+      add { _displayMessage += value; }
+      remove { _displayMessage -= value; }
     }
 
     public event Action<string> DisplayNotification
     {
-      add { dv += value; }
-      remove { dv -= value; }
+      add { _displayNotification += value; }
+      remove { _displayNotification -= value; }
     }
 
     /// <summary>
@@ -195,44 +195,44 @@ namespace Gallerel.Sync.Engine
     /// </summary>
     public event Func<Task<bool>> AskToInstallNewVersion
     {
-      add { dw += value; }
-      remove { dw -= value; }
+      add { _askToInstallNewVersion += value; }
+      remove { _askToInstallNewVersion -= value; }
     }
 
     public event Action NoNewVersionAvailable
     {
-      add { dx += value; }
-      remove { dx -= value; }
+      add { _noNewVersionAvailable += value; }
+      remove { _noNewVersionAvailable -= value; }
     }
 
     public event Action<string> CheckForNewVersionMessage
     {
-      add { dy += value; }
-      remove { dy -= value; }
+      add { _checkForNewVersionMessage += value; }
+      remove { _checkForNewVersionMessage -= value; }
     }
 
     public event Action<RevInfo> FileTemporarilyUnavailableOnServer
     {
-      add { dz += value; }
-      remove { dz -= value; }
+      add { _fileTemporarilyUnavailableOnServer += value; }
+      remove { _fileTemporarilyUnavailableOnServer -= value; }
     }
 
     public event Action<string> NotEnoughFreeSpace
     {
-      add { ea += value; }
-      remove { ea -= value; }
+      add { _notEnoughFreeSpace += value; }
+      remove { _notEnoughFreeSpace -= value; }
     }
 
     public event Action LowAmountOfSpace
     {
-      add { eb += value; }
-      remove { eb -= value; }
+      add { _lowAmountOfSpace += value; }
+      remove { _lowAmountOfSpace -= value; }
     }
 
     public event Action<string, string> ProcessHoldsFile
     {
-      add { ec += value; }
-      remove { ec -= value; }
+      add { _processHoldsFile += value; }
+      remove { _processHoldsFile -= value; }
     }
 
     /// <summary>
@@ -240,20 +240,20 @@ namespace Gallerel.Sync.Engine
     /// </summary>
     public event Action<uint> ItemsEnqueuedForSync
     {
-      add { ed += value; }
-      remove { ed -= value; }
+      add { _itemsEnqueuedForSync += value; }
+      remove { _itemsEnqueuedForSync -= value; }
     }
 
     public event Action MessageQueueClearRequested
     {
-      add { ee += value; }
-      remove { ee -= value; }
+      add { _messageQueueClearRequested += value; }
+      remove { _messageQueueClearRequested -= value; }
     }
 
     public event Action CantCheckForUpdateMessage
     {
-      add { ef += value; }
-      remove { ef -= value; }
+      add { _cantCheckForUpdateMessage += value; }
+      remove { _cantCheckForUpdateMessage -= value; }
     }
 
     /// <summary>
@@ -262,7 +262,7 @@ namespace Gallerel.Sync.Engine
     /// </summary>
     public void OnDisplayMessage(string message, bool addToActivityWindow = true, bool oncePerSession = false)
     {
-      du?.Invoke(message, addToActivityWindow, oncePerSession);
+      _displayMessage?.Invoke(message, addToActivityWindow, oncePerSession);
     }
 
     internal void OnSyncCompleted()
@@ -283,28 +283,28 @@ namespace Gallerel.Sync.Engine
       {
         // Only reached when no cancellation was requested, so SyncCompleted subscribers are not
         // told about a pass that was stopped.
-        dm?.Invoke();
+        _syncCompleted?.Invoke();
       }
     }
 
     internal void OnRenamingFolderOnServer(string riPath, string newPath, string folderId)
     {
-      ck?.Invoke(riPath, newPath, folderId);
+      _renamingServerFolder?.Invoke(riPath, newPath, folderId);
     }
 
     internal void OnRenamingFileOnServer(string riPath, string newPath, string fileId)
     {
-      cl?.Invoke(riPath, newPath, fileId);
+      _renamingServerFile?.Invoke(riPath, newPath, fileId);
     }
 
     internal void OnRenamingClientFile(string oldPath, string newPath)
     {
-      cn?.Invoke(oldPath, newPath);
+      _renamingClientFile?.Invoke(oldPath, newPath);
     }
 
     internal void OnRenameCompleted(string riPath, string newPath, string folderId)
     {
-      cx?.Invoke(riPath, newPath, folderId);
+      _renameCompleted?.Invoke(riPath, newPath, folderId);
     }
 
     /// <summary>
@@ -312,12 +312,12 @@ namespace Gallerel.Sync.Engine
     /// </summary>
     internal void OnDeleteOnServerFailed(DeleteFailed deleteFailed)
     {
-      cg?.Invoke(deleteFailed);
+      _deleteOnServerFailed?.Invoke(deleteFailed);
     }
 
     internal void OnRenameOnServerFailed(RenameFailed renameFailed)
     {
-      cf?.Invoke(renameFailed);
+      _renameOnServerFailed?.Invoke(renameFailed);
     }
 
     /// <summary>
@@ -332,11 +332,11 @@ namespace Gallerel.Sync.Engine
         Path = oldRiPath
       };
 
-      cf?.Invoke(renameFailed);
+      _renameOnServerFailed?.Invoke(renameFailed);
     }
     internal void OnDeletingOnServer(string path)
     {
-      cz?.Invoke(path);
+      _deletingOnServer?.Invoke(path);
     }
   }
 }

@@ -28,8 +28,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string, string, char[]> RenamedFolderOnServerWithInvalidCharacters
         {
-            add { cd += value; }
-            remove { cd -= value; }
+            add { _renamedFolderOnServerWithInvalidCharacters += value; }
+            remove { _renamedFolderOnServerWithInvalidCharacters -= value; }
         }
 
         /// <summary>
@@ -38,8 +38,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string, string, char> RenamedFolderOnServerWithInvalidTrailingCharacter
         {
-            add { ce += value; }
-            remove { ce -= value; }
+            add { _renamedFolderOnServerWithInvalidTrailingCharacter += value; }
+            remove { _renamedFolderOnServerWithInvalidTrailingCharacter -= value; }
         }
 
         /// <summary>
@@ -47,8 +47,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<RenameFailed> RenameOnServerFailed
         {
-            add { cf += value; }
-            remove { cf -= value; }
+            add { _renameOnServerFailed += value; }
+            remove { _renameOnServerFailed -= value; }
         }
 
         /// <summary>
@@ -56,8 +56,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<DeleteFailed> DeleteOnServerFailed
         {
-            add { cg += value; }
-            remove { cg -= value; }
+            add { _deleteOnServerFailed += value; }
+            remove { _deleteOnServerFailed -= value; }
         }
 
         /// <summary>
@@ -66,8 +66,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> Uploading
         {
-            add { ch += value; }
-            remove { ch -= value; }
+            add { _uploading += value; }
+            remove { _uploading -= value; }
         }
 
         /// <summary>
@@ -75,8 +75,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> DownloadingNewFile
         {
-            add { ci += value; }
-            remove { ci -= value; }
+            add { _downloadingNewFile += value; }
+            remove { _downloadingNewFile -= value; }
         }
 
         /// <summary>
@@ -85,8 +85,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> DownloadingUpdate
         {
-            add { cj += value; }
-            remove { cj -= value; }
+            add { _downloadingUpdate += value; }
+            remove { _downloadingUpdate -= value; }
         }
 
         /// <summary>
@@ -94,8 +94,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string, string, string> RenamingServerFolder
         {
-            add { ck += value; }
-            remove { ck -= value; }
+            add { _renamingServerFolder += value; }
+            remove { _renamingServerFolder -= value; }
         }
 
         /// <summary>
@@ -103,8 +103,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string, string, string> RenamingServerFile
         {
-            add { cl += value; }
-            remove { cl -= value; }
+            add { _renamingServerFile += value; }
+            remove { _renamingServerFile -= value; }
         }
 
         /// <summary>
@@ -112,8 +112,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string, string> RenamingClientFolder
         {
-            add { cm += value; }
-            remove { cm -= value; }
+            add { _renamingClientFolder += value; }
+            remove { _renamingClientFolder -= value; }
         }
 
         /// <summary>
@@ -121,8 +121,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string, string> RenamingClientFile
         {
-            add { cn += value; }
-            remove { cn -= value; }
+            add { _renamingClientFile += value; }
+            remove { _renamingClientFile -= value; }
         }
 
         /// <summary>
@@ -130,8 +130,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> FilesAdddedToSend
         {
-            add { co += value; }
-            remove { co -= value; }
+            add { _filesAdddedToSend += value; }
+            remove { _filesAdddedToSend -= value; }
         }
 
         /// <summary>
@@ -139,8 +139,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> DeleteOnServerCompleted
         {
-            add { cp += value; }
-            remove { cp -= value; }
+            add { _deleteOnServerCompleted += value; }
+            remove { _deleteOnServerCompleted -= value; }
         }
 
         /// <summary>
@@ -148,8 +148,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> DeleteOnClientCompleted
         {
-            add { cq += value; }
-            remove { cq -= value; }
+            add { _deleteOnClientCompleted += value; }
+            remove { _deleteOnClientCompleted -= value; }
         }
 
         /// <summary>
@@ -157,8 +157,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> DownloadCompleted
         {
-            add { cr += value; }
-            remove { cr -= value; }
+            add { _downloadCompleted += value; }
+            remove { _downloadCompleted -= value; }
         }
 
         /// <summary>
@@ -166,8 +166,8 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> DownloadFailed
         {
-            add { cs += value; }
-            remove { cs -= value; }
+            add { _downloadFailed += value; }
+            remove { _downloadFailed -= value; }
         }
 
         /// <summary>
@@ -175,20 +175,20 @@ namespace Gallerel.Sync.Engine
         /// </summary>
         public event Action<string> DownloadCanceled
         {
-            add { ct += value; }
-            remove { ct -= value; }
+            add { _downloadCanceled += value; }
+            remove { _downloadCanceled -= value; }
         }
 
         public event Action<string> ServerFileUpdated
         {
-            add { cu += value; }
-            remove { cu -= value; }
+            add { _serverFileUpdated += value; }
+            remove { _serverFileUpdated -= value; }
         }
 
         public event Action<string> ServerFileUploaded
         {
-            add { cv += value; }
-            remove { cv -= value; }
+            add { _serverFileUploaded += value; }
+            remove { _serverFileUploaded -= value; }
         }
         #endregion
 
@@ -509,7 +509,7 @@ namespace Gallerel.Sync.Engine
             {
                 try
                 {
-                    dc?.Invoke(path);
+                    _notSyncable?.Invoke(path);
                 }
                 catch (Exception e)
                 {
@@ -908,12 +908,12 @@ namespace Gallerel.Sync.Engine
 
         internal void OnDownloadingNewFile(string fullPath)
         {
-            ci?.Invoke(fullPath);
+            _downloadingNewFile?.Invoke(fullPath);
         }
 
         internal void OnDownloadCompleted(string fullPath)
         {
-            cr?.Invoke(fullPath);
+            _downloadCompleted?.Invoke(fullPath);
         }
 
         public void DeleteTemporaryFolder(string oldSyncLocation)

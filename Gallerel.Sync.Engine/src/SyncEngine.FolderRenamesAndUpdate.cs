@@ -375,11 +375,11 @@ namespace Gallerel.Sync.Engine
                         _fileInfoRepository.Save(false);
                         _foldersToSync.RenameFolderToSync(oldPath, newPath);
 
-                        cm?.Invoke(oldFullPath, newFullPath);
+                        _renamingClientFolder?.Invoke(oldFullPath, newFullPath);
                         _logger.WriteLine(Severity.Debug, "Folder rename done");
 
                         var message1 = string.Format(CommonResource.RenamingClientFolder, oldPath, newPath);
-                        dv?.Invoke(message1);
+                        _displayNotification?.Invoke(message1);
                     }
                 }
             }
@@ -578,7 +578,7 @@ _syncConfig.SharedByRight);
         private void DownloadUpdate(CurrentVersion latestVersionFromServer)
         {
             _logger.WriteLine(Severity.Debug, "Client synchronized, starting update...");
-            dt?.Invoke();
+            _downloadNewVersion?.Invoke();
 
             var wC = new WebClient();
 
@@ -767,7 +767,7 @@ _syncConfig.SharedByRight);
                     _logger.WriteLine(Severity.Debug, $"New Version {updateVersion} extracted");
 
                     NewClientVersion = updateVersion;
-                    ds?.Invoke(updateVersion);
+                    _newVersionExtracted?.Invoke(updateVersion);
 
                     #endregion
                 }
@@ -1507,7 +1507,7 @@ _syncConfig.SharedByRight);
                             var parentPath = folderPath.Substring(0, folderPath.LastIndexOf(Path.DirectorySeparatorChar));
                             if (!this.NotSyncableFiles.Contains(ReasonNotToSync.PATH_TOO_LONG, parentPath))
                             {
-                                dr?.Invoke(folderPath, folder, true);
+                                _numberOfCharsAllowed?.Invoke(folderPath, folder, true);
                             }                          
                             this.NotSyncableFiles.AddOrUpdate(ReasonNotToSync.PATH_TOO_LONG, folderPath);
                         }

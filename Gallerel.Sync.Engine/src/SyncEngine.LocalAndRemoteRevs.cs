@@ -446,7 +446,7 @@ namespace Gallerel.Sync.Engine
                                         if (_actionQueueManager.AddConflict(conflictQueueItem))
                                         {
                                             _logger.WriteLine(Severity.Critical, "Need to show the conflict dialog!");
-                                            db?.Invoke(conflictQueueItem);
+                                            _conflict?.Invoke(conflictQueueItem);
                                         }
                                         else
                                         {
@@ -490,7 +490,7 @@ namespace Gallerel.Sync.Engine
                                     _scDrivePhysicalSize, false))
                                 {
                                     _logger.WriteLine(Severity.Warning, "Not enough free space available ");
-                                    ea?.Invoke(fullPath);
+                                    _notEnoughFreeSpace?.Invoke(fullPath);
                                     continue;
                                 }
 
@@ -583,7 +583,7 @@ namespace Gallerel.Sync.Engine
                             _scDrivePhysicalSize, false))
                         {
                             _logger.WriteLine(Severity.Warning, "Not enough free space available ");
-                            ea?.Invoke(fullPath);
+                            _notEnoughFreeSpace?.Invoke(fullPath);
                             continue;
                         }
 

@@ -240,7 +240,7 @@ namespace Gallerel.Sync.Engine
                                             if (duplicateConflict)
                                             {
                                                 _logger.WriteLine(Severity.Error, "Need to show the conflict dialog!");
-                                                db?.Invoke(conflict);
+                                                _conflict?.Invoke(conflict);
                                             }
                                             else
                                             {
@@ -432,7 +432,7 @@ namespace Gallerel.Sync.Engine
                         }
 
                         // Ok, the item can be synced, adding it
-                        ci(serverRevInfo.Path);
+                        _downloadingNewFile(serverRevInfo.Path);
 
                         if (serverRevInfo.IsFolder)
                         {
@@ -640,7 +640,7 @@ namespace Gallerel.Sync.Engine
                     }
                     if (notifyUser)
                     {
-                        ec?.Invoke(fullPath, holdingProcess);
+                        _processHoldsFile?.Invoke(fullPath, holdingProcess);
                     }
                 }
             }
@@ -661,7 +661,7 @@ namespace Gallerel.Sync.Engine
                 if (PathHasInvalidChars(name, out invalidChars, out invalidCharList))
                 {
                     _logger.WriteLine(Severity.Warning,$"Not syncing: Invalid characters found: {name}");
-                    cd?.Invoke(name, oldName, invalidCharList);
+                    _renamedFolderOnServerWithInvalidCharacters?.Invoke(name, oldName, invalidCharList);
                     return false;
                 }
 
@@ -669,7 +669,7 @@ namespace Gallerel.Sync.Engine
                 if (PathHasInvalidTrimChar(true, name, out invalidTrimChar))
                 {
                     _logger.WriteLine(Severity.Warning,$"Not syncing: Disallowed Trailing characters found on the Server : {name}");
-                    ce?.Invoke(name, oldName, invalidTrimChar);
+                    _renamedFolderOnServerWithInvalidTrailingCharacter?.Invoke(name, oldName, invalidTrimChar);
                     return false;
                 }
 
@@ -724,7 +724,7 @@ namespace Gallerel.Sync.Engine
                             invalidCharactersToDisplay = invalidCharactersToDisplay.Substring(0,
                                 invalidCharactersToDisplay.Length - 1);
                         }
-                        dq?.Invoke(serverRevInfo.Path,
+                        _invalidCharacters?.Invoke(serverRevInfo.Path,
                             invalidCharactersToDisplay);
                         NotSyncableFiles.AddOrUpdate(ReasonNotToSync.InvalidName, serverRevInfo.Path);
                         _logger.WriteLine(Severity.Debug,
@@ -746,7 +746,7 @@ namespace Gallerel.Sync.Engine
                         var folderName = fullPath.Substring(0, fullPath.LastIndexOf(Path.DirectorySeparatorChar));
                         if (!NotSyncableFiles.Contains(folderName))
                         {
-                            dr?.Invoke(fullPath, serverRevInfo.Path, serverRevInfo.IsFolder);
+                            _numberOfCharsAllowed?.Invoke(fullPath, serverRevInfo.Path, serverRevInfo.IsFolder);
                         }
                         NotSyncableFiles.AddOrUpdate(ReasonNotToSync.PathTooLong, fullPath);
                     }
@@ -790,10 +790,10 @@ namespace Gallerel.Sync.Engine
                         // again even if the creation fails.
                         DisableWatchers(true);
                         _logger.WriteLine(Severity.Information, "New Folder from Server: " + revInfo.Path);
-                        ci?.Invoke(path);
+                        _downloadingNewFile?.Invoke(path);
 
                         Directory.CreateDirectory(path);
-                        cr?.Invoke(path);
+                        _downloadCompleted?.Invoke(path);
                         revInfo.FileSystemId = IoUtils.GetOSFileSystemId(path, true);
                     }
                     finally
@@ -829,7 +829,7 @@ namespace Gallerel.Sync.Engine
 
         public void AdddFilesToSend(string fullPath)
         {
-            co?.Invoke(fullPath);
+            _filesAdddedToSend?.Invoke(fullPath);
         }
 
         public void HandleMissingCache(string fullFilePath, RevInfo serverRevInfo)
@@ -859,7 +859,7 @@ namespace Gallerel.Sync.Engine
                     if (duplicateConflict)
                     {
                         _logger.WriteLine(Severity.Error, "Need to show the conflict dialog! (HandleMissingCache case)");
-                        db?.Invoke(conflict);
+                        _conflict?.Invoke(conflict);
                     }
                 }
                 return;

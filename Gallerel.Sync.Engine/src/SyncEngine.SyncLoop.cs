@@ -54,7 +54,7 @@ namespace Gallerel.Sync.Engine
 								// they cannot run against a half-built rev info set; they resume
 								// only after CommonSync.
 								await _actionQueueManager.PauseHandling();
-								dk?.Invoke();
+								_syncStarted?.Invoke();
 								bool clear = DateTime.Now >= nextCacheClear;
 								DateTime pollStart = DateTime.Now;
 
@@ -177,12 +177,12 @@ namespace Gallerel.Sync.Engine
 
 			Debug.Assert(ThreadingHelper.IsOrderlyInvokeRequired());
 			Syncing = true;
-			dk?.Invoke();
+			_syncStarted?.Invoke();
 			if (_serverFacade.ConnectedToServerAndAuthorized)
 			{
 				var start = DateTime.Now;
 				_logger.WriteLine(Severity.Warning, $"Performance: Begin Single List: {start.ToShortTimeString()}");
-				dl?.Invoke();
+				_preparingToSync?.Invoke();
 				using (await AsyncLock.LockAsync())
 				{
 					if (cancellationToken.IsCancellationRequested)

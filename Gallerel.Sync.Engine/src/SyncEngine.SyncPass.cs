@@ -83,7 +83,7 @@ namespace Gallerel.Sync.Engine
                         }
                         if (!spaceAvailableLowSpace)
                         {
-                            eb?.Invoke();
+                            _lowAmountOfSpace?.Invoke();
                             _logger.WriteLine(Severity.LowLevelError, "Not enough free space to sync");
                         }
                         // The timestamp is set whether or not space was low, so a warning is shown
@@ -182,7 +182,7 @@ namespace Gallerel.Sync.Engine
             catch (Exception e)
             {
                 _logger.LogException(e, "");
-                dp?.Invoke(e);
+                _unknownClientException?.Invoke(e);
             }
             finally
             {
@@ -266,7 +266,7 @@ namespace Gallerel.Sync.Engine
                 _logger.WriteLine(Severity.Information, message);
                 if (calledByUser)
                 {
-                    Application.Current.Dispatcher.Invoke(new Action(() => dy?.Invoke(message)));
+                    Application.Current.Dispatcher.Invoke(new Action(() => _checkForNewVersionMessage?.Invoke(message)));
                 }
                 return;
             }
@@ -279,7 +279,7 @@ namespace Gallerel.Sync.Engine
                 {
                     var errorMessage = latestVersionFromServer.Location;
                     _logger.WriteLine(Severity.Warning, string.Format("GetClientVersion message from server - {0}", errorMessage));
-                    Application.Current.Dispatcher.Invoke(new Action(() => dy?.Invoke(errorMessage)));
+                    Application.Current.Dispatcher.Invoke(new Action(() => _checkForNewVersionMessage?.Invoke(errorMessage)));
                 }
                 _logger.WriteLine(Severity.Warning, string.Format("GetClientVersion error - {0}", latestVersionFromServer.ErrorCode));
                 return;
@@ -291,7 +291,7 @@ namespace Gallerel.Sync.Engine
             if (!string.IsNullOrEmpty(latestVersionFromServer.Location))
             {
                 _logger.WriteLine(Severity.Information, "New Version Available");
-                var updateAccepted = await (dw?.Invoke() ?? Task.FromResult(false));
+                var updateAccepted = await (_askToInstallNewVersion?.Invoke() ?? Task.FromResult(false));
                 if (updateAccepted)
                 {
                     if (_usersSignIns.GetCurrentUserSignIn().IsSyncEnabled)

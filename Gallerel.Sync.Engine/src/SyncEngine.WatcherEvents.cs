@@ -359,7 +359,7 @@ namespace Gallerel.Sync.Engine
                 // reasons leave them as they are.
                 DisableWatchers(true);
             }
-            dn?.Invoke(reason);
+            _syncStopped?.Invoke(reason);
         }
     }
 }

@@ -716,7 +716,7 @@ namespace Gallerel.Sync.Engine
                 string message = string.Format(CommonResource.FolderInUseCanntRename, sourcePath);
                 if (!isSuppressBusyFolderError)
                 {
-                    di?.Invoke(message);
+                    _renameFailed?.Invoke(message);
                 }
                 return false;
             }
@@ -724,7 +724,7 @@ namespace Gallerel.Sync.Engine
             {
                 _logger.LogException(ex, string.Format("Failed to rename folder '{0}' to its original name '{1}'", sourcePath, destinationPath));
                 string message = string.Format(CommonResource.SuffixRenameFailed, sourcePath);
-                di?.Invoke(message);
+                _renameFailed?.Invoke(message);
                 return false;
             }
             finally
@@ -771,7 +771,7 @@ namespace Gallerel.Sync.Engine
             if (readytoSync && (!Syncing && WorkToDo))
             {
                 Syncing = true;
-                dk?.Invoke();
+                _syncStarted?.Invoke();
             }
         }
 
@@ -823,7 +823,7 @@ namespace Gallerel.Sync.Engine
             if (!Syncing && WorkToDo)
             {
                 Syncing = true;
-                dk?.Invoke();
+                _syncStarted?.Invoke();
             }
         }
 
@@ -1081,7 +1081,7 @@ namespace Gallerel.Sync.Engine
 
             Syncing = true;
 
-            dk();
+            _syncStarted();
         }
 #endif
 
@@ -1315,12 +1315,12 @@ namespace Gallerel.Sync.Engine
                         if (!cancellationToken.IsCancellationRequested && ((DateTime.Now - nextPollTime).TotalMilliseconds > 1))
                         {
                             nextPollTime = SetNextPollTime();
-                            dk(); // loop!
+                            _syncStarted(); // loop!
                             _logger.WriteLine(Severity.Verbose, "SyncCompleted and nextPollTime < DateTime.Now");
                         }
                         else if (WorkToDo && !cancellationToken.IsCancellationRequested && !flag)
                         {
-                            dk(); // loop!
+                            _syncStarted(); // loop!
                             _logger.WriteLine(Severity.Verbose, "SyncCompleted and WorkToDo && !cancellationToken.IsCancellationRequested");
                         }
                         _logger.WriteLine(Severity.Verbose, "END SyncEngine.Sync");
@@ -1348,8 +1348,8 @@ namespace Gallerel.Sync.Engine
         #region Sync support
         /// <summary>
         /// Folders are never listed. Each reason is added or removed on its own. A quarantined file
-        /// always fires dz, and a "locked" file that cannot be uploaded does too. The other reasons
-        /// fire dz only when raiseEvent is true.
+        /// always fires _fileTemporarilyUnavailableOnServer, and a "locked" file that cannot be
+        /// uploaded does too. The other reasons fire it only when raiseEvent is true.
         /// </summary>
         internal void AddOrRemoveFromNotSyncableList(RevInfo revInfo, bool raiseEvent = false)
         {
@@ -1357,7 +1357,7 @@ namespace Gallerel.Sync.Engine
             if (revInfo.Quarantined)
             {
                 NotSyncableFiles.AddOrUpdate(ReasonNotToSync.Quarantine, revInfo.Path);
-                dz?.Invoke(revInfo);
+                _fileTemporarilyUnavailableOnServer?.Invoke(revInfo);
             }
             else
             {
@@ -1369,7 +1369,7 @@ namespace Gallerel.Sync.Engine
                 NotSyncableFiles.AddOrUpdate(ReasonNotToSync.AwaitingMD5FromServer, revInfo.Path);
                 if (raiseEvent)
                 {
-                    dz?.Invoke(revInfo);
+                    _fileTemporarilyUnavailableOnServer?.Invoke(revInfo);
                 }
             }
             else
@@ -1382,11 +1382,11 @@ namespace Gallerel.Sync.Engine
                 NotSyncableFiles.AddOrUpdate(ReasonNotToSync.DoesnotAllowUpload, revInfo.Path);
                 if (String.Equals(revInfo.TemporarilyUnavailableState, "locked"))
                 {
-                    dz?.Invoke(revInfo);
+                    _fileTemporarilyUnavailableOnServer?.Invoke(revInfo);
                 }
                 else if (raiseEvent)
                 {
-                    dz?.Invoke(revInfo);
+                    _fileTemporarilyUnavailableOnServer?.Invoke(revInfo);
                 }
             }
             else
