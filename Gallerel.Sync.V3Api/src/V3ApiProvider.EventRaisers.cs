@@ -5,20 +5,10 @@ using Gallerel.Sync.Common.Interfaces;
 namespace Gallerel.Sync.V3Api
 {
     /// <summary>
-    /// Members the other partial files call but no file declared.
+    /// The raisers of the provider's events, and the server URL helper.
     /// </summary>
     public partial class V3ApiProvider
     {
-        // The events' raisers under the names the calls use (the events in declaration order are
-        // ba = SendingMessageStarted ... bq = FileExceedsMaxSizeToSend).
-        private Action<string> bb => WipeAction;
-        private Action bc => InvalidAccess;
-        private Action<string> bh => LogError;
-        private Action<string, bool> bi => DisplayMessage;
-        private Action<string, string> bk => ShowOnceMessage;
-        private Action<int> bl => UploadProgress;
-        private Action<int> bn => RetryingToConnect;
-
         private Uri Url(string path) => new UriBuilder(Uri.UriSchemeHttps, SyncConfig.Auth) { Path = path }.Uri;
 
         private void OnUpdateProgress(int percent) => UploadProgress(percent);

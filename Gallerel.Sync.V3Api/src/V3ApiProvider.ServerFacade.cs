@@ -1303,11 +1303,11 @@ namespace Gallerel.Sync.V3Api
                 if (errorPayload != null)
                 {
                     var errorMessage = LocalizedStrings.GetServerMessage(errorPayload.code, errorPayload.method, errorPayload.msg, errorPayload.remote_wipe_users);
-                    bh(errorMessage);
+                    LogError(errorMessage);
 
                     if (showMessage)
                     {
-                        bi(errorMessage, false);
+                        DisplayMessage(errorMessage, false);
                     }
                     CheckIfSignOutNeeded(errorPayload, webException);
                 }
@@ -1345,7 +1345,7 @@ namespace Gallerel.Sync.V3Api
                         && err.RemoteWipeUsers.Contains(_profileData.payload.user.name))
                     {
                         Logger.WriteLine(Severity.Trace, "Remote wipe received from the server");
-                        bb(err.RemoteWipeToken);
+                        WipeAction(err.RemoteWipeToken);
                     }
                     else if (err.Code == "ERR_ENTITY_EXISTS")
                     {
@@ -1370,7 +1370,7 @@ namespace Gallerel.Sync.V3Api
                 if ((serverError.remote_wipe_users != null && serverError.remote_wipe_users.Length > 0))
                 {
                     Logger.WriteLine(Severity.Trace, "Remote wipe received from the server");
-                    bb(serverError.remote_wipe_token);
+                    WipeAction(serverError.remote_wipe_token);
                 }
                 else
                 {
@@ -1379,7 +1379,7 @@ namespace Gallerel.Sync.V3Api
                     {
                         if (!string.IsNullOrWhiteSpace(AccessToken) && AuthState == Common.AuthorizationState.Complete)
                         {
-                            bc();
+                            InvalidAccess();
                         }
                     }
                 }
@@ -1391,7 +1391,7 @@ namespace Gallerel.Sync.V3Api
                 {
                     if (!string.IsNullOrWhiteSpace(AccessToken) && AuthState == Common.AuthorizationState.Complete)
                     {
-                        bc();
+                        InvalidAccess();
                     }
                 }
             }
@@ -1402,7 +1402,7 @@ namespace Gallerel.Sync.V3Api
                     case WebExceptionStatus.TrustFailure:
                     case WebExceptionStatus.SecureChannelFailure:
                         Logger.WriteLine(Severity.Trace, $"SignOut Needed - WebException Status {webException.Status}");
-                        bc();
+                        InvalidAccess();
                         break;
                 }
             }

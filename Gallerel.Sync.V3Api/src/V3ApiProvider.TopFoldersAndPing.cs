@@ -176,7 +176,7 @@ namespace Gallerel.Sync.V3Api
                 if (checkJsonStrForErrorCode || ( (!string.IsNullOrEmpty(jsonStr) && (jsonStr.Length > 33) && (jsonStr.IndexOf("\"error\":0", 0, 33, StringComparison.Ordinal) == -1))))
                 {
                     isServerError = true;
-                    bh.Invoke(jsonStr);
+                    LogError.Invoke(jsonStr);
 
                     var errPayload = JsonConvert.DeserializeObject<ResponseWithError>(jsonStr, JsonHelper.Settings);
                     if (errPayload != null && errPayload.payload != null)
@@ -187,7 +187,7 @@ namespace Gallerel.Sync.V3Api
                             errPayload.payload.method,
                             errPayload.payload.msg,
                             errPayload.payload.remote_wipe_users, out addToActivityWindow);
-                        bh.Invoke(errorMessage);
+                        LogError.Invoke(errorMessage);
 
                         CheckIfSignOutNeeded(errPayload.payload, null);
                     }
@@ -212,8 +212,8 @@ namespace Gallerel.Sync.V3Api
                             errorPayload.msg,
                             errorPayload.remote_wipe_users,
                             out addToAccainTrayBalloon);
-                bh.Invoke(errorMessage);
-                bk.Invoke(errorMessage, errorMessage);
+                LogError.Invoke(errorMessage);
+                ShowOnceMessage.Invoke(errorMessage, errorMessage);
 
                 CheckIfSignOutNeeded(errorPayload, null);
             }
@@ -400,7 +400,7 @@ namespace Gallerel.Sync.V3Api
                     {
                         string message = CommonResource.SslCertificateProblem;
                         Logger.WriteLine(Severity.ERROR, $"Server Certificate not in valid date range. Effective Date: {sDate}  Expire Date: {exDate}");
-                        bi.Invoke(message, true);
+                        DisplayMessage.Invoke(message, true);
                     }
                 }
             }
@@ -532,7 +532,7 @@ namespace Gallerel.Sync.V3Api
                 {
                     try
                     {
-                        bn.Invoke(0);
+                        RetryingToConnect.Invoke(0);
                         response = httpWebRequest.GetResponse();
                         using (var stream = response.GetResponseStream())
                         {
@@ -568,7 +568,7 @@ namespace Gallerel.Sync.V3Api
                                 e.InnerException.Message.Contains("handshake") ||
                                 e.Message.Contains("The operation has timed out"))
                             {
-                                bn.Invoke(attempts);
+                                RetryingToConnect.Invoke(attempts);
                                 // At most five retries, each waiting longer: 1 s, 2 s, 3 s, 4 s,
                                 // then 5 s, which adds up to 15 s of blocking sleep before the
                                 // last attempt.
@@ -598,7 +598,7 @@ namespace Gallerel.Sync.V3Api
                                 }
                                 else if (httpWebResponse.StatusCode == HttpStatusCode.ServiceUnavailable)
                                 {
-                                    bk.Invoke("ServerIsUnavailable", ServerErrorsEAPIResource.ServerIsUnavailable);
+                                    ShowOnceMessage.Invoke("ServerIsUnavailable", ServerErrorsEAPIResource.ServerIsUnavailable);
                                 }
                             }
 
@@ -635,7 +635,7 @@ namespace Gallerel.Sync.V3Api
 
         private void ReportStartProcessing(int direction)
         {
-            bl.Invoke(direction);
+            UploadProgress.Invoke(direction);
         }
 
         #endregion
