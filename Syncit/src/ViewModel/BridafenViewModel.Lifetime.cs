@@ -10,19 +10,12 @@ using Syncit.View;
 namespace Syncit.ViewModel
 {
     /// <summary>
-    /// Members the other partial files call but no file declared.
+    /// Closing, restarting and signing in again, and the smaller handlers the tray and the
+    /// engine's events call.
     /// </summary>
     public partial class BridafenViewModel : BindableBase
     {
         public event Action OnLogInRequested;
-
-        /// <summary>
-        /// The tray's Settings item shows the main window.
-        /// </summary>
-        private Action gw
-        {
-            get { return ShowMainWindow; }
-        }
 
         /// <summary>
         /// Closes the program without asking (WM_EXITBRIDAFEN, restart).

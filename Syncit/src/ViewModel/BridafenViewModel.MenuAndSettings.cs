@@ -47,8 +47,8 @@ namespace Syncit.ViewModel
         {
             ComponentsFactory.SyncEngine.ResetPollInterval();
 
-            if (gw != null)
-                gw();
+            if (ShowMainWindow != null)
+                ShowMainWindow();
         }
 
         protected void itemSendFile_Click(object sender, EventArgs e)
