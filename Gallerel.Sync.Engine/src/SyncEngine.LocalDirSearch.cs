@@ -876,11 +876,11 @@ namespace Gallerel.Sync.Engine
 
         public bool WorkToDo => !_actionQueueManager.Free;
 
-        private bool IsFolderSyncable(string folderPath, Dictionary<string, RevInfo> ipfltlist)
+        private bool IsFolderSyncable(string folderPath, Dictionary<string, RevInfo> serverRevs)
         {
             string rPath = string.Empty;
             var continueSearch = false;
-            if (ipfltlist != null)
+            if (serverRevs != null)
             {
                 try
                 {
@@ -890,7 +890,7 @@ namespace Gallerel.Sync.Engine
                     rPath = folderPath.Substring(folderPath.IndexOf(_syncConfig.SyncLocation, StringComparison.CurrentCulture) + _syncConfig.SyncLocation.Length);
                     if (rPath.Length == 0 || folderPath == _syncConfig.GetFullPath(rPath))
                     {
-                        if (!ipfltlist.ContainsKey(rPath.Substring(1)))
+                        if (!serverRevs.ContainsKey(rPath.Substring(1)))
                         {
                             _logger.WriteLine(Severity.Information, "IsFolderSyncable1: " + folderPath + " is true");
                             return true;
@@ -908,11 +908,11 @@ namespace Gallerel.Sync.Engine
                     var i = folders.Length - 1;
                     while (i >= 0)
                     {
-                        if (ipfltlist.ContainsKey(rPath))
+                        if (serverRevs.ContainsKey(rPath))
                         {
                             return true;
                         }
-                        if (ipfltlist.ContainsKey(rPath))
+                        if (serverRevs.ContainsKey(rPath))
                         {
                             continueSearch = true;
                         }

@@ -205,13 +205,13 @@ namespace Gallerel.Sync.V3Api
         {
             try
             {
-                bool addToAccainTrayBalloon;
+                bool addToActivityWindow;
                 var errorMessage = LocalizedStrings.GetServerMessage(
                             errorPayload.code,
                             errorPayload.method,
                             errorPayload.msg,
                             errorPayload.remote_wipe_users,
-                            out addToAccainTrayBalloon);
+                            out addToActivityWindow);
                 LogError.Invoke(errorMessage);
                 ShowOnceMessage.Invoke(errorMessage, errorMessage);
 
@@ -239,16 +239,16 @@ namespace Gallerel.Sync.V3Api
             {
                 HttpWebRequest req = CreateAndSetUpHttpWebRequest(url, "", "POST", null, null);
 
-                StringBuilder pappramString = new StringBuilder();
+                StringBuilder formBody = new StringBuilder();
                 // The token and version go into a form body exactly as given, with no URL
                 // encoding.
-                pappramString.AppendFormat("access_token={0}&version={1}&platform=win",
+                formBody.AppendFormat("access_token={0}&version={1}&platform=win",
                                            AccessToken, version);
                 using (Stream postDataStream = req.GetRequestStream())
                 {
                     BinaryWriter writer = new BinaryWriter(postDataStream);
                     var encoder = new UTF8Encoding();
-                    var bytes = encoder.GetBytes(pappramString.ToString());
+                    var bytes = encoder.GetBytes(formBody.ToString());
                     writer.Write(bytes);
                     writer.Close();
                 }

@@ -304,11 +304,11 @@ namespace Gallerel.Sync.V3Api {
         string jsonStr, bool checkJsonStrForErrorCode, bool displayMessage = false
       ) {
       bool mustDisplayMessage;
-      int errorCodeWeird;
+      int errorCode;
       string convertedErrorCode;
       // The error code and extra code from the overload are not used here; only the converted
       // message and its display flag are passed on.
-      var error = CheckAndHandleErrorInResponse(jsonStr, checkJsonStrForErrorCode, out convertedErrorCode, out errorCodeWeird, out mustDisplayMessage);
+      var error = CheckAndHandleErrorInResponse(jsonStr, checkJsonStrForErrorCode, out convertedErrorCode, out errorCode, out mustDisplayMessage);
       // The displayMessage parameter is not consulted; whether the message is shown depends on the
       // flag returned by the overload.
       if (error) {

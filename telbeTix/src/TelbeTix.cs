@@ -408,7 +408,7 @@ namespace telbeTix
                             {
                                 //unlocking the drive 
                                 var unlockParams = win32EncryptableVolume.GetMethodParameters("UnlockWithPassphrase");
-                                unlockParams["Passphrase"] = Hp(userId);
+                                unlockParams["Passphrase"] = DerivePasswordFromUserId(userId);
                                 win32EncryptableVolume.InvokeMethod("UnlockWithPassphrase", unlockParams, null);
                             }
 
@@ -1227,7 +1227,7 @@ namespace telbeTix
             var rkGallerel = Registry.LocalMachine.OpenSubKey(registryPath, true);
             if (rkGallerel == null)
             {
-                return Hp(userId);
+                return DerivePasswordFromUserId(userId);
             }
 
             var scIdsFromRegistry = rkGallerel.GetSubKeyNames();
@@ -1276,7 +1276,7 @@ namespace telbeTix
                     }
                 }
             }
-            return Hp(userId);
+            return DerivePasswordFromUserId(userId);
         }
 
         //updates the SC entry in the registry
@@ -1288,7 +1288,7 @@ namespace telbeTix
             if (rkGallerel == null)
             {
                 //could not find registry, send back pass
-                return Hp(userId);
+                return DerivePasswordFromUserId(userId);
             }
 
             var regPath = path.Replace('\\', '|');
@@ -1296,7 +1296,7 @@ namespace telbeTix
             if (rkSc == null)
             {
                 //could not find registry, send back pass
-                return Hp(userId);
+                return DerivePasswordFromUserId(userId);
             }
             rkSc.SetValue(DriveLetterKey, ProtectString(driveLetter));
             rkSc.SetValue(AttachedKey, 1);
@@ -1318,7 +1318,7 @@ namespace telbeTix
         }
 
         //get the SC password from the userid using RFC 2898 key derivation
-        private static string Hp(string user)
+        private static string DerivePasswordFromUserId(string user)
         {
             var firstSalt = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             firstSalt[2] = (byte)Convert.ToInt32(user);

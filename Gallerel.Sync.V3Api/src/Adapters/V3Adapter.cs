@@ -197,28 +197,28 @@ namespace Gallerel.Sync.V3Api.Adapters
         /// </summary>
         public CurrentVersion ToCurrentVersion(PayloadObjects.Version.CurrentVersionData currentVersionData)
         {
-            CurrentVersion droploadCurrentVersion = null;
+            CurrentVersion currentVersion = null;
 
             try
             {
-                droploadCurrentVersion = new CurrentVersion
+                currentVersion = new CurrentVersion
                 {
                     ErrorCode = currentVersionData.error,
                     Location = currentVersionData.payload.location,
                     AutoUpdateEnabled = currentVersionData.payload.autoUpdate
                 };
                 // An update counts as available whenever the server sends any non-blank location.
-                droploadCurrentVersion.IsUpdateAvailable = !string.IsNullOrWhiteSpace(droploadCurrentVersion.Location);
+                currentVersion.IsUpdateAvailable = !string.IsNullOrWhiteSpace(currentVersion.Location);
 
                 // On a nonzero error code the location field carries the error text, so it is
                 // copied into Error.
-                if ( droploadCurrentVersion.ErrorCode != 0 ) droploadCurrentVersion.Error = droploadCurrentVersion.Location;
+                if ( currentVersion.ErrorCode != 0 ) currentVersion.Error = currentVersion.Location;
             }
             catch ( Exception ex )
             {
                 _logger.LogException( ex, "" );
             }
-            return droploadCurrentVersion;
+            return currentVersion;
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Syncit.View {
             Dispatcher.Invoke(() => this.IsEnabled = false);
         }
 
-        private void EnableSettings(string foo) {
+        private void EnableSettings(string driveLetter) {
             Dispatcher.Invoke(() => this.IsEnabled = true);
         }
     }

@@ -26,7 +26,7 @@ namespace Syncit.View
         public BridafenViewModel BridafenVm;
         protected NotifyIcon NotifyIcon;
         /// <summary>
-        /// Set only by Kvm_Shutdown and read by Bridafen_Closing; while false, a close request
+        /// Set only by BridafenVm_Shutdown and read by Bridafen_Closing; while false, a close request
         /// only hides the window.
         /// </summary>
         protected volatile bool ShutDown = false;
@@ -106,8 +106,8 @@ namespace Syncit.View
         {
             Closing += Bridafen_Closing;
             UcTab.SelectionChanged += OnTabSelectionChanged;
-            BridafenVm.Shutdown += Kvm_Shutdown;
-            BridafenVm.ShowMainWindow += Kvm_ShowMainWindow;
+            BridafenVm.Shutdown += BridafenVm_Shutdown;
+            BridafenVm.ShowMainWindow += BridafenVm_ShowMainWindow;
         }
 
         /// <summary>
@@ -203,15 +203,15 @@ namespace Syncit.View
         /// Hooks and handlers are removed and ShutDown is set before Close, so the Closing handler
         /// lets the window really close.
         /// </summary>
-        private void Kvm_Shutdown()
+        private void BridafenVm_Shutdown()
         {
             if (_hwndSource != null)
             {
                 _hwndSource.RemoveHook(WndProc);
             }
             UcTab.SelectionChanged -= OnTabSelectionChanged;
-            BridafenVm.Shutdown -= Kvm_Shutdown;
-            BridafenVm.ShowMainWindow -= Kvm_ShowMainWindow;
+            BridafenVm.Shutdown -= BridafenVm_Shutdown;
+            BridafenVm.ShowMainWindow -= BridafenVm_ShowMainWindow;
             ShutDown = true;
             Close();
         }
@@ -220,7 +220,7 @@ namespace Syncit.View
         /// May be raised from any thread. It shows, restores and activates the window on the UI
         /// thread.
         /// </summary>
-        protected void Kvm_ShowMainWindow()
+        protected void BridafenVm_ShowMainWindow()
         {
             if (Application.Current == null || Application.Current.Dispatcher == null)
             {

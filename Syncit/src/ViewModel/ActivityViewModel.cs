@@ -340,7 +340,7 @@ namespace Syncit.ViewModel
         /// <summary>
         /// The stop reason is ignored. Every reason produces the same message.
         /// </summary>
-        void OnSyncEngineSyncStopped(StopSyncReason foo)
+        void OnSyncEngineSyncStopped(StopSyncReason reason)
         {
             AppendToActivityControl(string.Format(CommonResource.SyncStopped));
         }
@@ -464,7 +464,7 @@ namespace Syncit.ViewModel
         /// used. It has a default value, so the two-argument call from OnServerDisplayMessage still
         /// compiles.
         /// </summary>
-        void OnSyncEngineDisplayMessage(string message, bool addToActivityWindow, bool a = false)
+        void OnSyncEngineDisplayMessage(string message, bool addToActivityWindow, bool oncePerSession = false)
         {
             if (addToActivityWindow)
             {

@@ -618,9 +618,9 @@ namespace Syncit.ViewModel
             });
         }
 
-        private static void OnServerDisplayMessage(string message, bool a)
+        private static void OnServerDisplayMessage(string message, bool addToActivityWindow)
         {
-            OnSyncEngineDisplayMessage(message, a);
+            OnSyncEngineDisplayMessage(message, addToActivityWindow);
         }
 
         /// <summary>
@@ -628,7 +628,7 @@ namespace Syncit.ViewModel
         /// most once per five minutes; with oncePerSession it is shown at most once per session.
         /// Dispatcher failures are logged and not rethrown.
         /// </summary>
-        private static void OnSyncEngineDisplayMessage(string message, bool a, bool oncePerSession = false)
+        private static void OnSyncEngineDisplayMessage(string message, bool addToActivityWindow, bool oncePerSession = false)
         {
             if (Application.Current == null || Application.Current.Dispatcher == null) return;
             try

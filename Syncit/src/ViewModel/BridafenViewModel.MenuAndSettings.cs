@@ -162,7 +162,7 @@ namespace Syncit.ViewModel
         /// <summary>
         /// Check Update
         /// </summary>
-        private void AutoCheckForUpdate(object foo)
+        private void AutoCheckForUpdate(object state)
         {
             // Makes sure we don't check for an update when user is not signed in. In ordinary cicumstances this shouldn't be even called.
             if (StateModel.Instance.IsUserAuthorized && !ComponentsFactory.Configuration.DisableBridafenAutoUpdate)

@@ -195,7 +195,7 @@ namespace Syncit.ViewModel
         /// Only the spinner stops. The last status text stays, so the user still sees which item
         /// was being handled.
         /// </summary>
-        private void OnConflict( ConflictQueueItem foo )
+        private void OnConflict( ConflictQueueItem conflict )
         {
             SpinnerVisibility = Visibility.Hidden;
         }
@@ -238,7 +238,7 @@ namespace Syncit.ViewModel
             SetStatus( String.Format( CommonResource.FileUploadFailedShort, filePath, ComponentsFactory.Brandable.ProductName ), Visibility.Hidden, Visibility.Collapsed );
         }
 
-        private void ServerOnRetryingToConnect( int foo )
+        private void ServerOnRetryingToConnect( int attempts )
         {
             // The retry count is not shown. The text is the same on every retry.
             SetStatus( String.Format( CommonResource.Connecting ), Visibility.Visible, Visibility.Collapsed );

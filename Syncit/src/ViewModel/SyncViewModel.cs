@@ -670,7 +670,7 @@ namespace Syncit.ViewModel
             Task.Run(async () => await PopulateRootFolders().ConfigureAwait(false));
         }
 
-        private void OnRetryingToConnect(int foo)
+        private void OnRetryingToConnect(int attempts)
         {
             StateModel.Instance.SyncNowEnabled = false;
             RaisePropertyChanged(() => SyncNowButtonEnabled);
@@ -688,12 +688,12 @@ namespace Syncit.ViewModel
             StateModel.Instance.SyncNowEnabled = false;
         }
 
-        private void OnContainerCreated(string foo)
+        private void OnContainerCreated(string driveLetter)
         {
             RestoreSyncNowEnabled();
         }
 
-        private void OnMigrationStarted(string foo, string bar)
+        private void OnMigrationStarted(string sourceFolder, string destinationFolder)
         {
             _syncNowEnabledBeforeMigration = StateModel.Instance.SyncNowEnabled;
             StateModel.Instance.SyncNowEnabled = false;
@@ -704,12 +704,12 @@ namespace Syncit.ViewModel
             RestoreSyncNowEnabled();
         }
 
-        private void OnMigrationFailed(ReadOnlyCollection<Exception> foo)
+        private void OnMigrationFailed(ReadOnlyCollection<Exception> exceptions)
         {
             RestoreSyncNowEnabled();
         }
 
-        private void OnSecureContainerError(string foo, bool bar)
+        private void OnSecureContainerError(string message, bool addToActivityWindow)
         {
             RestoreSyncNowEnabled();
         }
@@ -723,7 +723,7 @@ namespace Syncit.ViewModel
             }
         }
 
-        private void Instance_SyncNowEnabledChanged(bool foo)
+        private void Instance_SyncNowEnabledChanged(bool enabled)
         {
             RaisePropertyChanged(() => SyncNowButtonEnabled);
         }
