@@ -142,12 +142,12 @@ namespace Gallerel.Sync.Engine
             _progress?.Invoke(progress);
         }
 
-        private void OnStatusRefreshRequested()
+        private void OnNoNewVersionAvailable()
         {
             _noNewVersionAvailable?.Invoke();
         }
 
-        private void OnStatusResetRequested()
+        private void OnCantCheckForUpdateMessage()
         {
             _cantCheckForUpdateMessage?.Invoke();
         }

@@ -237,7 +237,7 @@ namespace Gallerel.Sync.Engine
             {
                 if (calledByUser)
                 {
-                    Application.Current.Dispatcher.Invoke(new Action(this.OnStatusResetRequested));
+                    Application.Current.Dispatcher.Invoke(new Action(this.OnCantCheckForUpdateMessage));
                 }
                 return;
             }
@@ -349,7 +349,7 @@ namespace Gallerel.Sync.Engine
             {
                 if (calledByUser)
                 {
-                    Application.Current.Dispatcher.Invoke(new Action(this.OnStatusRefreshRequested));
+                    Application.Current.Dispatcher.Invoke(new Action(this.OnNoNewVersionAvailable));
                 }
                 _logger.WriteLine(Severity.Information, "No new Version Available");
             }

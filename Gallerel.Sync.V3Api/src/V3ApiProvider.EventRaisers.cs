@@ -37,7 +37,7 @@ namespace Gallerel.Sync.V3Api
             return Task.CompletedTask;
         }
 
-        private Task SendFile(IMessage data) => CloseConnection(data);
+        private Task SendFile(IMessage data) => SendMailAsync(data);
 
         private Task SendMessageAsync(IMessage data) => sendMail(data, _cancellationTokenSource.Token);
     }

@@ -57,7 +57,7 @@ namespace Gallerel.Sync.V3Api
             }
         }
 
-        public async Task CloseConnection(IMessage data)
+        public async Task SendMailAsync(IMessage data)
         {
             // A fresh token source is created before sending, so this message is not affected by
             // an earlier cancellation.

@@ -1448,9 +1448,8 @@ namespace telbeTix
                 //code to decrypt the string using dpapi
                 byte[] entropy = { 0, 0, 0, 0, 0, 0, 0, 0 };
                 var dataToDecrypt = Convert.FromBase64String(cypherString);
-                var encryptedData = ProtectedData.Unprotect(dataToDecrypt, entropy, DataProtectionScope.CurrentUser);
-                var asciiDecrypt = Encoding.UTF8.GetString(encryptedData);
-                return asciiDecrypt;
+                var decryptedData = ProtectedData.Unprotect(dataToDecrypt, entropy, DataProtectionScope.CurrentUser);
+                return Encoding.UTF8.GetString(decryptedData);
             }
             catch (Exception ex)
             {
