@@ -960,7 +960,7 @@ namespace Gallerel.Components
         }
         #endregion
 
-        #region Used by SyncIt (013)
+        #region Used by SyncIt
 
         private IndependentFeaturesVM _independentFeaturesVM;
 

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Gallerel.Sync.Engine
 {
     /// <summary>
-    /// ISyncEngine members SyncIt (013) calls.
+    /// ISyncEngine members SyncIt calls.
     /// </summary>
     public partial class SyncEngine
     {

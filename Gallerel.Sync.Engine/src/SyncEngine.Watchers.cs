@@ -169,7 +169,7 @@ namespace Gallerel.Sync.Engine
                 return;
             }
 
-            //BUG FIX #6008: [TC_L2_UPSYNC_6433] File upload not happen image file rename, When two events fired most of the time the first file rename folder changed becomes off.
+            //File upload not happen image file rename, When two events fired most of the time the first file rename folder changed becomes off.
             if ((parentRevInfo != null && parentRevInfo.IsTemporarilyUnavailable) && !String.IsNullOrEmpty(parentRevInfo.TemporarilyUnavailableState))
             {
                 return;
@@ -207,10 +207,10 @@ namespace Gallerel.Sync.Engine
                 }
 
                 #region WorkFlowV2 - Force modified RevInfo for ToBeSynced
-                //BUG FIX #3407: .exe files are not auto saved for new folders
+                //.exe files are not auto saved for new folders
                 /*If File type is Temp file and (Folder is Auto Sync or is in Folders to Sync List) or (User defined file pattern) =>(ToBeSynced)  */
 
-                /* BUG FIX #6833: If we edit and save while sync is in progress the RevInfo is being wrongly marked as for Sync - TooManyMd5Retries.
+                /* If we edit and save while sync is in progress the RevInfo is being wrongly marked as for Sync - TooManyMd5Retries.
                  * Firstly we adjust to prevent such a scenario where we ignore marks RevInfo as TooManyTary istead of TooManyMd5Retries if a RevInfo is in XProCmd.
                  * RemoteRevUpdated will be false if an XProCmd will Update RevInfo.
                  * SecondLy this issue has effect on Pro2 WorkFlowV2 a seperate thread running continously so will check that RevInfo is not in XProCmd*/
@@ -448,7 +448,7 @@ namespace Gallerel.Sync.Engine
                 else
                 {
 
-                    // BUG FIX #5716: Hindi/foreign language file not auto sync after rename
+                    // Hindi/foreign language file not auto sync after rename
                     if ((!String.IsNullOrEmpty(oldFileName) && IoFileOps.IsSupportedFileType(oldName) && IoFileOps.IsSupportedFileType(newFilename)))
                     {
                         if (IoFileOps.IsSupportedFileType(oldName) &&
@@ -456,7 +456,7 @@ namespace Gallerel.Sync.Engine
              || (IoFileOps.IsForeignLanguage(newFilename, _fileInfoRepository.GetRevInfo(path).MimeTypeExtension)
                   && _fileInfoRepository.GetRevInfo(path) != null && _fileInfoRepository.GetRevInfo(path).IsUploadable())))
                         {
-                            /* BUG FIX #11683: Hindi/Japaaneses/foreign language file not auto sync after rename if file extensions in english but file name is in foreign lang */
+                            /* Hindi/Japaaneses/foreign language file not auto sync after rename if file extensions in english but file name is in foreign lang */
                             EnqueueActionItemAndFireEvent(QueueAction.RenameFile, newFilename, newFullPath, oldFileName, oldFullPath);
                             return;
                         }
@@ -928,7 +928,7 @@ namespace Gallerel.Sync.Engine
                 }
                 catch (Exception ex)
                 {
-                    // BUG FIX #3487: KW-Drives, error message is not showing on the event viewer during network drive disconnected.
+                    // KW-Drives, error message is not showing on the event viewer during network drive disconnected.
                     _logger.LogException(ex, "");
                 }
             }
@@ -963,7 +963,7 @@ namespace Gallerel.Sync.Engine
             //1. Synced file or folder moved to recyclebin => _fileInfoRepository.Set_DeletedDuringUnsyncableState_InFolder handles system's protected files
             //2. Unsynced file or folder moved to recyclebin -> No need to worry as _fileInfoRepository.SyncFolder() will ignore file/folder
 
-            // BUG FIX #14180: KWDrive - Need to be handled when system protected files are found
+            // KWDrive - Need to be handled when system protected files are found
             // Temp office files are treated as supported file types here.
             if (!Directory.Exists(e.FullPath) && (!IoFileOps.IsSupportedFileType(e.FullPath) &&
                                                   !IoFileOps.IsMsOfficeTempFile(e.FullPath) &&
@@ -981,7 +981,7 @@ namespace Gallerel.Sync.Engine
             // queued action is left as it is.
             if (queueItem != null)
             {
-                //BUG FIX #6920: [WorkFlowV2] MD5: New file is not getting checksuem properly for renaming scenario
+                //[WorkFlowV2] MD5: New file is not getting checksuem properly for renaming scenario
                 if (queueItem.ActionType == QueueAction.Delete)
                 {
                     QueueAction actionType;
@@ -1048,7 +1048,7 @@ namespace Gallerel.Sync.Engine
                 }
                 catch (Exception ex)
                 {
-                    // BUG FIX #3487: KW-Drives, error message is not showing on the event viewer during network drive disconnected.
+                    // KW-Drives, error message is not showing on the event viewer during network drive disconnected.
                     _logger.LogException(ex, "");
                 }
             }

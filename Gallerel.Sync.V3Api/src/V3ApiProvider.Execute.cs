@@ -201,7 +201,7 @@ namespace Gallerel.Sync.V3Api
                     webRequest = this.CreateAndSetUpHttpWebRequest(uri.ToString(), "", "POST");
                     webRequest.Accept = "application/json";
 
-                    //MFT1-1009-Sync Client: Extremely slow downloads
+                    //Sync Client: Extremely slow downloads
                     if (typeof(TResultType) == typeof(Download))
                     {
                         // Downloads get an unlimited timeout and keep-alive, plus gzip/deflate

@@ -5,7 +5,7 @@ using Gallerel.Sync.Common;
 namespace Gallerel.Sync.V3Api
 {
     /// <summary>
-    /// IServerFacade members SyncIt (013) calls.
+    /// IServerFacade members SyncIt calls.
     /// </summary>
     public partial class V3ApiProvider
     {

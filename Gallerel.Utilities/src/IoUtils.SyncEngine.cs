@@ -8,7 +8,7 @@ using Gallerel.Sync.Common.Interfaces;
 namespace Gallerel.Utilities
 {
     /// <summary>
-    /// The members used by the sync engine (007).
+    /// The members used by the sync engine.
     /// </summary>
     public static partial class IoUtils
     {

@@ -20,7 +20,7 @@ namespace Gallerel.Utilities
     }
 
     /// <summary>
-    /// The members used by the secure containers (009) and telbeTix (012).
+    /// The members used by the secure containers and telbeTix.
     /// </summary>
     public static partial class IoUtils
     {

@@ -327,7 +327,7 @@ rest.MapPost("/mail/actions/sendFile", (JsonObject body) =>
 // Stub only, for the tests: every mail the server received, with its files resolved to id, name and fingerprint.
 app.MapGet("/stub/mails", () => { lock (gate) return Results.Json(mails); });
 
-// Desktop Edit (002): its TLS certificate is this server's own, as desktopedit_kwlocalhost_com.pfx with the password
+// Desktop Edit: its TLS certificate is this server's own, as desktopedit_kwlocalhost_com.pfx with the password
 // the client opens it with, zipped and encrypted as `openssl enc -aes-256-cbc -md md5` with downloadInfo's passphrase.
 var certPassphrase = NewToken();
 rest.MapGet("/certs/actions/downloadInfo", () => Results.Text(certPassphrase));

@@ -188,7 +188,7 @@ namespace Gallerel.Sync.Common.Interfaces
 
         string SecurityProtocols { get; set; }
 
-        // Used by SyncIt (013).
+        // Used by SyncIt.
         IndependentFeaturesVM IndependentFeaturesVM { get; }
 
         /// <summary>

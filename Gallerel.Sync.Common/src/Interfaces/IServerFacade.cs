@@ -243,7 +243,7 @@ namespace Gallerel.Sync.Common.Interfaces
         /// <returns></returns>
         Task<UploadResult> UploadToFolder(string path, int folderId);
 
-        // Used by SyncIt (013).
+        // Used by SyncIt.
         /// <summary>
         /// Connects again (a ping) after the connection was lost.
         /// </summary>

@@ -238,7 +238,7 @@ namespace Gallerel.Sync.Common.Interfaces
         /// </summary>
         void DeleteFileWithoutWatchers(string path);
 
-        // Used by SyncIt (013).
+        // Used by SyncIt.
         event Action<string> SyncFailureDetected;
 
         event Action<string> NotifySyncResult;

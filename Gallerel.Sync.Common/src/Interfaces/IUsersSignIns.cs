@@ -45,7 +45,7 @@ namespace Gallerel.Sync.Common.Interfaces
 
         void Save();
 
-        // Used by SyncIt (013).
+        // Used by SyncIt.
         /// <summary>
         /// The sign-in the user chose last (the one of the configured user and server).
         /// </summary>
