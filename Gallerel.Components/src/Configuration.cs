@@ -341,7 +341,7 @@ namespace Gallerel.Components
             {
                 // The accepted range is [0.1, PollIntervalMax). Changes smaller than 1e-6 count as
                 // equal and are skipped.
-                if (Math.Abs(_configurationData.PollInterval - value) > 0.000001 && (value >= 0.1 && value < PollIntervalMax))
+                if (Math.Abs(_configurationData.PollInterval - value) > ConfigurationConstants.Tolerance && (value >= 0.1 && value < PollIntervalMax))
                 {
                     _configurationData.PollInterval = value;
                 }
@@ -355,7 +355,7 @@ namespace Gallerel.Components
             {
                 // The lower bound is exclusive here, so 0.1 itself is rejected, unlike
                 // PollInterval.
-                if (Math.Abs(_configurationData.DefaultPollInterval - value) > 0.000001 && (value > 0.1 && value < PollIntervalMax))
+                if (Math.Abs(_configurationData.DefaultPollInterval - value) > ConfigurationConstants.Tolerance && (value > 0.1 && value < PollIntervalMax))
                 {
                     _configurationData.DefaultPollInterval = value;
                 }
@@ -368,7 +368,7 @@ namespace Gallerel.Components
             set
             {
                 // Lowering the maximum does not re-check PollInterval or DefaultPollInterval.
-                if ((Math.Abs(_configurationData.PollIntervalMax - value) > 0.000001) && value > 1.0)
+                if ((Math.Abs(_configurationData.PollIntervalMax - value) > ConfigurationConstants.Tolerance) && value > 1.0)
                 {
                     _configurationData.PollIntervalMax = value;
                 }
@@ -380,7 +380,7 @@ namespace Gallerel.Components
             get { return _configurationData.PollIncreaseRate; }
             set
             {
-                if (Math.Abs(_configurationData.PollIncreaseRate - value) > 0.000001 && value > 1.001 && value < 3)
+                if (Math.Abs(_configurationData.PollIncreaseRate - value) > ConfigurationConstants.Tolerance && value > 1.001 && value < 3)
                 {
                     _configurationData.PollIncreaseRate = value;
                 }
@@ -548,7 +548,7 @@ namespace Gallerel.Components
                 if (value != _configurationData.LogFileSise)
                 {
                     // Values below 5,120 bytes become 20,480,000 (20 * 1024 * 1000).
-                    _configurationData.LogFileSise = (value < 5 * 1024) ? (20 * 1024 * 1000) : (value);
+                    _configurationData.LogFileSise = (value < ConfigurationConstants.MinLogFileSise) ? ConfigurationData.DefaultLogFileSise : (value);
                 }
             }
         }
@@ -557,7 +557,7 @@ namespace Gallerel.Components
         {
             get { return _configurationData.MaxLogDaysSaved; }
             // Values below 1 become 5.
-            set { _configurationData.MaxLogDaysSaved = (value < 1) ? 5 : value; }
+            set { _configurationData.MaxLogDaysSaved = (value < 1) ? ConfigurationData.DefaultMaxDaysForLogFile : value; }
         }
 
         public event Action<string> AuthChanged = delegate { };
@@ -602,7 +602,7 @@ namespace Gallerel.Components
                 if (_configurationData.MaxSizeToSend != value)
                 {
                     // Zero or negative values become 4,294,967,000 bytes, just under 4 GiB.
-                    _configurationData.MaxSizeToSend = (long)((0 < value) ? ((ulong)value) : ((ulong)4294967000));
+                    _configurationData.MaxSizeToSend = (0 < value) ? value : ConfigurationData.Gb4;
                 }
             }
         }

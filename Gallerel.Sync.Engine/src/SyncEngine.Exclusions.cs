@@ -221,7 +221,7 @@ namespace Gallerel.Sync.Engine
 
             if (_fileInfoRepository.Contains(revInfoStylePath))
                 if (_fileInfoRepository.LockedByOtherUser(revInfoStylePath, _syncConfig.User) ||
-                    (_fileInfoRepository.GetDeleteConflicts(revInfoStylePath) >= 3))
+                    (_fileInfoRepository.GetDeleteConflicts(revInfoStylePath) >= MaxDeleteConflict))
                     return false;
 
             if (File.Exists(fullpath))
@@ -279,8 +279,7 @@ namespace Gallerel.Sync.Engine
             {
                 var locked = _fileInfoRepository.LockedByOtherUser(revInfoStylePath, _syncConfig.User);
                 var deleteConflict = _fileInfoRepository.GetDeleteConflicts(revInfoStylePath);
-                var displayStatus = !locked && (deleteConflict < 3);
-                return displayStatus;
+                return !locked && (deleteConflict < MaxDeleteConflict);
             }
             if (!File.Exists(fullpath) && Directory.Exists(fullpath))
             {

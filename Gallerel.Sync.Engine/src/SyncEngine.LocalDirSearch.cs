@@ -988,7 +988,7 @@ namespace Gallerel.Sync.Engine
             // A file locked by another user, or with 3 or more delete conflicts, does not show the
             // synced icon.
             if (_fileInfoRepository.Contains(path, true) && (_fileInfoRepository.LockedByOtherUser(path, _syncConfig.User) ||
-                _fileInfoRepository.GetDeleteConflicts(path) >= 3))
+                _fileInfoRepository.GetDeleteConflicts(path) >= MaxDeleteConflict))
             {
                 return false;
             }
@@ -1017,7 +1017,7 @@ namespace Gallerel.Sync.Engine
             //Condition 9: not locked by someone else
             //Condition 10: deleteconflicts < 3
             if (_fileInfoRepository.Contains(path, true) && (_fileInfoRepository.LockedByOtherUser(path, _syncConfig.User) ||
-                                                             _fileInfoRepository.GetDeleteConflicts(path) >= 3))
+                                                             _fileInfoRepository.GetDeleteConflicts(path) >= MaxDeleteConflict))
             {
                 return false;
             }
