@@ -61,7 +61,7 @@ namespace Syncit.Dialogs
             {
                 // A length of -1 means the client size is unknown and shows as empty. Any other
                 // value, such as 0, is formatted.
-                if (Math.Abs(_conflictQueueItem.ClientFileLength - (-1)) > 0.000001)
+                if (Math.Abs(_conflictQueueItem.ClientFileLength - (-1)) > Constants.Tolerance)
                 {
                     return _conflictQueueItem.ClientFileLength.ToMemorySizeString();
                 }

@@ -72,8 +72,8 @@ namespace Syncit.ViewModel
 
             #region Initialize the list for hour drop down box
 
-            HourListSource.Add(new AutoSyncIntervalViewModel { Name = CommonResource.Hourly_DropDownBoxValue, HourValue = 1.0 });
-            HourListSource.Add(new AutoSyncIntervalViewModel { Name = CommonResource.Every15Minutes_DropDownBoxValue, HourValue = 0.25 });
+            HourListSource.Add(new AutoSyncIntervalViewModel { Name = CommonResource.Hourly_DropDownBoxValue, HourValue = Constants.SyncScheduleHourly });
+            HourListSource.Add(new AutoSyncIntervalViewModel { Name = CommonResource.Every15Minutes_DropDownBoxValue, HourValue = Constants.SyncScheduleEvery15Minutes });
 
             #endregion End
 
@@ -84,7 +84,7 @@ namespace Syncit.ViewModel
 
             // An interval stored as zero is replaced with 1 hour. Zero would give no usable
             // schedule, and it matches no entry in the drop-down.
-            if ( Math.Abs(ComponentsFactory.Configuration.AutoSyncSchedulePoll) < 0.000001)
+            if ( Math.Abs(ComponentsFactory.Configuration.AutoSyncSchedulePoll) < Constants.Tolerance)
             {
                 ComponentsFactory.Configuration.AutoSyncSchedulePoll = 1;
             }
@@ -362,7 +362,7 @@ namespace Syncit.ViewModel
             {
                 // A tolerance is used so that a value that differs only by floating-point rounding
                 // does not trigger a save or a reschedule.
-                if (Math.Abs(ComponentsFactory.Configuration.AutoSyncSchedulePoll - value) > 0.000001)
+                if (Math.Abs(ComponentsFactory.Configuration.AutoSyncSchedulePoll - value) > Constants.Tolerance)
                 {
                     ComponentsFactory.Configuration.AutoSyncSchedulePoll = value;
                     RaisePropertyChanged(() => AutoSyncSchedulePoll);
