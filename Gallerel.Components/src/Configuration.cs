@@ -291,8 +291,7 @@ namespace Gallerel.Components
             // throws.
             string fullPath = Directory.GetParent(syncLocation).FullName;
             string dirName = Path.GetFileName(syncLocation);
-            string tempDir = Path.Combine(fullPath, "$_" + dirName + "_Temp");
-            return tempDir;
+            return Path.Combine(fullPath, "$_" + dirName + "_Temp");
         }
 
         public string DefaultSyncFolder

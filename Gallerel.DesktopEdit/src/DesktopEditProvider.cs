@@ -289,8 +289,7 @@ namespace Gallerel.DesktopEdit
             };
 
             //Serialize teh result in JSON format
-            var response = JsonConvert.SerializeObject(result);
-            return response;
+            return JsonConvert.SerializeObject(result);
         }
 
         private void HandleNewStart(string documentKey, DesktopEditFileData data)
@@ -353,8 +352,7 @@ namespace Gallerel.DesktopEdit
             }
 
             //Serialize teh result in JSON format
-            var response = JsonConvert.SerializeObject(progressData);
-            return response;
+            return JsonConvert.SerializeObject(progressData);
         }
 
         private void RemoveDocument(DesktopEditFileData data)

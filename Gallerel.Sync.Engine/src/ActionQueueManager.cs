@@ -1158,9 +1158,7 @@ namespace Gallerel.Sync.Engine
             // The search starts at the secure container folder when one is set, and otherwise at
             // the sync folder.
             var parentFolder = string.IsNullOrEmpty(_syncConfig.SecureContainerFolder) ? _syncConfig.SyncFolder : _syncConfig.SecureContainerFolder;
-            var found = SearchForItemInFolder(parentFolder, revInfoForPreviousLocation, newFullPath);
-
-            return found;
+            return SearchForItemInFolder(parentFolder, revInfoForPreviousLocation, newFullPath);
         }
 
         /// <summary>

@@ -660,8 +660,7 @@ namespace Gallerel.Sync.Engine
                 CommonResource.NewBitmapImage,
                 CommonResource.NewJournalDocument
             };
-            var stdExists = standardNames.Any(oldFileName.Contains);
-            return stdExists;
+            return standardNames.Any(oldFileName.Contains);
         }
 
         /// <summary>

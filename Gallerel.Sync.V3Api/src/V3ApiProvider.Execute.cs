@@ -197,8 +197,7 @@ namespace Gallerel.Sync.V3Api
                 try
                 {
                     // configure the HttpWebRequest object
-                    HttpWebRequest webRequest = null;
-                    webRequest = this.CreateAndSetUpHttpWebRequest(uri.ToString(), "", "POST");
+                    HttpWebRequest webRequest = this.CreateAndSetUpHttpWebRequest(uri.ToString(), "", "POST");
                     webRequest.Accept = "application/json";
 
                     //Sync Client: Extremely slow downloads

@@ -1271,8 +1271,7 @@ namespace telbeTix
                         string.Compare(idFromRegistry, userId, StringComparison.Ordinal) == 0)
                     {
                         //got the info we needed
-                        var password = UnprotectString((string)subKey.GetValue(DataKey));
-                        return password;
+                        return UnprotectString((string)subKey.GetValue(DataKey));
                     }
                 }
             }
@@ -1429,8 +1428,7 @@ namespace telbeTix
                 byte[] entropy = { 0, 0, 0, 0, 0, 0, 0, 0 };
                 var dataToEncrypt = Encoding.UTF8.GetBytes(toEncrypt);
                 var encryptedData = ProtectedData.Protect(dataToEncrypt, entropy, DataProtectionScope.CurrentUser);
-                var base64Encoded = Convert.ToBase64String(encryptedData);
-                return base64Encoded;
+                return Convert.ToBase64String(encryptedData);
             }
             catch (Exception ex)
             {

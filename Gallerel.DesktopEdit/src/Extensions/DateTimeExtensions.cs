@@ -7,8 +7,7 @@ namespace Gallerel.DesktopEdit.Extensions
         public static long ToUnixTimestamp(this DateTime target)
         {
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var seconds = Convert.ToInt64((target.ToUniversalTime() - epoch).TotalSeconds);
-            return seconds;
+            return Convert.ToInt64((target.ToUniversalTime() - epoch).TotalSeconds);
         }
     }
 }
