@@ -109,7 +109,7 @@ namespace Gallerel.Sync.Common.Utilities
                 && name.Length - indexOfStartOfSharedByPart >= configuration.OldSharedByLeft.Length + configuration.OldSharedByRight.Length)
             {
                 var nameWithoutLeftPart = name.Substring(indexOfStartOfSharedByPart);
-                // Assumes the name ends with the old right delimiter; the email is the text
+                // The name ends with the old right delimiter; the email is the text
                 // between both delimiters.
                 var email = nameWithoutLeftPart.Substring(configuration.OldSharedByLeft.Length,
                     nameWithoutLeftPart.Length - configuration.OldSharedByRight.Length - configuration.OldSharedByLeft.Length);
