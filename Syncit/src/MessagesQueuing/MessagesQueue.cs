@@ -61,7 +61,7 @@ namespace Syncit.MessagesQueuing
             SubscribeToServerEvents();
             SubscribeToSyncEngineEvents();
 
-            desktopEditProvider.ErrorOccurred += OnOnDesktopEditErrorOccurred;
+            desktopEditProvider.ErrorOccurred += OnDesktopEditErrorOccurred;
             desktopEditProvider.CustomErrorOccurred += OnDesktopEditCustomErrorOccured;
         }
 
@@ -253,7 +253,7 @@ namespace Syncit.MessagesQueuing
             ShowAlways(message);
         }
 
-        private void OnOnDesktopEditErrorOccurred(string message)
+        private void OnDesktopEditErrorOccurred(string message)
         {
             ShowAlways(message);
         }
