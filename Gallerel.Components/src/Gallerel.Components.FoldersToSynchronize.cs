@@ -384,23 +384,12 @@ namespace Gallerel.Components
         {
             foreach(var folderToSync in FoldersToSync)
             {
-                var fileName = folderToSync.Name;
-                var oldSharedByIndex = fileName.IndexOf(_syncConfig.OldSharedByLeft, StringComparison.Ordinal);
-                if(oldSharedByIndex != -1
-                   && fileName.EndsWith(_syncConfig.OldSharedByRight, StringComparison.Ordinal)
-                   && fileName.Length - oldSharedByIndex >= _syncConfig.OldSharedByLeft.Length + _syncConfig.OldSharedByRight.Length)
+                // Replace changes every occurrence of the suffix text, not only the one at the end of
+                // the name.
+                var adjustedName = RevInfoHelper.GetNameWithAdjustedSharedBySuffix(folderToSync.Name, _syncConfig);
+                if (!string.IsNullOrEmpty(adjustedName))
                 {
-                    var oldSharedBy = fileName.Substring(oldSharedByIndex);
-
-                    // извлекаем имя
-                    var name = oldSharedBy.Substring(_syncConfig.OldSharedByLeft.Length,
-                        oldSharedBy.Length - _syncConfig.OldSharedByRight.Length - _syncConfig.OldSharedByLeft.Length);
-
-                    var newSharedBy = $"{_syncConfig.SharedByLeft}{name}{_syncConfig.SharedByRight}";
-
-                    // Replace changes every occurrence of the suffix text, not only the one at the
-                    // end of the name.
-                    folderToSync.Name = fileName.Replace(oldSharedBy, newSharedBy);
+                    folderToSync.Name = adjustedName;
                 }
             }
         }

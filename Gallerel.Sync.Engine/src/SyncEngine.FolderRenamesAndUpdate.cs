@@ -244,17 +244,9 @@ namespace Gallerel.Sync.Engine
                     SearchOption.TopDirectoryOnly); // empty results ok
                 foreach (var f in d)
                 {
-                    var indexOfOldSharedBySuffix = f.IndexOf(_syncConfig.OldSharedByLeft, StringComparison.Ordinal);
-                    if (indexOfOldSharedBySuffix != -1
-                        && f.EndsWith(_syncConfig.OldSharedByRight, StringComparison.Ordinal)
-                        && f.Length - indexOfOldSharedBySuffix >= _syncConfig.OldSharedByLeft.Length + _syncConfig.OldSharedByRight.Length)
+                    var topFolderPathWithNewSharedBySuffix = RevInfoHelper.GetNameWithAdjustedSharedBySuffix(f, _syncConfig);
+                    if (!string.IsNullOrEmpty(topFolderPathWithNewSharedBySuffix))
                     {
-                        var oldSharedBySuffix = f.Substring(indexOfOldSharedBySuffix);
-                        var nameInParenthesis = oldSharedBySuffix.Substring(_syncConfig.OldSharedByLeft.Length,
-                            (oldSharedBySuffix.Length - _syncConfig.OldSharedByRight.Length)
-                            - _syncConfig.OldSharedByLeft.Length);
-                        var newSharedBySuffix = $"{_syncConfig.SharedByLeft}{nameInParenthesis}{_syncConfig.SharedByRight}";
-                        var topFolderPathWithNewSharedBySuffix = f.Replace(oldSharedBySuffix, newSharedBySuffix);
                         var renamed = RenameFolderWithoutWatchers(f, topFolderPathWithNewSharedBySuffix, false);
                         if (!renamed) // can only rename on case-insensitive file systems
                         {

@@ -139,18 +139,9 @@ namespace Gallerel.Sync.Common.Utilities
                 foreach (var revInfo in folders)
                 {
                     var path = revInfo.Path;
-                    var indexOfStartOfSharedByPart = path.IndexOf(configuration.OldSharedByLeft, StringComparison.Ordinal);
-                    if (indexOfStartOfSharedByPart != -1
-                        && path.EndsWith(configuration.OldSharedByRight, StringComparison.Ordinal)
-                        && path.Length - indexOfStartOfSharedByPart >= configuration.OldSharedByLeft.Length + configuration.OldSharedByRight.Length)
+                    var newPath = GetNameWithAdjustedSharedBySuffix(path, configuration);
+                    if (!string.IsNullOrEmpty(newPath))
                     {
-                        var pathWithoutLeftPart = path.Substring(indexOfStartOfSharedByPart);
-                        var email = pathWithoutLeftPart.Substring(configuration.OldSharedByLeft.Length,
-                            pathWithoutLeftPart.Length - configuration.OldSharedByRight.Length - configuration.OldSharedByLeft.Length);
-                        var mailWithNewDelimiters =
-                            string.Format("{0}{1}{2}", configuration.SharedByLeft, email, configuration.SharedByRight);
-                        var newPath = path.Replace(pathWithoutLeftPart, mailWithNewDelimiters);
-
                         fileInfoRepository.AdjustKeysOnRename(path, newPath, string.Empty, string.Empty, null);
                         fileInfoRepository.Save(true);
                     }
