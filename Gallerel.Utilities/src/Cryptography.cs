@@ -49,12 +49,14 @@ namespace Gallerel.Utilities
 
         public static bool VerifyCertificateChain(X509Chain chain)
         {
-            // Any chain-level bad signature fails the check before the stores are searched.
+            // Any chain-level bad signature, expired or revoked certificate, or untrusted root fails
+            // the check before the stores are searched.
             foreach (var status in chain.ChainStatus)
             {
-                if ((status.Status & X509ChainStatusFlags.NotSignatureValid) != 0)
+                if ((status.Status & (X509ChainStatusFlags.NotSignatureValid | X509ChainStatusFlags.NotTimeValid |
+                                      X509ChainStatusFlags.Revoked | X509ChainStatusFlags.UntrustedRoot)) != 0)
                 {
-                    Trace.WriteLine("Certificate Chain signature is not valid.");
+                    Trace.WriteLine($"Certificate Chain is not valid: {status.Status}");
                     return false;
                 }
             }

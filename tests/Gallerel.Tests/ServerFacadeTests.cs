@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Gallerel.L10N.StringRepository.Resources.ServerErrorsV3;
@@ -70,6 +71,21 @@ namespace Gallerel.Tests
 
             Assert.Contains("ERR_AUTH_UNAUTHORIZED", Rest("users/me"));
             Assert.Equal(AuthorizationState.NotAuthorized, Assert.Single(states));
+        }
+
+        [Fact]
+        public void ServerCertificateIsTrustedOnlyWithinItsDates()
+        {
+            var request = WebRequest.CreateHttp($"https://{StubServerFixture.Host}/healthz");
+            using (request.GetResponse()) { }
+            var certificate = new X509Certificate2(request.ServicePoint.Certificate);
+            var chain = new X509Chain();
+            chain.Build(certificate);
+            Assert.True(Cryptography.VerifyCertificateChain(chain));
+
+            chain = new X509Chain { ChainPolicy = { VerificationTime = certificate.NotAfter.AddDays(1) } };
+            chain.Build(certificate);
+            Assert.False(Cryptography.VerifyCertificateChain(chain));
         }
 
         [Fact]
