@@ -19,13 +19,13 @@ namespace Gallerel.EnterpriseApi
     {
         readonly string _host;
         readonly ILogger _logger;
+        // Each provider has its own request factory, so its requests keep its own proxy, token
+        // and logger when another provider is built.
+        readonly RequestFactory _requestFactory = new RequestFactory();
 
         public EnterpriseApiProvider(string host, InternetProxy proxy, string accessToken, ILogger logger)
         {
-            // The request factory is a shared singleton, so building a second provider
-            // re-initializes it with the new proxy, token and logger for every provider in the
-            // process.
-            RequestFactory.Instance.Initialize(proxy, accessToken, logger);
+            _requestFactory.Initialize(proxy, accessToken, logger);
             _host = host;
             _logger = logger;
         }
@@ -48,7 +48,7 @@ namespace Gallerel.EnterpriseApi
 
                 requestUri = ApiUriBuilder.MakeGetFolderUri(_host, folderId);
                 requestData = new RequestData(requestUri, RequestType.Get, "6");
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
 
                 folderEntity.Data = await request.GetResponseAsync<Folder>();
             }, _logger);
@@ -94,7 +94,7 @@ namespace Gallerel.EnterpriseApi
                 requestData = new PostRequestData(
                     requestUri, RequestType.PostJson, "6", metadata, CancellationToken.None);
 
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
                 entity.Data = await request.GetResponseAsync<Folder>();
             }, _logger);
 
@@ -122,7 +122,7 @@ namespace Gallerel.EnterpriseApi
                 requestData = new PostRequestData(
                     requestUri, RequestType.Put, "6", metadata, CancellationToken.None);
 
-                var requestPost = await RequestFactory.Instance.CreateRequest(requestData);
+                var requestPost = await _requestFactory.CreateRequest(requestData);
                 // The rename response is not read into Data, so the returned entity carries only
                 // errors, if there are any.
                 requestPost.GetSafeResponse();
@@ -148,7 +148,7 @@ namespace Gallerel.EnterpriseApi
                 requestUri = ApiUriBuilder.MakeBaseFolderUri(_host, folderId);
                 requestData = new RequestData(requestUri, RequestType.Delete, "6");
 
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
                 // A delete fills in no Data; success means the entity has no errors.
                 request.GetSafeResponse();
             }, _logger);
@@ -175,7 +175,7 @@ namespace Gallerel.EnterpriseApi
 
                 requestUri = ApiUriBuilder.MakeFileBaseUri(_host, fileId);
                 requestData = new RequestData(requestUri, RequestType.Get, "6");
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
 
                 fileEntity.Data = await request.GetResponseAsync<File>();
             }, _logger);
@@ -204,7 +204,7 @@ namespace Gallerel.EnterpriseApi
                 requestData = new PostRequestData(
                     requestUri, RequestType.Put, "6", metaData, CancellationToken.None);
 
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
                 request.GetSafeResponse();
             }, _logger);
 
@@ -243,7 +243,7 @@ namespace Gallerel.EnterpriseApi
                 requestUri = ApiUriBuilder.MakeFileBaseUri(_host, fileId);
                 requestData = new RequestData(requestUri, RequestType.Delete, "6");
 
-                var requestDelete = await RequestFactory.Instance.CreateRequest(requestData);
+                var requestDelete = await _requestFactory.CreateRequest(requestData);
                 requestDelete.GetSafeResponse();
             }, _logger);
 
@@ -273,7 +273,7 @@ namespace Gallerel.EnterpriseApi
                     new PostRequestData(
                         requestUri, RequestType.PostJson, "6", metaData, CancellationToken.None);
 
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
 
                 entity.Data = await request.GetResponseAsync<FileData>();
             }, _logger);
@@ -400,7 +400,7 @@ namespace Gallerel.EnterpriseApi
                 requestUri = ApiUriBuilder.MakeMailSendFileUri(_host);
                 requestData = new PostRequestData(
                     requestUri, RequestType.PostJson, "6", mail, cancellationToken);
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
                 request.GetSafeResponse();
                 // Data becomes true only once the response has been awaited without the callback
                 // ending early; a cancelled call returns the entity with Data still false.
@@ -437,7 +437,7 @@ namespace Gallerel.EnterpriseApi
                 requestUri = ApiUriBuilder.MakeGetUserUri(_host, userId);
                 requestData = new RequestData(requestUri, RequestType.Get, "6");
 
-                var request = await RequestFactory.Instance.CreateRequest(requestData);
+                var request = await _requestFactory.CreateRequest(requestData);
                 e.Data = await request.GetResponseAsync<User>();
             }, _logger);
 
@@ -464,7 +464,7 @@ namespace Gallerel.EnterpriseApi
                 // The same token is passed into the request data, so a cancellation can also stop
                 // an upload that is already running.
                 data = new FileRequestData(requestUri, RequestType.PostBytes, apiVersion, filePath, progress, cancellationToken);
-                var request = await RequestFactory.Instance.CreateRequest(data);
+                var request = await _requestFactory.CreateRequest(data);
 
                 entity.Data = await request.GetResponseAsync<File>();
             }, _logger);
@@ -480,7 +480,7 @@ namespace Gallerel.EnterpriseApi
             requestUri = ApiUriBuilder.MakeGetCurrentUserUri(_host);
             requestData = new RequestData(requestUri, RequestType.Get, "6");
 
-            var request = await RequestFactory.Instance.CreateRequest(requestData);
+            var request = await _requestFactory.CreateRequest(requestData);
             entity.Data = await request.GetResponseAsync<User>();
         }
 

@@ -72,6 +72,8 @@ namespace Gallerel.Tests
         public async Task FolderIsCreatedRenamedAndDeleted()
         {
             var api = Api();
+            // A provider made later with another token leaves this one's requests as they were.
+            Api("another token");
             var me = (await api.GetCurrentUserAsync()).Data;
             var name = "Reports " + Guid.NewGuid().ToString("N");
 
