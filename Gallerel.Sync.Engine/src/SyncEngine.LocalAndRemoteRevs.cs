@@ -231,6 +231,17 @@ namespace Gallerel.Sync.Engine
         #region ProcessRemoteRevs
 
         /// <summary>
+        /// True when the rev-info style path is the top folder named by the entry's key or value, or
+        /// lies below it.
+        /// </summary>
+        private static bool IsInTopFolder(string revInfoStylePath, KeyValuePair<string, string> topFolderNames)
+        {
+            var path = revInfoStylePath + RevInfoHelper.DirectorySeparatorChar;
+            return path.StartsWith(topFolderNames.Key + RevInfoHelper.DirectorySeparatorChar, StringComparison.Ordinal) ||
+                   path.StartsWith(topFolderNames.Value + RevInfoHelper.DirectorySeparatorChar, StringComparison.Ordinal);
+        }
+
+        /// <summary>
         /// Applies the server listing to the local folder. It refreshes cached metadata, creates
         /// folders, downloads new or changed files, detects edit conflicts, applies renames found
         /// by matching FileId, and marks files locked by others as read only.
@@ -251,10 +262,9 @@ namespace Gallerel.Sync.Engine
                 var unsyncableChild = false;
                 foreach (var unsyncableFolder in unsyncableFolders)
                 {
-                    // The test is a substring match against both the key and the value of each
-                    // unsyncable folder entry. Any path containing either one is skipped.
-                    if (serverRevInfo.Path.Contains(unsyncableFolder.Key) ||
-                        serverRevInfo.Path.Contains(unsyncableFolder.Value))
+                    // A path in the top folder named by the key or the value of an unsyncable
+                    // folder entry is skipped.
+                    if (IsInTopFolder(serverRevInfo.Path, unsyncableFolder))
                     {
                         unsyncableChild = true;
                         break;

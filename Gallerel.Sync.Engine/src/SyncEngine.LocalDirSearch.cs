@@ -82,12 +82,11 @@ namespace Gallerel.Sync.Engine
                     string riPath = _syncConfig.GetRevInfoStylePath(fileInfo.FullName);
                     bool skip = false;
 
-                    // The file is skipped if its cache-style path contains either the key or the
-                    // value of any unsyncable-folder entry. This is a substring match, so a
-                    // shorter entry also hides every path that contains it.
+                    // The file is skipped if its cache-style path lies in the top folder named by
+                    // the key or the value of any unsyncable-folder entry.
                     foreach (KeyValuePair<string, string> unsyncableFolder in unsyncableFolders)
                     {
-                        if (riPath.Contains(unsyncableFolder.Key) || riPath.Contains(unsyncableFolder.Value))
+                        if (IsInTopFolder(riPath, unsyncableFolder))
                         {
                             skip = true;
                             break;

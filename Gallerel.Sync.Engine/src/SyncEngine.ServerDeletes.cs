@@ -81,12 +81,11 @@ namespace Gallerel.Sync.Engine
 
                     bool isConflicted = false;
 
-                    // This is a substring match against both the key and the value of each
-                    // unsyncable entry. Any path containing either string is skipped, so a short
-                    // entry can exclude unrelated paths that happen to contain it.
+                    // A path in the top folder named by the key or the value of an unsyncable
+                    // entry is skipped.
                     foreach (var kvp in unsyncableFolders)
                     {
-                        if (riPath.Contains(kvp.Key) || riPath.Contains(kvp.Value))
+                        if (IsInTopFolder(riPath, kvp))
                         {
                             isConflicted = true;
                             break;
@@ -185,7 +184,7 @@ namespace Gallerel.Sync.Engine
 
                     foreach (var kvp in unsyncableFolders)
                     {
-                        if (riPath.Contains(kvp.Key) || riPath.Contains(kvp.Value))
+                        if (IsInTopFolder(riPath, kvp))
                         {
                             isConflicted = true;
                             break;

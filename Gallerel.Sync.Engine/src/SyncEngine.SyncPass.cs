@@ -112,11 +112,10 @@ namespace Gallerel.Sync.Engine
                             sharedBySuffix = AdjustSharedBySuffixes();
                             foreach (var item in sharedBySuffix)
                             {
-                                // Entries whose key contains either the key or the value of a
+                                // Entries in the top folder named by the key or the value of a
                                 // shared-by suffix pair are removed from the server revisions
-                                // before processing. This is plain substring matching, so a key
-                                // that only partly contains a suffix is also dropped.
-                                var sharedByToRemoveList = revInfosFromServer.Where(info => info.Key.Contains(item.Key) || info.Key.Contains(item.Value)).ToList();
+                                // before processing.
+                                var sharedByToRemoveList = revInfosFromServer.Where(info => IsInTopFolder(info.Key, item)).ToList();
                                 foreach(var x in sharedByToRemoveList)
                                 {
                                     revInfosFromServer.Remove(x.Key);
