@@ -213,11 +213,11 @@ namespace Syncit.ViewModel
 #endif
 
         /// <summary>
-        /// This is a restart sequence. Exit is called first, then the method waits until no process
-        /// named "Bridafen Sync" remains, and only then calls Restart, so the new instance does not
-        /// find an old one and stop on the single-instance check in Start. The wait has no timeout:
-        /// if a process with that name never exits, Restart is never reached. It polls every 500 ms
-        /// and logs on each pass.
+        /// This is a restart sequence. Exit is called first, then the method waits until no other
+        /// process named "Bridafen Sync" remains, and only then calls Restart, so the new instance
+        /// does not find an old one and stop on the single-instance check in Start, which skips its
+        /// own process the same way. The wait has no timeout: if such a process never exits,
+        /// Restart is never reached. It polls every 500 ms and logs on each pass.
         /// </summary>
         private void OnStateModelRestart()
         {
@@ -229,7 +229,7 @@ namespace Syncit.ViewModel
                 // Invoke itself does not wait for the restart to finish.
                 await Task.Run(() =>
                 {
-                    while (Process.GetProcessesByName("Bridafen Sync").Length > 0)
+                    while (Process.GetProcessesByName("Bridafen Sync").Any(p => p.Id != Process.GetCurrentProcess().Id))
                     {
                         Thread.Sleep(500);
                         ComponentsFactory.Logger.WriteLine(Severity.Info, "Bridafen Sync is running");
@@ -303,9 +303,9 @@ namespace Syncit.ViewModel
 
 
                     bool isCurentUserMigrated = ComponentsFactory.UsersSignIns.GetCurrentUserSignIn().IsMigrated;
-                    // For migrated users, the container is unlocked only when IsContainerReady
-                    // reports true. This happens before the configuration is saved.
-                    if (isCurentUserMigrated && ComponentsFactory.SecureContainersManager.IsContainerReady)
+                    // For migrated users, a container that is not ready is unlocked. This happens
+                    // before the configuration is saved.
+                    if (isCurentUserMigrated && !ComponentsFactory.SecureContainersManager.IsContainerReady)
                     {
                         ComponentsFactory.SecureContainersManager.UnlockSecureContainer();
                     }
