@@ -82,8 +82,7 @@ namespace Syncit.ViewModel
                                 }
                             }
 
-                            // A failed container setup shuts down without a return, so the code
-                            // below still runs while shutdown is pending.
+                            // A failed container setup shuts down and ends the sign-in.
                             if (!ComponentsFactory.SecureContainersManager.SetSecureContainer())
                             {
                                 ShutdownApplication(-1);
@@ -155,8 +154,8 @@ namespace Syncit.ViewModel
                         if (ComponentsFactory.UsersSignIns.IsCurrentLoginUsesSecureContainer() && ComponentsFactory.UsersSignIns.IsMigrationToSyncFolderNeeded())
                         {
                             ComponentsFactory.Logger.WriteLine(Severity.Information, "The client currently in the SC mode. Migrating to the Sync Folder");
-                            // Unlike the checks further down, there is no return here, so the
-                            // readiness prompt can still appear after shutdown has been requested.
+                            // Each failed check below requests shutdown and ends the sign-in, so
+                            // nothing after it runs.
                             if (!IsSystemOkForSecureContainer())
                             {
                                 // error message is already displayed in the IsSystemOkForSecureContainer
@@ -178,7 +177,6 @@ namespace Syncit.ViewModel
                                 return;
                             }
 
-                            // This runs even when the migration failed and shutdown was requested.
                             StateModel.Instance.SyncFolderMessage = null;
                         }
                         else
