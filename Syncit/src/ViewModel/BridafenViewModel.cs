@@ -229,7 +229,8 @@ namespace Syncit.ViewModel
                 // Invoke itself does not wait for the restart to finish.
                 await Task.Run(() =>
                 {
-                    while (Process.GetProcessesByName("Bridafen Sync").Any(p => p.Id != Process.GetCurrentProcess().Id))
+                    var currentId = Process.GetCurrentProcess().Id;
+                    while (Process.GetProcessesByName("Bridafen Sync").Any(p => p.Id != currentId))
                     {
                         Thread.Sleep(500);
                         ComponentsFactory.Logger.WriteLine(Severity.Info, "Bridafen Sync is running");
@@ -303,9 +304,9 @@ namespace Syncit.ViewModel
 
 
                     bool isCurentUserMigrated = ComponentsFactory.UsersSignIns.GetCurrentUserSignIn().IsMigrated;
-                    // For migrated users, a container that is not ready is unlocked. This happens
-                    // before the configuration is saved.
-                    if (isCurentUserMigrated && !ComponentsFactory.SecureContainersManager.IsContainerReady)
+                    // For migrated users, the container is unlocked; UnlockSecureContainer does
+                    // nothing when it is already ready. This happens before the configuration is saved.
+                    if (isCurentUserMigrated)
                     {
                         ComponentsFactory.SecureContainersManager.UnlockSecureContainer();
                     }
