@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.SystemManagement;
@@ -45,24 +46,26 @@ namespace Gallerel.Tests
             var configuration = TestComponents.Configuration(appFolder);
             var vhd = Path.Combine(home, "SC_7_localhost.vhd");
             File.WriteAllText(vhd, "");
+            // The Task Scheduler stand-in, which runs telbeTix from this folder. Mono looks for it on LD_LIBRARY_PATH,
+            // and aborts where it finds none.
+            var ole32 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libole32.so");
+            if (!File.Exists(ole32))
+                Process.Start("gcc", $"-shared -fPIC -o \"{ole32}\" \"{Path.Combine(SourceFolder(), "..", "..", "stubs", "ole32", "ole32.c")}\"").WaitForExit();
+            Assert.Contains(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('/'), (Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") ?? "").Split(':'));
             var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
             try
             {
-                // The request files are written; starting the task fails here (no Task Scheduler),
-                // which Wipe logs, keeping the VHD.
                 new SecureContainer(TestComponents.Logger(configuration, home), configuration).Wipe(vhd);
             }
             finally
             {
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdg);
             }
-            Assert.Equal(new[] { "detach", vhd }, File.ReadAllLines(Path.Combine(appFolder, "task.txt")));
 
-            var result = RunTelbeTix(home, appFolder);
-
-            // No virtdisk.dll here. ScheduledTaskWrapper.RunTelbeTix throws a result starting with "error".
-            Assert.StartsWith("Error telbeTixs - Detach failed: ", result);
+            // No virtdisk.dll here: telbeTix answers an error, which ScheduledTaskWrapper.RunTelbeTix throws and Wipe
+            // logs, keeping the VHD.
+            Assert.Contains("Error telbeTixs - Detach failed: ", File.ReadAllText(Path.Combine(home, "bridafenLog.log")));
             Assert.False(File.Exists(Path.Combine(appFolder, "task.txt")));
             Assert.Empty(Directory.GetFiles(TaskFolder, "*.task"));
             Assert.True(File.Exists(vhd));
@@ -81,6 +84,8 @@ namespace Gallerel.Tests
 
             Assert.Equal(expected, RunTelbeTix(home, home));
         }
+
+        static string SourceFolder([CallerFilePath] string file = "") => Path.GetDirectoryName(file);
 
         [Fact]
         public void ManagerRefusesASystemWithoutBitLocker()
