@@ -3,7 +3,8 @@
    It holds one registered task, \bridafen, whose action the installer sets on Windows: telbeTix.exe, which it runs
    (under mono) from the folder this library is in. Only the members the wrapper calls are there, each in its interface's
    slot after IUnknown and IDispatch, as Mono calls them; every object is static.
-   Build: gcc -shared -fPIC -o libole32.so ole32.c, beside telbeTix.exe, with that folder on LD_LIBRARY_PATH. */
+   Build: gcc -shared -fPIC -o libole32.so ole32.c, beside telbeTix.exe, with that folder on LD_LIBRARY_PATH when
+   the program starts, as Mono keeps a failed load of ole32. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <libgen.h>

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Gallerel.L10N.StringRepository.Resources.Common;
 using Gallerel.Sync.Common.Interfaces;
 using Gallerel.SystemManagement;
@@ -46,11 +45,8 @@ namespace Gallerel.Tests
             var configuration = TestComponents.Configuration(appFolder);
             var vhd = Path.Combine(home, "SC_7_localhost.vhd");
             File.WriteAllText(vhd, "");
-            // The Task Scheduler stand-in, which runs telbeTix from this folder. Mono looks for it on LD_LIBRARY_PATH,
-            // and aborts where it finds none.
-            var ole32 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libole32.so");
-            if (!File.Exists(ole32))
-                Process.Start("gcc", $"-shared -fPIC -o \"{ole32}\" \"{Path.Combine(SourceFolder(), "..", "..", "stubs", "ole32", "ole32.c")}\"").WaitForExit();
+            // The Task Scheduler stand-in, built beside telbeTix.exe, runs telbeTix. Mono looks for it on
+            // LD_LIBRARY_PATH, and aborts where it finds none.
             Assert.Contains(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('/'), (Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") ?? "").Split(':'));
             var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
@@ -84,8 +80,6 @@ namespace Gallerel.Tests
 
             Assert.Equal(expected, RunTelbeTix(home, home));
         }
-
-        static string SourceFolder([CallerFilePath] string file = "") => Path.GetDirectoryName(file);
 
         [Fact]
         public void ManagerRefusesASystemWithoutBitLocker()
