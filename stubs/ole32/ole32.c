@@ -59,15 +59,14 @@ static HRESULT GetTask(Object *self, unsigned short *path, Object **result)
 static HRESULT Run(Object *self, VARIANT parameters, Object **running)
 {
     Dl_info library;
-    char folderPath[PATH_MAX], program[PATH_MAX + 16];
+    char libraryPath[PATH_MAX], program[PATH_MAX + 16];
     pid_t pid;
-    int status;
     *running = 0;
-    if (!dladdr((void *)Run, &library) || !realpath(library.dli_fname, folderPath)) return E_FAIL;
-    snprintf(program, sizeof program, "%s/telbeTix.exe", dirname(folderPath));
+    if (!dladdr((void *)Run, &library) || !realpath(library.dli_fname, libraryPath)) return E_FAIL;
+    snprintf(program, sizeof program, "%s/telbeTix.exe", dirname(libraryPath));
     char *arguments[] = { "mono", program, 0 };
     if (posix_spawnp(&pid, "mono", 0, 0, arguments, environ) != 0) return E_FAIL;
-    waitpid(pid, &status, 0);
+    waitpid(pid, 0, 0);
     return 0;
 }
 

@@ -23,7 +23,7 @@ namespace Gallerel.Tests
         private static readonly string TaskFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Gallerel\bridafen";
 
         // Starts telbeTix as the scheduled task does, with the user folders in home.
-        private static string RunTelbeTix(string home, string appFolder)
+        private static string RunTelbeTix(string home)
         {
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "telbeTix.exe")}\"") { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = home;
@@ -33,7 +33,7 @@ namespace Gallerel.Tests
             {
                 Assert.True(process.WaitForExit(60000));
             }
-            return File.ReadAllText(Path.Combine(appFolder, "task.result"));
+            return File.ReadAllText(Path.Combine(home, "task.result"));
         }
 
         [Fact]
@@ -78,7 +78,7 @@ namespace Gallerel.Tests
             File.WriteAllText(Path.Combine(TaskFolder, Guid.NewGuid().ToString("N") + ".task"), home + "\n");
             File.WriteAllText(Path.Combine(home, "task.txt"), request);
 
-            Assert.Equal(expected, RunTelbeTix(home, home));
+            Assert.Equal(expected, RunTelbeTix(home));
         }
 
         [Fact]
